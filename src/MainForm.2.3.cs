@@ -1,0 +1,176 @@
+using System;
+using System.Security.AccessControl;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using System.Xml.XPath;
+
+using MsgKit;
+
+namespace DorsaZo
+{
+	public partial class MainForm : Form
+	{
+		/// <summary>
+		/// Resolves a script variable case-insensitively. It checks built-in DS names first, then
+		/// user variables, then the environment. An unknown name comes back as "%name%", so the
+		/// reference stays as written.
+		/// </summary>
+		private object GetVariable( string name )
+		{
+			string lowName = name.ToLower();
+
+			if ( lowName == "dshandle" )
+				return GetRegistryInt( "handle" );
+			else if ( lowName == "dsobject" )
+				return GetRegistryStr( "object" );
+			else if ( lowName == "dsstatus" )
+				return GetRegistryInt( "status" );
+			else if ( lowName == "dserror" )
+				return GetRegistryInt( "error" );
+			else if ( lowName == "dscommand" )
+				return GetRegistryStr( "command" );
+			else if ( lowName == "dsitemcount" )
+				return DSItemCount;
+			else if ( lowName == "dsresultcount" )
+				return DSResultCount;
+			else if ( lowName == "dssearchhitcount" )
+				return DSSearchHitCount;
+			else if ( lowName == "dspath" )
+				return DSPath;
+			else if ( lowName.StartsWith( "dsitem-" ) ) {
+				// Indexed forms are 1-based, so "dsitem-3" reads DSItemHandle[2]. A suffix that is
+				// not an integer makes int.Parse throw.
+				int itemCount = int.Parse( name.Substring( 7 ) );
+				--itemCount;
+				// The index is checked against both the count and the array length. Past either
+				// one, the reference is returned unresolved.
+				if (itemCount >= 0 && itemCount < DSItemCount && DSItemHandle != null && itemCount < DSItemHandle.Length){
+					return DSItemHandle[ itemCount ];
+				} else {
+					return string.Format( "%{0}%" , name );
+				}
+			} else if ( lowName.StartsWith( "dsresult-" ) ) {
+				int itemCount = int.Parse( name.Substring( 9 ) );
+				--itemCount;
+				if (itemCount >= 0 && itemCount < DSResultCount && DSResultHandle != null && itemCount < DSResultHandle.Length)
+					return DSResultHandle[ itemCount ];
+				else
+					return string.Format( "%{0}%" , name );
+			} else if ( lowName.StartsWith( "dssearchhit-" ) ) {
+				int itemCount = int.Parse( name.Substring( 12 ) );
+				--itemCount;
+				if (itemCount >= 0 && itemCount < DSSearchHitCount && DSSearchHitHandle != null && itemCount < DSSearchHitHandle.Length)
+					return DSSearchHitHandle[ itemCount ];
+				else
+					return string.Format( "%{0}%" , name );
+			} else if ( UserVariables.ContainsKey( lowName ) )
+				return UserVariables[ lowName ];
+
+			// The environment lookup uses the name as given, not lowered.
+			string envValue = System.Environment.GetEnvironmentVariable( name );
+			if ( envValue != null )
+				return envValue;
+
+			return string.Format( "%{0}%" , name );
+		}
+
+		/// <summary>
+		/// Built-in names write through to the registry or to DS fields. The cast throws
+		/// InvalidCastException when the value has the wrong type, such as a string for DSHandle.
+		/// Indexed names are read-only. Any other name becomes a user variable keyed in lower case.
+		/// </summary>
+		private void SetVariable( string name , object value )
+		{
+			string lowName = name.ToLower();
+
+			if ( lowName == "dshandle" )
+				SetRegistry ( "handle" , (int) value );
+			else if ( lowName == "dsobject" )
+				SetRegistry ( "object" , (string) value );
+			else if ( lowName == "dsstatus" )
+				SetRegistry ( "status" , (int) value );
+			else if ( lowName == "dserror" )
+				SetRegistry ( "error" , (int) value );
+			else if ( lowName == "dscommand" )
+				SetRegistry ( "command" , (string) value );
+			else if ( lowName == "dsitemcount" )
+				DSItemCount = (int) value;
+			else if ( lowName == "dsresultcount" )
+				DSResultCount = (int) value;
+			else if ( lowName == "dssearchhitcount" )
+				DSSearchHitCount = (int) value;
+			else if ( lowName == "dspath" )
+				DSPath = (string) value;
+			else if ( lowName.StartsWith( "dsitem-" ) )
+				throw new ApplicationException( "Cannot set value of: " + name );
+			else if ( lowName.StartsWith( "dsresult-" ) )
+				throw new ApplicationException( "Cannot set value of: " + name );
+			else if ( lowName.StartsWith( "dssearchhit-" ) )
+				throw new ApplicationException( "Cannot set value of: " + name );
+
+			else if ( UserVariables.ContainsKey( lowName ) )
+				UserVariables[ lowName ] = value;
+			else
+				UserVariables.Add( lowName , value );
+		}
+
+		/// <summary>
+		/// Strips one enclosing pair of "", '' or curly quotes. Mismatched or unquoted strings are
+		/// returned unchanged.
+		/// </summary>
+		private string Dequote( string inString )
+		{
+			if (inString.StartsWith("\"") && inString.EndsWith("\""))
+				inString = inString.Substring(1, inString.Length - 2);
+			else if (inString.StartsWith("'") && inString.EndsWith("'"))
+				inString = inString.Substring(1, inString.Length - 2);
+			else if (inString.StartsWith("“") && inString.EndsWith("”"))
+				inString = inString.Substring(1, inString.Length - 2);
+
+			return inString;
+		}
+
+		/// <summary>
+		/// Replaces %name% references in a string, and non-strings pass through. When the whole
+		/// string is one reference, the variable's own value is returned with its type kept.
+		/// </summary>
+		private object Substitute( object inObject )
+		{
+			if ( ! (inObject is string) )
+				return inObject;
+			string retString = inObject.ToString();
+			Match match;
+			int filterStart = 0;
+			while ( filterStart < retString.Length
+			        && ( match = Substitutable.Match( retString , filterStart ) ).Success ) {
+				string matchedKey = match.Groups[ 1 ].Value;
+				string lowKey = matchedKey.ToLower();
+
+				if ( IsDefined( lowKey ) ) {
+					object variableValue = GetVariable( lowKey );
+
+					if ( match.Groups[ 0 ].Length == retString.Length )
+						return variableValue;
+
+					// Replace swaps every copy of this reference. Scanning restarts at 0 because
+					// the string has changed.
+					retString = retString.Replace( "%" + matchedKey + "%" , variableValue.ToString() );
+					filterStart = 0;
+				} else {
+					string envValue = System.Environment.GetEnvironmentVariable( matchedKey );
+					if ( envValue != null ) {
+
+						if ( match.Groups[ 0 ].Length == retString.Length )
+							return envValue;
+
+						retString = retString.Replace(
+						                "%" + matchedKey + "%" , envValue );
+						filterStart = 0;
+					} else
+						filterStart = match.Index + matchedKey.Length + 1;
+				}
+			}
+			return retString;
+		}
+	}
+}
