@@ -45,6 +45,8 @@ namespace DorsaZo
 		/// </summary>
 		public delegate int Evaluator( CommandNode node, out string errorMessage );
 
+		public enum ErrorCode { Success = 0, OperationFailed = -1 }
+
 		/// <summary>
 		/// actual is the command text as written, and a leading "@" marks the node suppressed.
 		/// type, lineNumber and name are set only here.

@@ -630,6 +630,86 @@ namespace DorsaZo
             return node;
         }
 
+        /// <summary>
+        /// Clears the named properties of the object at args[0] (a PROPPATCH with empty values,
+        /// which is how the protocol clears) and drops the script variables setprops keeps for them.
+        /// </summary>
+        private int EvalRemoveProps(CommandNode node, out string errorMessage)
+        {
+            if (!isRunning)
+            {
+                errorMessage = "User abort";
+                SetRegistryForError(node.name);
+                return -1;
+            }
+
+            if (DocuXML == null)
+            {
+                errorMessage = "Not logged in";
+                SetRegistryForError(node.name);
+                return -1;
+            }
+
+            string handle = Substitute((string)node.args[0]).ToString();
+            errorMessage = CorrectHandle(ref handle, out string handleClass, out int handleIndex);
+            if (errorMessage != null)
+            {
+                errorMessage = node.name + ": " + errorMessage;
+                SetRegistryForError(node.name);
+                return -1;
+            }
+
+            // Names are checked as setprops checks them; one bad name aborts before any request.
+            // The indexer lets a repeated name through once.
+            Dictionary<string, string> props = new Dictionary<string, string>();
+            for (int j = 1; j < node.args.Count; j++)
+            {
+                string propName = ((string)node.args[j]).ToLower();
+                if (MapToDS.ContainsKey(propName))
+                {
+                    propName = MapToDS[propName];
+                }
+                string testKey = handleClass.ToLower() + "." + propName;
+                if (!DocuXML.ClarifyProperties.ContainsKey(testKey))
+                {
+                    errorMessage = node.name + ": Not a recognized property: " + handleClass + "." + node.args[j];
+                    SetRegistryForError(node.name);
+                    return -1;
+                }
+                // The server name is tested, so a label such as "owner" is refused too.
+                string serverName = DocuXML.ClarifyProperties[testKey];
+                if (serverName.Equals("entityowner"))
+                {
+                    errorMessage = node.name + ": " + node.args[j] + " property cannot be changed";
+                    SetRegistryForError(node.name);
+                    return -1;
+                }
+                props[serverName] = string.Empty;
+            }
+
+            if (String.IsNullOrEmpty(DocuXML.DoPropPatch(handle, props, out errorMessage)))
+            {
+                errorMessage = node.name + ": " + errorMessage;
+                SetRegistryForError(node.name);
+                return -1;
+            }
+
+            foreach (string key in props.Keys)
+            {
+                UserVariables.Remove(key.ToLower());
+            }
+
+            if (!node.quiet)
+            {
+                WriteLine("Removed " + string.Join(", ", props.Keys) + " from " + handle);
+            }
+            SetVariable("DSHandle", handleIndex);
+            SetVariable("DSObject", handle);
+            SetRegistryClear(node.name);
+            errorMessage = null;
+            return 0;
+        }
+
         #endregion
 
         #region Evaluate 'rename'

@@ -9,27 +9,6 @@ namespace DorsaZo
 {
 public partial class MainForm : Form
 	{
-	private bool ResumeOnError;
-	private bool isRunning;
-	private ObrefenHttpXML DocuXML;
-	private Lexer lex;
-	private List<CommandNode> commands;
-
-	/// <summary>
-	/// DSResultCount and DSResultHandle accumulate source/destination handle pairs from
-	/// ReplicateCollection.
-	/// </summary>
-	private int DSResultCount;
-	private string[] DSResultHandle;
-	/// <summary>
-	/// DSSearchHitHandle is null when the last search had no hits or failed.
-	/// </summary>
-	private int DSSearchHitCount;
-	private string[] DSSearchHitHandle;
-	private static readonly Dictionary<string, ObrefenHttpXML> Contexts;
-
-	private static readonly HashSet<string> ExcludedProperties; // items specifically not to be included in results of ParseObjList()
-	private static readonly HashSet<string> SearchModifiers;
 
 /// <summary>
 /// Copies the collection sourceCollHandle, its properties and, recursively, its documents and

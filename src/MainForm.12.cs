@@ -637,19 +637,7 @@ public partial class MainForm : System.Windows.Forms.Form {
       return -1;
     }
     if ( node.listed == true ) {
-      WriteLine ( string.Format ( "{0,-24} {1,-16} {2}", "Server", "User", "URL" ) );
-      WriteLine ( new string ( '-', 24 ) + " " + new string ( '-', 16 ) + " " + new string ( '-', 60 ) );
-      foreach ( System.Collections.Generic.KeyValuePair<string, ObrefenHttpXML> kvp in Contexts ) {
-        string [] tokens = kvp.Key.Split ( new char [] { '/' } );
-        ObrefenHttpXML docuXml = kvp.Value;
-        if ( tokens.Length > 1 ) {
-          WriteLine ( string.Format ( "{0,-24} {1,-16} {2}", tokens [ 0 ], tokens [ 1 ], docuXml.DocuShareURL ) );
-        }
-        else {
-          // A key without '/' has no user part, so "*" is shown in the User column.
-          WriteLine ( string.Format ( "{0,-24} {1,-16} {2}", tokens [ 0 ], "*", docuXml.DocuShareURL ) );
-        }
-      }
+      WriteContextList ();
       errorMessage = null;
       return 0;
     }
@@ -720,6 +708,23 @@ public partial class MainForm : System.Windows.Forms.Form {
     SetVariable ( "DSObject", DocuXML.UserHandle );
     errorMessage = null;
     return 0;
+  }
+
+  // Prints the known sessions (Contexts) as a Server/User/URL table, for switchto and mapserver -list.
+  private void WriteContextList () {
+    WriteLine ( string.Format ( "{0,-24} {1,-16} {2}", "Server", "User", "URL" ) );
+    WriteLine ( new string ( '-', 24 ) + " " + new string ( '-', 16 ) + " " + new string ( '-', 60 ) );
+    foreach ( System.Collections.Generic.KeyValuePair<string, ObrefenHttpXML> kvp in Contexts ) {
+      string [] tokens = kvp.Key.Split ( new char [] { '/' } );
+      ObrefenHttpXML docuXml = kvp.Value;
+      if ( tokens.Length > 1 ) {
+        WriteLine ( string.Format ( "{0,-24} {1,-16} {2}", tokens [ 0 ], tokens [ 1 ], docuXml.DocuShareURL ) );
+      }
+      else {
+        // A key without '/' has no user part, so "*" is shown in the User column.
+        WriteLine ( string.Format ( "{0,-24} {1,-16} {2}", tokens [ 0 ], "*", docuXml.DocuShareURL ) );
+      }
+    }
   }
 
   private CommandNode? ParseTree ( out string? errorMessage ) {

@@ -1027,6 +1027,34 @@ namespace DorsaZo
             errorMessage = null;
             return node;
         }
+        int EvalUnMapServer(CommandNode node, out string errorMessage)
+        {
+            if (!isRunning)
+            {
+                errorMessage = "User abort";
+                return -1;
+            }
+
+            // Keys are lower-case "name/account", as MAPSERVER and LOGIN write them. Only the name
+            // is dropped; a session it pointed at stays logged in.
+            string name = Substitute((string)(node.args[0])).ToString();
+            string account = Substitute((string)(node.args[1])).ToString();
+            if (!Contexts.Remove((name + "/" + account).ToLower()))
+            {
+                errorMessage = $"{node.name}: no context found which matches {name}/{account}";
+                SetRegistryForError(node.name);
+                return -1;
+            }
+
+            if (!node.quiet)
+            {
+                WriteLine($"Unmapped {name}/{account}");
+            }
+
+            SetRegistryClear(node.name);
+            errorMessage = null;
+            return 0;
+        }
 
         // command: UpdateSchema
 
@@ -1192,6 +1220,31 @@ namespace DorsaZo
 
             errorMessage = null;
             return node;
+        }
+        int EvalWebLogin(CommandNode node, out string errorMessage)
+        {
+            if (!isRunning)
+            {
+                errorMessage = "User abort";
+                return -1;
+            }
+
+            // The server URL is the stored "server" setting (LOGIN's default); there is no dialog.
+            string url = GetRegistryStr("server");
+            if (string.IsNullOrEmpty(url))
+            {
+                errorMessage = $"{node.name}: server URL is not set";
+                SetRegistryForError(node.name);
+                return -1;
+            }
+
+            // The web credentials answer the HTTP authentication in front of the server, on every
+            // request of this session. The rest is LOGIN with the default domain.
+            var context = new ObrefenHttpXML
+            {
+                WebCredentials = new System.Net.NetworkCredential(Substitute((string)(node.args[0])).ToString(), Substitute((string)(node.args[1])).ToString())
+            };
+            return LoginContext(node, context, url, Substitute((string)(node.args[2])).ToString(), Substitute((string)(node.args[3])).ToString(), "DocuShare", out errorMessage);
         }
 
         // command: WriteLog

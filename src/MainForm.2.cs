@@ -1015,6 +1015,75 @@ namespace DorsaZo {
       return node;
     }
 
+    private int EvalEdit (CommandNode node, out string errorMessage)
+    {
+      if (! isRunning) {
+        errorMessage = "User abort";
+        return -1;
+      }
+
+      if (DocuXML == null) {
+        errorMessage = "Not logged in";
+        SetRegistryForError(node.name);
+        return -1;
+      }
+
+      string  handle = Substitute(node.args[0]).ToString();
+      errorMessage = CorrectHandle(ref handle, out string handleClass, out int handleIndex);
+      if (errorMessage == null && ! DocuXML.ClassDocument.Contains(handleClass)) {
+        errorMessage = "Don't know how to edit \"" + handle + "\"";
+      }
+      if (errorMessage != null) {
+        errorMessage = node.name + ": " + errorMessage;
+        SetRegistryForError(node.name);
+        return -1;
+      }
+
+      HashSet<string>  properties = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "handle", "displayname", "document" };
+      XmlDocument  xmldoc = DocuXML.DoPropFind(handle, properties, "0", out errorMessage);
+      List<DSObj>  docList = xmldoc == null ? null : DocuXML.ParsePropfind(xmldoc, out errorMessage);
+      if (docList == null || docList.Count == 0) {
+        errorMessage = node.name + ": Object not found for handle \"" + handle + "\": " + errorMessage;
+        SetRegistryForError(node.name);
+        return -1;
+      }
+
+      // -lock downloads through CheckOut (DoGet's locked). Without a destination the copy goes to
+      // the per-handle temp folder, as Open does; either way it opens with the "edit" verb's
+      // application, else the "open" one.
+      int  result;
+      if (node.args.Count < 2) {
+        result = OpenDocument(node, handle, docList[0], out errorMessage, "edit");
+      } else {
+        result = DecodeDest(node, 1, out string dir, out string filename, out errorMessage);
+        if (result == 0) {
+          DSObj  doc = docList[0];
+          string  dest = Path.Combine(dir, filename ?? CleanFilename(doc.properties.ContainsKey("document") ? doc.properties["document"] : doc.Title));
+          if (! node.quiet) {
+            WriteTimestamp();
+            Write("Downloading item: ");
+            WriteLine(Path.GetFileName(dest));
+          }
+          result = string.IsNullOrEmpty(DocuXML.DoGet(handle, dest, node.locked, out errorMessage)) ? -1
+                 : OpenThisFile(dest, Path.GetExtension(dest), out errorMessage, "edit");
+        }
+      }
+      if (result != 0) {
+        // Some of the messages from OpenDocument and DecodeDest already carry the command name.
+        if (! (errorMessage ?? "").StartsWith(node.name + ": ")) {
+          errorMessage = node.name + ": " + errorMessage;
+        }
+        SetRegistryForError(node.name);
+        return -1;
+      }
+
+      SetVariable("DSHandle", handleIndex);
+      SetVariable("DSObject", handle);
+      SetRegistryClear(node.name);
+      errorMessage = null;
+      return 0;
+    }
+
     private CommandNode ParseErrordlg (out string errorMessage)
     {
       CommandNode  node = new CommandNode(TokenType._Errordlg, EvalErrordlg, lex.TokenContents, lex.LineNumber);

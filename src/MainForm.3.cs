@@ -132,7 +132,7 @@ namespace DorsaZo {
 					break;
 				}
 				if (String.Equals("-help", word, StringComparison.OrdinalIgnoreCase) || String.Equals("-h", word, StringComparison.OrdinalIgnoreCase) || String.Equals(word, "-?")) {
-					OpenManualSection(node.name);
+					DorsaZo.OpenManualSection(node.name);
 					errorMessage = "Parsing stopped by 'help' request";
 					return null;
 				}
@@ -244,7 +244,7 @@ namespace DorsaZo {
 				} else if (String.Equals("-regex", word, StringComparison.OrdinalIgnoreCase)) {
 					node.regex = true;
 				} else if (String.Equals("-help", word, StringComparison.OrdinalIgnoreCase) || String.Equals("-h", word, StringComparison.OrdinalIgnoreCase) || String.Equals(word, "-?")) {
-					OpenManualSection(node.name);
+					DorsaZo.OpenManualSection(node.name);
 					errorMessage = "Parsing stopped by 'help' request";
 					return null;
 				} else {
@@ -826,7 +826,7 @@ namespace DorsaZo {
 				if (String.Equals("-quiet", word, StringComparison.OrdinalIgnoreCase) || String.Equals("-q", word, StringComparison.OrdinalIgnoreCase)) {
 					node.quiet = true;
 				} else if (String.Equals("-help", word, StringComparison.OrdinalIgnoreCase) || String.Equals("-h", word, StringComparison.OrdinalIgnoreCase) || String.Equals(word, "-?")) {
-					OpenManualSection(node.name);
+					DorsaZo.OpenManualSection(node.name);
 					errorMessage = "Parsing stopped by 'help' request";
 					return null;
 				} else {

@@ -141,7 +141,14 @@ namespace DorsaZo {
                 }
             }
 
-            var context = new ObrefenHttpXML();
+            return LoginContext(node, new ObrefenHttpXML(), url, usrname, password, domain, out errorMessage);
+        }
+
+        //  === LoginContext ===
+        /// <summary>
+        /// Authenticate context and make it the current session (shared by LOGIN and WEBLOGIN).
+        /// </summary>
+        private int LoginContext(CommandNode node, ObrefenHttpXML context, string url, string usrname, string password, string domain, out string errorMessage) {
             // DSStatus is set before success is checked, so scripts can read the HTTP status after
             // a failed login.
             string token = context.GetAuthToken(url, usrname, password, domain, diagnosticStream, out errorMessage, out int responseStatus);

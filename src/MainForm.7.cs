@@ -62,5 +62,37 @@ namespace DorsaZo {
             errorMessage = null;
             return node;
         }
+
+        //  === EvalMapServer ===
+        /// <summary>
+        /// Evaluate a MAPSERVER node: list the sessions, or register the current one under a name.
+        /// </summary>
+        private int EvalMapServer(CommandNode node, out string errorMessage) {
+            if (!isRunning) {
+                errorMessage = "User abort";
+                return -1;
+            }
+            if (node.listed) {
+                WriteContextList();
+                errorMessage = null;
+                return 0;
+            }
+            if (DocuXML == null) {
+                errorMessage = "Not logged in";
+                SetRegistryForError(node.name);
+                return -1;
+            }
+            // Keyed lower-case "name/account" like LOGIN's "host/user", so SWITCHTO and the REPLICATE
+            // server key reach it. The account defaults to the session's user name.
+            string account = node.args.Count > 1 ? Substitute(node.args[1]).ToString() : DocuXML.UserName;
+            string key = (Substitute(node.args[0]).ToString() + "/" + account).ToLower();
+            Contexts[key] = DocuXML;
+            // There is no -quiet option, so the mapping is always reported.
+            Write("Mapped " + key + " to ");
+            WriteLine(DocuXML.DocuShareURL);
+            SetRegistryClear(node.name);
+            errorMessage = null;
+            return 0;
+        }
     }
 }

@@ -666,7 +666,7 @@ namespace DorsaZo {
             return 0;
         }
 
-        private int OpenDocument(CommandNode node, string fileHandle, DSObj o, out string errorMessage) {
+        private int OpenDocument(CommandNode node, string fileHandle, DSObj o, out string errorMessage, string verb = "open") {
             string filename;
             // The document property is preferred for the local file name, and Title is used only
             // when it is absent.
@@ -719,12 +719,13 @@ namespace DorsaZo {
                     return -1;
                 }
             }
-            string result = DocuXML.DoGet(fileHandle, targetFile, false, out errorMessage);
+            // Only Edit -lock sets node.locked, which checks the document out.
+            string result = DocuXML.DoGet(fileHandle, targetFile, node.locked, out errorMessage);
             if(string.IsNullOrEmpty(result)) {
                 return -1;
             }
             string fileExt = Path.GetExtension(filename);
-            return OpenThisFile(in targetFile, in fileExt, out errorMessage);
+            return OpenThisFile(in targetFile, in fileExt, out errorMessage, verb);
         }
         private static bool IsInsideFolder(string folder, string path) {
             try {
@@ -738,9 +739,9 @@ namespace DorsaZo {
                 return false;
             }
         }
-        private int OpenThisFile(in string filePath, in string extension, out string errorMessage) {
-            //	Get the open command
-            string commandPath = GetRegisteredApplication(extension, "open");
+        private int OpenThisFile(in string filePath, in string extension, out string errorMessage, string verb = "open") {
+            //	Get the command for the verb, else the open command
+            string commandPath = GetRegisteredApplication(extension, verb) ?? GetRegisteredApplication(extension, "open");
             string filter;
             if(string.IsNullOrEmpty(commandPath)) {
                 //

@@ -28,6 +28,7 @@ namespace DorsaZo
         public string DocuSharePatches;
         public string DocuShareLicensePeriod;
         public bool DocuShareIsReadOnly;
+        public ICredentials WebCredentials; // HTTP authentication in front of the server (weblogin), sent with every request
 
         public enum PermissionEnum { Unknown = 0, Three = 3, Six = 6 }
         public PermissionEnum PermissionMode;
@@ -113,6 +114,7 @@ namespace DorsaZo
 
             // common headers
             if (!String.IsNullOrEmpty(AuthToken)) httpWebRequest.Headers.Set("Cookie", AuthToken);
+            if (WebCredentials != null) { httpWebRequest.Credentials = WebCredentials; httpWebRequest.PreAuthenticate = true; }
 
             // From DocuShare 6.5 XML/HTTP Access Guide
             //HTML files causing issue when there is no authorization token:
@@ -142,6 +144,7 @@ namespace DorsaZo
             httpWebRequest.Method = method;
             httpWebRequest.Accept = accept;
             if (!String.IsNullOrEmpty(AuthToken)) httpWebRequest.Headers.Set("Cookie", AuthToken);
+            if (WebCredentials != null) { httpWebRequest.Credentials = WebCredentials; httpWebRequest.PreAuthenticate = true; }
             httpWebRequest.Headers.Set("Accept-Language", "en");
             httpWebRequest.Headers.Set("DocuShare-Version", DocuShareProtocol);
             httpWebRequest.UserAgent = UserAgent;
@@ -793,6 +796,133 @@ namespace DorsaZo
             }
             if (null != found) props.Remove(found);
             return found;
+        }
+
+        // Search request (the stand-in server answers exactly this form):
+        //   POST <DocuShareURL>dscgi/ds.py/SEARCH[/<collectionHandle>]   ("/handle" only when collectionHandle is non-empty)
+        //   Depth: infinity, Content-Type: text/xml, UTF-8 body, ContentLength in bytes:
+        //   <?xml version="1.0" encoding="utf-8"?>
+        //   <search>
+        //     <select><prop><displayname/><handle/>...one empty element per property name...</prop></select>
+        //     <where>
+        //       <compare name="title" op="eq"><value><![CDATA[Report]]></value><value>...</value></compare>
+        //       ...
+        //     </where>
+        //   </search>
+        // The select list is DefaultSearchRequestProps plus each comparison's propName. There is one
+        // <compare> per comparison after AddEntries has merged same name+operator and split comma
+        // lists, each value in its own <value>. op: Equals=eq, NotEquals=ne, LessThan=lt,
+        // LessOrEqual=le, GreaterThan=gt, GreaterOrEqual=ge. Modifiers (max_hits, entity, ...) are
+        // compares with their own names. The reply is a multistatus that ParsePropfind reads (no
+        // hits = an empty multistatus); non-2xx gives errorMessage "HTTP code: description" and null.
+        public XmlDocument DoSearch(string collectionHandle, HashSet<PropComparison> props, out string errorMessage)
+        {
+            XmlDocument responseDoc = null;
+            errorMessage = null;
+
+            if (String.IsNullOrEmpty(AuthToken))
+            {
+                errorMessage =
+                    "No authentication token provided (not logged in?)";
+                return null;
+            }
+            if (String.IsNullOrEmpty(DocuShareURL))
+            {
+                errorMessage =
+                    "No DocuShare URL available (not logged in?)";
+                return null;
+            }
+
+            HttpWebRequest httpWebRequest = null;
+            HttpWebResponse httpWebResponse = null;
+            try
+            {
+                // Build URL
+                string postUrl = DocuShareURL;
+                if (!postUrl.EndsWith(@"/")) postUrl += "/";
+                postUrl += @"dscgi/ds.py/SEARCH";
+                if (!String.IsNullOrEmpty(collectionHandle)) postUrl += "/" + collectionHandle; // optional
+
+                // Merge the comparisons and collect the properties to return
+                var merged = new HashSet<PropComparison>();
+                var select = new HashSet<string>(DefaultSearchRequestProps);
+                foreach (PropComparison pc in props)
+                {
+                    AddEntries(ref merged, pc.propName, pc.oper, pc.propValues);
+                    select.Add(pc.propName);
+                }
+
+                // build XML to be sent
+                var searchPackage = new StringBuilder();
+                searchPackage.Append(@"<?xml version=""1.0"" encoding=""utf-8""?>");
+                searchPackage.Append(@"<search><select><prop>");
+                foreach (string prop in select)
+                    searchPackage.Append("<" + prop + "/>");
+                searchPackage.Append(@"</prop></select><where>");
+                foreach (PropComparison pc in merged)
+                {
+                    string op = pc.oper == TokenType.NotEquals ? "ne" : pc.oper == TokenType.LessThan ? "lt"
+                        : pc.oper == TokenType.LessOrEqual ? "le" : pc.oper == TokenType.GreaterThan ? "gt"
+                        : pc.oper == TokenType.GreaterOrEqual ? "ge" : "eq";
+                    searchPackage.Append("<compare name=\"" + System.Security.SecurityElement.Escape(pc.propName) + "\" op=\"" + op + "\">");
+                    foreach (string value in pc.propValues)
+                        searchPackage.Append("<value><![CDATA[" + value.Replace("]]>", "]]]]><![CDATA[>") + "]]></value>");
+                    searchPackage.Append("</compare>");
+                }
+                searchPackage.Append(@"</where></search>");
+                byte[] body = Encoding.UTF8.GetBytes(searchPackage.ToString());
+
+                Uri httpSite = new Uri(postUrl); // URL we are going to contact
+
+                // Create web request for submitting data to server
+                httpWebRequest = (HttpWebRequest)WebRequest.Create(httpSite);
+
+                // Set webRequest.ContentLength and other necessary headers
+                SetSimpleWebRequest(httpWebRequest, body.Length, "infinity", "POST", "text/xml",
+                    "*/*, text/xml");
+                using (Stream requestStream = httpWebRequest.GetRequestStream())
+                    requestStream.Write(body, 0, body.Length);
+                LogRequest("DoSearch()", httpWebRequest, searchPackage.ToString());
+
+                // Attempt to get a response from the server
+                //
+                try
+                {
+                    httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                }
+                catch (WebException wex)
+                {
+                    httpWebResponse = (HttpWebResponse)wex.Response;
+                }
+                LogResponse(httpWebResponse);
+
+                if (httpWebResponse.StatusCode >= HttpStatusCode.OK &&
+                    httpWebResponse.StatusCode < HttpStatusCode.Ambiguous)
+                {
+                    LastDateHeader = httpWebResponse.GetResponseHeader("Date");
+
+                    responseDoc =
+                       StripNameSpace(httpWebResponse.GetResponseStream());
+
+                    LogResponse(responseDoc);
+                }
+                else
+                {
+                    errorMessage = "HTTP "
+                        + httpWebResponse.StatusCode.ToString()
+                        + ": " + httpWebResponse.StatusDescription;
+                }
+            }
+            catch (Exception ex)
+            {
+                errorMessage = ex.ToString();
+            }
+            finally
+            {
+                if (httpWebResponse != null) httpWebResponse.Close();
+            }
+
+            return responseDoc;
         }
 
 
