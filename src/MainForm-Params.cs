@@ -58,7 +58,7 @@ namespace DorsaZo {
 			string name = node.args[0].ToString();
 			string value = string.Empty;
 			errorMessage = null;
-			switch (name) {
+			switch (name.ToLower()) {
 				case "server":
 					string docushareURL;
 					// A live session's URL takes precedence over the stored "server" setting.

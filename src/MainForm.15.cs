@@ -667,7 +667,7 @@ namespace DorsaZo {
 				throw new ArgumentException($"Unrecognized registry key: {variable}"); 
 			}
 			if (key == null) {
-				key = CreateKey(RegistryRootUser);
+				key = CreateKey(UserRegistryEntries.ContainsKey(v) ? RegistryRootUser : RegistryRootConsole);
 			}
 			if (key != null) {
 				switch (rValues[0]) {
@@ -705,7 +705,7 @@ namespace DorsaZo {
 				throw new ArgumentException($"Unrecognized registry key: {variable}"); 
 			}
 			if (key == null) {
-				key = CreateKey(RegistryRootUser);
+				key = CreateKey(UserRegistryEntries.ContainsKey(v) ? RegistryRootUser : RegistryRootConsole);
 			}
 			if (key != null) {
 				switch (rValues[0]) {

@@ -3,6 +3,8 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DorsaZo.Tests
 {
     /// <summary>Drives the real MainForm on a thread of its own, as a user of the window would.</summary>
