@@ -302,7 +302,7 @@ namespace DorsaZo {
 				} else if (node.type == TokenType._If) {
 					int result = node.eval(node, out errorMessage);
 					// A result of 0 lets the next command run normally, and 1 skips it. Anything
-					// else counts as a failed If.
+					// else counts as a failed If: its command is skipped and the failure reported.
 					if (result == 0) {
 						//	All this If does is skip the next command.  It'll still get used, in the context of the preceding If
 						continue;
@@ -311,7 +311,7 @@ namespace DorsaZo {
 						continue;
 					} else {
 						exitCode = -101;
-						continue;
+						i++;
 					}
 				} else if (node.eval != null) {
 					try {
