@@ -185,8 +185,9 @@ namespace DorsaZo
         int linenum;
         int result = RunScript(code, lineNumber, out linenum);
         isRunning = false;
-        // The last run's result becomes the process exit code.
-        Environment.ExitCode = result;
+        // A failed run's result becomes the process exit code; a run that succeeded keeps the
+        // code its exit command set, or 0.
+        if (result != 0) Environment.ExitCode = result;
         // Moves the caret to the end so the newest output is in view.
         TextResult.Select(TextResult.TextLength, 0);
         TextResult.ScrollToCaret();
