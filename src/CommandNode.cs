@@ -134,6 +134,9 @@ namespace DorsaZo
 			case	TokenType._Eventlog:
 				name = "EventLog";
 				break;
+			case	TokenType._Exec:
+				name = "Exec";
+				break;
 			case	TokenType._Exit:
 				name = "Exit";
 				break;

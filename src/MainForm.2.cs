@@ -1141,7 +1141,7 @@ namespace DorsaZo {
 
     private CommandNode ParseExec (out string errorMessage)
     {
-      CommandNode  node = new CommandNode(TokenType._GetParam, EvalExec, lex.TokenContents, lex.LineNumber);
+      CommandNode  node = new CommandNode(TokenType._Exec, EvalExec, lex.TokenContents, lex.LineNumber);
 
       string  arg = lex.NextWordOnLine();
       while (! string.IsNullOrEmpty(arg)) {
