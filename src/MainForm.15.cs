@@ -118,6 +118,7 @@ namespace DorsaZo {
 						// A Then token only links to the pending If, so it is consumed without
 						// producing a node.
 						if (PendingIf == null) {
+							lineNumber = lex.LineNumber;
 							ReportError(lineNumber, "Then clause without preceding If clause");
 							return false;
 						}

@@ -476,7 +476,7 @@ namespace DorsaZo
             string label = Substitute(node.args[0]).ToString().ToLower();
             if (!labels.ContainsKey(label))
             {
-                errorMessage = node.name + ": Semantic error: Unknown label at line " + lex.LineNumber.ToString();
+                errorMessage = node.name + ": Semantic error: Unknown label at line " + node.lineNumber.ToString();
                 return -1;
             }
             int subsequentIndex = labels[label];
