@@ -58,7 +58,7 @@ namespace DorsaZo {
 			string name = node.args[0].ToString();
 			string value = string.Empty;
 			errorMessage = null;
-			switch (name) {
+			switch (name.ToLower()) {
 				case "server":
 					string docushareURL;
 					// A live session's URL takes precedence over the stored "server" setting.
@@ -230,7 +230,7 @@ namespace DorsaZo {
 					value = iValue.ToString();
 					break;
 				case "handlelist":
-					if (DSResultHandle.Length > 0) {
+					if (DSResultHandle != null && DSResultHandle.Length > 0) {
 						// Produces the count followed by the handles, e.g. count 3 with handles
 						// 11, 12, 13 gives "3,11,12,13".
 						value = DSResultCount.ToString() + "," + string.Join(",", DSResultHandle);
