@@ -116,12 +116,13 @@ namespace DorsaZo
 
         /// <summary>
         /// Closing the dialog any other way also ends the program once the trial is over, so
-        /// closing cannot replace registering.
+        /// closing cannot replace registering. Application.Exit closes this form once more, and
+        /// that close must not call it again.
         /// </summary>
         private void ActiveLockForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             txtCode.Text = ActiveLock.SoftwareCode;
-            if (30 - this.axActiveLock1.UsedDays <= 0)
+            if (e.CloseReason != CloseReason.ApplicationExitCall && 30 - this.axActiveLock1.UsedDays <= 0)
                 Application.Exit();
         }
 
