@@ -150,6 +150,8 @@ namespace DorsaZo
       TextScript.Clear();
       scriptIsDirty = false;
       MenuFileSave.Enabled = false;
+      ScriptPathname = null;
+      Text = Application.ProductName;
     }
 
     void MenuFileExit_Click(object sender, EventArgs e)
