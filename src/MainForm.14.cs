@@ -174,9 +174,9 @@ namespace DorsaZo
         if (TextScript.SelectionLength > 0)
         {
           code = TextScript.SelectedText;
-          // GetLineFromCharIndex counts from zero, so a selection starting on the third editor
-          // line gives 3 and reported line numbers match the editor.
-          lineNumber = TextScript.GetLineFromCharIndex(TextScript.SelectionStart) + 1;
+          // The line breaks before the selection are counted, so a selection starting on the third
+          // editor line gives 3 and reported line numbers match the editor.
+          lineNumber = TextScript.Text.Substring(0, TextScript.SelectionStart).Split('\n').Length;
         }
         else
         {
