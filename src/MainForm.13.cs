@@ -528,6 +528,9 @@ namespace DorsaZo
         {
             // The menu text is the path itself, so items must not be given separate display names.
             String theFile = ((ToolStripMenuItem)sender).Text;
+            if (scriptIsDirty)
+                if (AskToSave() == DialogResult.Cancel)
+                    return;
             LoadFile(theFile);
         }
 
