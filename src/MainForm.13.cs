@@ -158,8 +158,8 @@ namespace DorsaZo
                             case "true":
                             case "yes":
                                 // Goes through the property setter. No log file opens here unless
-                                // a script path is already set, because the setter needs
-                                // _ScriptPathname.
+                                // a script path is already set; otherwise it opens when the
+                                // script gets one.
                                 LogDiagnostic = true;
                                 break;
                             default:
@@ -231,9 +231,9 @@ namespace DorsaZo
         }
 
         /// <summary>
-        /// _LogDiagnostic changes only when a log is actually closed or successfully opened.
-        /// Turning logging on with no script path, or when the file cannot be opened, leaves it as
-        /// it was.
+        /// With a script path, _LogDiagnostic changes only when a log is actually closed or
+        /// successfully opened; turning logging on when the file cannot be opened leaves it as it
+        /// was. With no path yet the setting is kept, and the log opens once the script has a path.
         /// </summary>
         internal Boolean LogDiagnostic
         {
@@ -271,6 +271,8 @@ namespace DorsaZo
                     catch (Exception)
                     { }
                 }
+                else if (String.IsNullOrEmpty(_ScriptPathname))
+                    _LogDiagnostic = value;
             }
         }
 
