@@ -57,6 +57,7 @@ namespace DorsaZo.Tests
             bool ended = thread.Join(TimeSpan.FromSeconds(60));
             foreach (var k in Keys)
             {
+                Flush(Registry.CurrentUser, k);
                 Registry.CurrentUser.DeleteSubKeyTree(k, false);
                 if (saved[k] != null) Restore(Registry.CurrentUser, k, saved[k]);
             }
@@ -96,18 +97,23 @@ namespace DorsaZo.Tests
         /// From the UI thread: waits up to ten seconds for a shown form whose title starts with
         /// title, then hands it to answer once, as a user would answer a dialog.
         /// </summary>
-        public static void Answer(string title, Action<Form> answer)
+        public static void Answer(string title, Action<Form> answer) => Answer(title, f => f.Text.StartsWith(title), answer);
+
+        /// <summary>The same for the program's own form of type T.</summary>
+        public static void Answer<T>(Action<T> answer) where T : Form => Answer(typeof(T).Name, f => f is T, f => answer((T)f));
+
+        static void Answer(string name, Func<Form, bool> match, Action<Form> answer)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             var until = DateTime.Now.AddSeconds(10);
-            unanswered.Add(title);
+            unanswered.Add(name);
             timer.Tick += (s, e) =>
             {
-                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text.StartsWith(title));
+                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f));
                 if (form == null && DateTime.Now < until) return;
                 timer.Dispose();
                 if (form == null) return;
-                unanswered.Remove(title);
+                unanswered.Remove(name);
                 answer(form);
             };
             timer.Start();
@@ -129,11 +135,12 @@ namespace DorsaZo.Tests
             Click(dialog, dialog.Text.StartsWith("Save") ? "Save" : "Open");
         }
 
-        /// <summary>A new empty folder under the temporary folder.</summary>
+        /// <summary>A new empty folder under the temporary folder, removed when the tests end.</summary>
         public static string Folder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "dorsazo-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(dir, true); } catch (IOException) { } };
             return dir;
         }
 
@@ -165,19 +172,26 @@ namespace DorsaZo.Tests
         {
             var root = Registry.ClassesRoot;
             string type = "dorsazo.test" + extension;
-            object before = root.OpenSubKey(extension)?.GetValue("");
+            object before;
+            using (var key = root.OpenSubKey(extension)) before = key?.GetValue("");
             try
             {
-                root.CreateSubKey(extension).SetValue("", type);
-                root.CreateSubKey(type + @"\shell\open\command").SetValue("", command);
+                Set(root, extension, "", type);
+                Set(root, type + @"\shell\open\command", "", command);
                 work();
             }
             finally
             {
                 if (before == null) root.DeleteSubKeyTree(extension, false);
-                else root.CreateSubKey(extension).SetValue("", before);
+                else Set(root, extension, "", before);
                 root.DeleteSubKeyTree(type, false);
             }
+        }
+
+        /// <summary>Sets a value, making its key where missing.</summary>
+        public static void Set(RegistryKey root, string key, string name, object value)
+        {
+            using (var k = root.CreateSubKey(key)) k.SetValue(name, value);
         }
 
         class Saved { public Dictionary<string, (object, RegistryValueKind)> Values = new Dictionary<string, (object, RegistryValueKind)>(); public Dictionary<string, Saved> Keys = new Dictionary<string, Saved>(); }
@@ -190,6 +204,20 @@ namespace DorsaZo.Tests
             foreach (var name in key.GetSubKeyNames()) saved.Keys[name] = Save(key.OpenSubKey(name));
             key.Close();
             return saved;
+        }
+
+        /// <summary>
+        /// Writes out what the program changed under the key. Mono writes a change a few seconds
+        /// later, and a late write into a key put back meanwhile would undo the restore.
+        /// </summary>
+        static void Flush(RegistryKey parent, string name)
+        {
+            using (var key = parent.OpenSubKey(name, true))
+            {
+                if (key == null) return;
+                foreach (var sub in key.GetSubKeyNames()) Flush(key, sub);
+                key.Flush();
+            }
         }
 
         static void Restore(RegistryKey parent, string name, Saved saved)
