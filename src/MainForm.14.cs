@@ -150,6 +150,8 @@ namespace DorsaZo
       TextScript.Clear();
       scriptIsDirty = false;
       MenuFileSave.Enabled = false;
+      ScriptPathname = null;
+      Text = Application.ProductName;
     }
 
     void MenuFileExit_Click(object sender, EventArgs e)
@@ -172,9 +174,9 @@ namespace DorsaZo
         if (TextScript.SelectionLength > 0)
         {
           code = TextScript.SelectedText;
-          // GetLineFromCharIndex counts from zero, so a selection starting on the third editor
-          // line gives 3 and reported line numbers match the editor.
-          lineNumber = TextScript.GetLineFromCharIndex(TextScript.SelectionStart) + 1;
+          // The line breaks before the selection are counted, so a selection starting on the third
+          // editor line gives 3 and reported line numbers match the editor.
+          lineNumber = TextScript.Text.Substring(0, TextScript.SelectionStart).Split('\n').Length;
         }
         else
         {
@@ -185,8 +187,9 @@ namespace DorsaZo
         int linenum;
         int result = RunScript(code, lineNumber, out linenum);
         isRunning = false;
-        // The last run's result becomes the process exit code.
-        Environment.ExitCode = result;
+        // A failed run's result becomes the process exit code; a run that succeeded keeps the
+        // code its exit command set, or 0.
+        if (result != 0) Environment.ExitCode = result;
         // Moves the caret to the end so the newest output is in view.
         TextResult.Select(TextResult.TextLength, 0);
         TextResult.ScrollToCaret();
