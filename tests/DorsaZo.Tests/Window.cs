@@ -12,8 +12,6 @@ using Xunit;
 // One window at a time: the program shares the registry, the current directory and static settings.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
 namespace DorsaZo.Tests
 {
     /// <summary>Drives the real MainForm on a thread of its own, as a user of the window would.</summary>
