@@ -261,6 +261,7 @@ namespace DorsaZo
 									// either is absent, the exception is caught below and the call
 									// returns -1.
 									displayMe = property.SelectSingleNode("./dsref").Attributes["handle"].Value;
+									objectToPublish = displayMe;
 									if (!node.quiet) DisplayProperty("handle", null, displayMe);
 									this.MaintainUV("handle", null, displayMe);
 									break;
