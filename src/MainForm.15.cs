@@ -1049,6 +1049,7 @@ namespace DorsaZo {
 			// DSHandle and DSObject name the container only when something was removed. Otherwise
 			// they are reset to -1 and empty.
 			if (removedCount > 0) {
+				DSResultHandle = (string[])deleted.ToArray(typeof(string));
 				SetVariable("DSHandle", handleIndex);
 				SetVariable("DSObject", handle);
 				if (!node.quiet) {
