@@ -87,7 +87,7 @@ namespace DorsaZo
 
         private readonly HashSet<string> DefaultSearchRequestProps = new HashSet<string> {
                     "displayname", "handle", "summary", "creationdate", "getlastmodified",
-                    "entityowner", "modified_by", "document", "content_type",
+                    "entityowner", "modified_by", "document", "getcontenttype",
                     "lockdiscovery", "getcontentlength", "memberlength" };
 
 
