@@ -370,7 +370,7 @@ namespace DorsaZo {
         propertySet.Add("creationdate");
         propertySet.Add("summary");
         propertySet.Add("entityowner");
-        propertySet.Add("content_type");
+        propertySet.Add("getcontenttype");
         propertySet.Add("lockdiscovery");
         propertySet.Add("keywords");
         propertySet.Add("expiration_date");

@@ -87,7 +87,7 @@ namespace DorsaZo
 
         private readonly HashSet<string> DefaultSearchRequestProps = new HashSet<string> {
                     "displayname", "handle", "summary", "creationdate", "getlastmodified",
-                    "entityowner", "modified_by", "document", "content_type",
+                    "entityowner", "modified_by", "document", "getcontenttype",
                     "lockdiscovery", "getcontentlength", "memberlength" };
 
 
@@ -710,7 +710,8 @@ namespace DorsaZo
                                     break;
 
                                 case "lockdiscovery":
-
+                                    // Kept as sent too: dir tells a lock by this text being non-empty.
+                                    dsobj.properties.Add(nodeKey, node.InnerText);
                                     childNode = node.SelectSingleNode(@"./activelock");
                                     if (null != childNode)
                                     {
