@@ -377,8 +377,8 @@ namespace DorsaZo
           // The "parents" property holds one line per parent collection, and ".." needs exactly
           // one of them. It is read from the first object in the listing, which is the current
           // collection because its handle was passed to DoPropFind with currentOnly "0".
-          var parents = dsoList[0].properties["parents"];   // Select tag="DAV:":parents value
-          var parentArray = parents.Split ('\n');
+          dsoList[0].properties.TryGetValue ("parents", out string parents);   // Select tag="DAV:":parents value
+          var parentArray = (parents ?? "").Split (new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
           if (parentArray.Length == 0)
             { errorMessage = "Current directory has no parent (orphan?)";
             SetRegistryForError(node.name); return -1;

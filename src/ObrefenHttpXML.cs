@@ -693,11 +693,10 @@ namespace DorsaZo
                                 case "modified_by":
                                 case "parents":
 
-                                    thisNode = node.SelectSingleNode(@"./dsref");
-                                    if (null != thisNode)
+                                    foreach (XmlNode dsref in node.SelectNodes(@"./dsref"))
                                     {
-                                        string prettyName = thisNode.SelectSingleNode(@"./displayname").InnerText
-                                            + " (" + thisNode.Attributes["handle"].InnerText + ")";
+                                        string prettyName = dsref.SelectSingleNode(@"./displayname").InnerText
+                                            + " (" + dsref.Attributes["handle"].InnerText + ")";
                                         if (!dsobj.properties.ContainsKey(nodeKey))
                                             dsobj.properties.Add(nodeKey, prettyName);
                                         else // i.e., Menu Hierarchy can have more than one parent collection
