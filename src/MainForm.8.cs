@@ -172,6 +172,7 @@ namespace DorsaZo {
 
             string surrogateCollectionHandle = DocuXML.DoMkdir(DocuXML.CurrentCollection,
                                                                 propertList,
+                                                                className,
                                                                 out errorMessage);
 
             // A null or empty handle from DoMkdir means failure.
