@@ -15,9 +15,9 @@ namespace DorsaZo
         #region Evaluate 'put'
 
         /// <summary>
-        /// Uploads the local file or files matching args[0] into the current collection, either as
-        /// new documents or as versions of items with the same title. Returns 0 on success, or -1
-        /// with errorMessage set.
+        /// Uploads the local file or files matching args[0] into the current collection (or the
+        /// -parent: one), either as new documents or as versions of items with the same title.
+        /// Returns 0 on success, or -1 with errorMessage set.
         /// </summary>
         private int EvalPut(CommandNode node, out string errorMessage)
         {
@@ -210,8 +210,9 @@ namespace DorsaZo
 
             // Handle possibility of interaction with user (clash)
 
-            // The existing items of the collection come from a single depth-1 PROPFIND on 'CurrentCollection'
-            string destinationHandle = DocuXML.CurrentCollection;
+            // The existing items of the collection come from a single depth-1 PROPFIND on the
+            // -parent: collection, else on 'CurrentCollection'
+            string destinationHandle = String.IsNullOrEmpty(node.parentHandle) ? DocuXML.CurrentCollection : Substitute(node.parentHandle).ToString();
             if (String.IsNullOrEmpty(destinationHandle))
             {
                 errorMessage = node.name + ": No current collection (need to CD?)";
@@ -222,7 +223,7 @@ namespace DorsaZo
             // The collection is listed once, before the loop. Files uploaded earlier in this same
             // command are therefore not in objList and never count as clashes for later files.
             HashSet<string> props = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "handle", "displayname", "document", "getcontentlength" };
-            XmlDocument content = DocuXML.DoPropFind(DocuXML.CurrentCollection, props, "1", out errorMessage);
+            XmlDocument content = DocuXML.DoPropFind(destinationHandle, props, "1", out errorMessage);
             if (content == null)
             {
                 SetRegistryForError(node.name);
