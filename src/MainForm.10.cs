@@ -1125,9 +1125,10 @@ namespace DorsaZo
                     );
                 }
             }
-            // Index 1 is the destination of the first pair.
-            string theHandle = DSResultHandle[1];
-            CorrectHandle(ref theHandle, out int theHandleNum);
+            // Index 1 is the destination of the first pair; a document without versions gives none.
+            string theHandle = DSResultCount > 1 ? DSResultHandle[1] : String.Empty;
+            int theHandleNum = -1;
+            if (DSResultCount > 1) CorrectHandle(ref theHandle, out theHandleNum);
             SetVariable("DSHandle", theHandleNum);
             SetVariable("DSObject", theHandle);
             errorMessage = null;
