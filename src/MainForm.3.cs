@@ -348,9 +348,8 @@ namespace DorsaZo {
 			if (colEntries != null) {
 				if (String.IsNullOrEmpty(mask)) {
 					foreach (DSObj dsObj in colEntries) {
-						if (String.IsNullOrEmpty(DocuXML.CurrentCollection) || (DocuXML.CurrentCollection != dsObj.Handle)) {
+						if (collectionHandle != dsObj.Handle) {
 							lstDownloadEntries.Add(dsObj);
-							break;
 						}
 					}
 
@@ -435,7 +434,7 @@ namespace DorsaZo {
 		}
 
 		private int GetDocument(CommandNode node, string documentHandle, out string errorMessage) {
-			HashSet<string> showProp = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "handle", "displayname", "getcontentlength" };
+			HashSet<string> showProp = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "handle", "displayname", "document", "getcontentlength" };
 
 			string xml;
 			XmlDocument xmlPropfind = DocuXML.DoPropFind(documentHandle, showProp, "0", out xml);
