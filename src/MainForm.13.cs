@@ -733,6 +733,8 @@ namespace DorsaZo
                     return -1;
                 }
             }
+            else
+                return -1;
 
             errorMessage = null;
             return 0;
@@ -824,6 +826,8 @@ namespace DorsaZo
                     return -1;
                 }
             }
+            else
+                return -1;
             errorMessage = null;
             return 0;
         }
