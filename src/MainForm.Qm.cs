@@ -660,10 +660,9 @@ namespace DorsaZo {
                 urlCollection += "dsweb/View/";
                 urlCollection += DocuXML.CurrentCollection;
             }
-            // Process.Start with a URL hands it to the shell, which opens it in the default
-            // browser.
-            System.Diagnostics.Process.Start(urlCollection);
-            return 0;
+            // The page opens with the program registered for .html pages, the browser, looked up
+            // as for a downloaded document.
+            return OpenThisFile(urlCollection, ".html", out errorMessage);
         }
 
         private int OpenDocument(CommandNode node, string fileHandle, DSObj o, out string errorMessage, string verb = "open") {
