@@ -186,10 +186,10 @@ namespace DorsaZo
 
                 Uri httpSite = new Uri( postUrl ); // URL we are going to contact
 
-                // Special case to fix client connections to V6.5 from .Net core
-                // which no longer supports SSL v2 or v3
+                // Special case to fix client connections to V6.5 from .Net core:
+                // TLS 1.2 only, as SSL v2 and v3 are broken
                 //
-                ServicePointManager.SecurityProtocol = (SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls12);
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 // Create web request for submitting data to server
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(httpSite);

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -30,6 +31,7 @@ namespace DorsaZo.Tests
             Assert.Contains(url + "\n127.0.0.1\n" + fixture.Server.Port + "\n1\nadmin\n1\n0\n0\nhandle=1 object=User-1 status=0\nExitCode=0", result.Replace("\r", ""));
             Assert.True(online);
             Assert.True(offline);
+            Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
             Assert.Contains("username is not set (not logged in)", result);
         }
 
