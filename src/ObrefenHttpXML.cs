@@ -1458,9 +1458,9 @@ namespace DorsaZo
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(httpSite);
 
                 // Set webRequest.ContentLength and other necessary headers
-                SetSimpleWebRequest(httpWebRequest, propPackage.Length, "0", "POST", "text/xml",
+                SetSimpleWebRequest(httpWebRequest, Encoding.UTF8.GetByteCount(propPackage.ToString()), "0", "POST", "text/xml",
                     "*/*, text/xml");
-                requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), Encoding.ASCII);
+                requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), new UTF8Encoding(false));
                 requestWriter.Write(propPackage.ToString());
                 requestWriter.Close();
                 string loggedPackage = Regex.Replace(propPackage.ToString(),

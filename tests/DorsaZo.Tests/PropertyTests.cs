@@ -80,6 +80,14 @@ namespace DorsaZo.Tests
         }
 
         [Fact]
+        public void SetPropsSendsCharactersBeyondAscii()
+        {
+            var d = Doc(store, store.Root, "Plain", "plain.txt", "x");
+            Assert.Equal("ExitCode=0\n", Run(fixture, $"setprops {d.Handle} \"title=Café Ünïcode\" \"summary=Grüße – 東京\"\n"));
+            Assert.Equal(("Café Ünïcode", "Grüße – 東京"), (d.Title, d.Get("summary")));
+        }
+
+        [Fact]
         public void RemovePropsClearsEachPropertyAndItsVariable()
         {
             var d = Doc(store, store.Root, "Old", "old.txt", "x");
