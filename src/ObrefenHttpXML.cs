@@ -1901,9 +1901,9 @@ namespace DorsaZo
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(httpSite);
 
                 // Set webRequest.ContentLength and other necessary headers
-                SetSimpleWebRequest(httpWebRequest, createPackage.Length, null, "POST", "text/xml",
+                SetSimpleWebRequest(httpWebRequest, Encoding.UTF8.GetByteCount(createPackage.ToString()), null, "POST", "text/xml",
                     "*/*, text/xml");
-                requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), Encoding.ASCII);
+                requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), new UTF8Encoding(false));
                 requestWriter.Write(createPackage.ToString());
                 requestWriter.Close();
                 LogRequest("DoMkdir()", httpWebRequest, createPackage.ToString());

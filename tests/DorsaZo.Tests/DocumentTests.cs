@@ -134,6 +134,14 @@ namespace DorsaZo.Tests
         }
 
         [Fact]
+        public void MkdirSendsCharactersBeyondAscii()
+        {
+            Obj top = Folder("Made here");
+            Run($"cd {top.Handle}\nmkdir \"Café Ünïcode\" \"summary=Grüße – 東京\"\n");
+            Assert.Equal(("Café Ünïcode", "Grüße – 東京"), (top.Members[0].Title, top.Members[0].Get("summary")));
+        }
+
+        [Fact]
         public void CopyAddsEveryTitleMatchToTheDestination()
         {
             Obj top = Folder("CopyFrom"), dest = Folder("CopyTo");
