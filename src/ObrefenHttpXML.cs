@@ -195,10 +195,10 @@ namespace DorsaZo
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(httpSite);
 
                 // Set webRequest.ContentLength and other necessary headers
-                SetSimpleWebRequest(httpWebRequest, oneTimePackage.Length, "0",  "POST", "text/xml",
+                SetSimpleWebRequest(httpWebRequest, Encoding.UTF8.GetByteCount(oneTimePackage.ToString()), "0",  "POST", "text/xml",
                     "*/*, text/xml");
 
-                requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), Encoding.ASCII);
+                requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), new UTF8Encoding(false));
                 requestWriter.Write(oneTimePackage.ToString());
                 requestWriter.Close();
                 string loggedPackage = oneTimePackage.ToString().Replace(

@@ -66,6 +66,15 @@ namespace DorsaZo.Tests
         }
 
         [Fact]
+        public void LoginSendsCharactersBeyondAscii()
+        {
+            var user = fixture.Server.Store.New("User", fixture.Server.Store.Admin);
+            user.P["username"] = "josé";
+            user.P["password"] = "pässwörd";
+            Assert.Contains(user.Handle + " logged in", Window.Run("login " + url + " josé pässwörd\n"));
+        }
+
+        [Fact]
         public void WebLoginPassesTheHttpAuthenticationInFrontOfTheServer()
         {
             using (var guarded = new DocServer.Server(DocServer.Server.FreePort(), "ann", "pw", "web", "webpw"))
