@@ -192,9 +192,17 @@ namespace DorsaZo
             else        // Requested one class, with all details
             {
                 // Repeats the ClarifyClasses lookup on the already mapped name, so the result is
-                // the canonical spelling used in the XPath and in every output key.
-                string className1 = DocuXML.ClarifyClasses[className.ToLower()];
+                // the canonical spelling used in the XPath and in every output key. A name left
+                // unchecked above, with no map loaded yet, is kept as typed when the map lacks it;
+                // one the schema has no class for (such as an alias of a class the server lacks)
+                // is refused.
+                string className1 = DocuXML.ClarifyClasses != null && DocuXML.ClarifyClasses.TryGetValue(className.ToLower(), out string mapped) ? mapped : className;
                 XmlNode classNode = doc.SelectSingleNode("//classschema[@name='" + className1 + "']");
+                if (classNode == null)
+                {
+                    errorMessage = node.name + ": No such class: " + className;
+                    return -1;
+                }
                 Write("Class-0.Name: ");
                 WriteLine(className1);
                 Write("Class-0.Label: ");

@@ -103,11 +103,12 @@ namespace DorsaZo.Tests
         [Fact]
         public void GetSchemaListsEveryClassOrOneAndRefusesAnUnknownClass()
         {
-            string result = Window.Run(fixture.Login + "getschema\nupdateschema\nclearcache\ngetschema group\ngetschema Nothing\n");
+            string result = Window.Run(fixture.Login + "getschema\nupdateschema\nclearcache\ngetschema group\nresumeonerror on\ngetschema Nothing\ngetschema v_document\n");
             Assert.Contains("Class-0.Name: Collection", result);
             Assert.Contains("Class-6.Name: Group", result);
             Assert.Contains("Class-0.Name: Group", result);
             Assert.Contains("GetSchema: No such class: Nothing", result);
+            Assert.Contains("GetSchema: No such class: v_Document", result);
         }
 
         [Fact]
