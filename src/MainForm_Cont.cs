@@ -245,7 +245,7 @@ namespace DorsaZo
 
                     Write(line);
                     Write("Label: ");
-                    string s = propNode.SelectSingleNode("./label").InnerText;
+                    string s = propNode.SelectSingleNode("./label")?.InnerText;
                     if (string.IsNullOrEmpty(s))
                     {
                         s = string.Empty;
@@ -254,7 +254,7 @@ namespace DorsaZo
 
                     Write(line);
                     Write("Type: ");
-                    s = propNode.SelectSingleNode("./type").InnerText;
+                    s = propNode.SelectSingleNode("./type")?.InnerText;
                     if (string.IsNullOrEmpty(s))
                     {
                         s = string.Empty;
@@ -263,7 +263,7 @@ namespace DorsaZo
 
                     Write(line);
                     Write("Help: ");
-                    s = propNode.SelectSingleNode("./help").InnerText;
+                    s = propNode.SelectSingleNode("./help")?.InnerText;
                     if (string.IsNullOrEmpty(s))
                     {
                         s = string.Empty;

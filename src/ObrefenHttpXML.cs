@@ -433,8 +433,8 @@ namespace DorsaZo
                 foreach (XmlNode propschema in propschemas)
                 {
                     string propName = propschema.SelectSingleNode(@"./name").InnerText;
-                    string propLabel = propschema.SelectSingleNode(@"./label").InnerText;
-                    string propType = propschema.SelectSingleNode(@"./type").InnerText;
+                    string propLabel = propschema.SelectSingleNode(@"./label")?.InnerText ?? propName;
+                    string propType = propschema.SelectSingleNode(@"./type")?.InnerText;
                     string propFormat = null;
                     
                     // for d/m/Y and m/d/Y date displays

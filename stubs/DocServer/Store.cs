@@ -156,7 +156,7 @@ public class Store
         All.FirstOrDefault(u => u.Cls == "User" && string.Equals(u.Get("username"), username?.Trim(), StringComparison.OrdinalIgnoreCase));
 
     // ---------------- schema ----------------
-    // class -> label, base_class, then "name|label|type[|format]" per property
+    // class -> label, base_class, then "name|label|type[|format]" per property (label and type may be left out)
     const string Common = "displayname|Title|String;entityowner|Owner|Handle;modified_by|Modified By|Handle;" +
         "creationdate|Created|Date|iso8601;getlastmodified|Modified|Date|rfc1123;parents|Locations|Handle;";
     const string Described = "summary|Summary|String;description|Description|String;keywords|Keywords|String;";
@@ -190,8 +190,8 @@ public class Store
     public static XElement SchemaXml() => new XElement("schemata", new XElement("schemata_version", "1"),
         Schema.Select(kv => new XElement("classschema", new XAttribute("name", kv.Key), new XElement("label", kv.Value[0]),
             kv.Value[1] == "" ? null : new XElement("base_class", kv.Value[1]),
-            SchemaProps(kv.Key).Select(f => new XElement("propschema", new XElement("name", f[0]), new XElement("label", f[1]),
-                new XElement("type", f[2]), f.Length > 3 ? new XElement("default", new XAttribute("format", f[3])) : null,
+            SchemaProps(kv.Key).Select(f => new XElement("propschema", new XElement("name", f[0]), f.Length > 1 ? new XElement("label", f[1]) : null,
+                f.Length > 2 ? new XElement("type", f[2]) : null, f.Length > 3 ? new XElement("default", new XAttribute("format", f[3])) : null,
                 f[0] == "username" || f[0] == "displayname" ? new XElement("required") : null,
                 new XElement("searchable"), new XElement("help"))))));
 }

@@ -112,6 +112,18 @@ namespace DorsaZo.Tests
         }
 
         [Fact]
+        public void GetSchemaShowsAPropertyWithoutLabelOrTypeAsEmpty()
+        {
+            DocServer.Store.Schema["Memo"] = new[] { "Memo", "", "note" };
+            try
+            {
+                string result = Window.Run(fixture.Login + "getschema Memo\n").Replace("\r", "");
+                Assert.Contains("Memo.note.Label: \nMemo.note.Type: \nMemo.note.Help: \n", result);
+            }
+            finally { DocServer.Store.Schema.Remove("Memo"); }
+        }
+
+        [Fact]
         public void SwitchToMovesBetweenTwoLoginsAndTheNamesThatMapServerGives()
         {
             using (var second = new DocServer.Server(DocServer.Server.FreePort(), "bob", "pw"))
