@@ -656,14 +656,15 @@ public partial class MainForm : System.Windows.Forms.Form {
     }
     else {
       // Prefix matching is case-insensitive. With contexts "alpha/bob" and "alpha/ann", "al" alone
-      // matches two and fails, while "al b" matches one.
+      // matches two and fails, while "al b" matches one. A key without a user part matches only
+      // when no user is given.
       int count = 0;
       ObrefenHttpXML? matchedContext = null;
       foreach ( System.Collections.Generic.KeyValuePair<string, ObrefenHttpXML> kvp in Contexts ) {
         string [] tokens = kvp.Key.Split ( new char [] { '/' } );
         if ( tokens [ 0 ].StartsWith ( server, System.StringComparison.OrdinalIgnoreCase ) == true ) {
           if ( user != null ) {
-            if ( tokens [ 1 ].StartsWith ( user, System.StringComparison.OrdinalIgnoreCase ) == true ) {
+            if ( tokens.Length > 1 && tokens [ 1 ].StartsWith ( user, System.StringComparison.OrdinalIgnoreCase ) == true ) {
               count++;
               matchedContext = kvp.Value;
             }
