@@ -701,9 +701,9 @@ namespace DorsaZo
                                             dsobj.properties.Add(nodeKey, prettyName);
                                         else // i.e., Menu Hierarchy can have more than one parent collection
                                         {
-                                            string parents = dsobj.properties["parents"];
+                                            string parents = dsobj.properties[nodeKey];
                                             parents = parents + "\n" + prettyName;
-                                            dsobj.properties["parents"] = parents;
+                                            dsobj.properties[nodeKey] = parents;
                                         }
                                     }
                                     break;
