@@ -1035,7 +1035,7 @@ namespace DorsaZo
                 byte[] headerbyte = Encoding.UTF8.GetBytes(header);
                 requestStream.Write(headerbyte, 0, headerbyte.Length);
 
-                FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
+                using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     // Get data to send
                     byte[] data = new byte[4096]; // max packet size
