@@ -1471,6 +1471,7 @@ namespace DorsaZo
             catch (Exception ex)
             {
                 errorMessage = ex.ToString();
+                httpWebRequest = null;
             }
             finally
             {
