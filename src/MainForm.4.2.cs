@@ -134,11 +134,13 @@ namespace DorsaZo {
                     domain = loginPanel.TextDomain.Text;
                 }
                 else if (result1 == DialogResult.Cancel) {
+                    loginPanel.Dispose();
                     // Cancel stops the whole script by clearing isRunning, not just this command.
                     this.isRunning = false;
                     errorMessage = "User abort";
                     return -1;
                 }
+                loginPanel.Dispose();
             }
 
             return LoginContext(node, new ObrefenHttpXML(), url, usrname, password, domain, out errorMessage);
