@@ -186,19 +186,19 @@ namespace DorsaZo
 
                 Uri httpSite = new Uri( postUrl ); // URL we are going to contact
 
-                // Special case to fix client connections to V6.5 from .Net core
-                // which no longer supports SSL v2 or v3
+                // Special case to fix client connections to V6.5 from .Net core:
+                // TLS 1.2 only, as SSL v2 and v3 are broken
                 //
-                ServicePointManager.SecurityProtocol = (SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls12);
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 // Create web request for submitting data to server
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(httpSite);
 
                 // Set webRequest.ContentLength and other necessary headers
-                SetSimpleWebRequest(httpWebRequest, oneTimePackage.Length, "0",  "POST", "text/xml",
+                SetSimpleWebRequest(httpWebRequest, Encoding.UTF8.GetByteCount(oneTimePackage.ToString()), "0",  "POST", "text/xml",
                     "*/*, text/xml");
 
-                requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), Encoding.ASCII);
+                requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), new UTF8Encoding(false));
                 requestWriter.Write(oneTimePackage.ToString());
                 requestWriter.Close();
                 string loggedPackage = oneTimePackage.ToString().Replace(
@@ -433,8 +433,8 @@ namespace DorsaZo
                 foreach (XmlNode propschema in propschemas)
                 {
                     string propName = propschema.SelectSingleNode(@"./name").InnerText;
-                    string propLabel = propschema.SelectSingleNode(@"./label").InnerText;
-                    string propType = propschema.SelectSingleNode(@"./type").InnerText;
+                    string propLabel = propschema.SelectSingleNode(@"./label")?.InnerText ?? propName;
+                    string propType = propschema.SelectSingleNode(@"./type")?.InnerText;
                     string propFormat = null;
                     
                     // for d/m/Y and m/d/Y date displays
@@ -701,9 +701,9 @@ namespace DorsaZo
                                             dsobj.properties.Add(nodeKey, prettyName);
                                         else // i.e., Menu Hierarchy can have more than one parent collection
                                         {
-                                            string parents = dsobj.properties["parents"];
+                                            string parents = dsobj.properties[nodeKey];
                                             parents = parents + "\n" + prettyName;
-                                            dsobj.properties["parents"] = parents;
+                                            dsobj.properties[nodeKey] = parents;
                                         }
                                     }
                                     break;
@@ -1035,7 +1035,7 @@ namespace DorsaZo
                 byte[] headerbyte = Encoding.UTF8.GetBytes(header);
                 requestStream.Write(headerbyte, 0, headerbyte.Length);
 
-                FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
+                using (FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     // Get data to send
                     byte[] data = new byte[4096]; // max packet size
@@ -1458,9 +1458,9 @@ namespace DorsaZo
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(httpSite);
 
                 // Set webRequest.ContentLength and other necessary headers
-                SetSimpleWebRequest(httpWebRequest, propPackage.Length, "0", "POST", "text/xml",
+                SetSimpleWebRequest(httpWebRequest, Encoding.UTF8.GetByteCount(propPackage.ToString()), "0", "POST", "text/xml",
                     "*/*, text/xml");
-                requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), Encoding.ASCII);
+                requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), new UTF8Encoding(false));
                 requestWriter.Write(propPackage.ToString());
                 requestWriter.Close();
                 string loggedPackage = Regex.Replace(propPackage.ToString(),
@@ -1471,6 +1471,7 @@ namespace DorsaZo
             catch (Exception ex)
             {
                 errorMessage = ex.ToString();
+                httpWebRequest = null;
             }
             finally
             {
@@ -1901,9 +1902,9 @@ namespace DorsaZo
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(httpSite);
 
                 // Set webRequest.ContentLength and other necessary headers
-                SetSimpleWebRequest(httpWebRequest, createPackage.Length, null, "POST", "text/xml",
+                SetSimpleWebRequest(httpWebRequest, Encoding.UTF8.GetByteCount(createPackage.ToString()), null, "POST", "text/xml",
                     "*/*, text/xml");
-                requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), Encoding.ASCII);
+                requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), new UTF8Encoding(false));
                 requestWriter.Write(createPackage.ToString());
                 requestWriter.Close();
                 LogRequest("DoMkdir()", httpWebRequest, createPackage.ToString());

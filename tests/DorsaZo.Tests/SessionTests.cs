@@ -1,3 +1,4 @@
+using System.Net;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -30,6 +31,7 @@ namespace DorsaZo.Tests
             Assert.Contains(url + "\n127.0.0.1\n" + fixture.Server.Port + "\n1\nadmin\n1\n0\n0\nhandle=1 object=User-1 status=0\nExitCode=0", result.Replace("\r", ""));
             Assert.True(online);
             Assert.True(offline);
+            Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
             Assert.Contains("username is not set (not logged in)", result);
         }
 
@@ -64,6 +66,15 @@ namespace DorsaZo.Tests
         }
 
         [Fact]
+        public void LoginSendsCharactersBeyondAscii()
+        {
+            var user = fixture.Server.Store.New("User", fixture.Server.Store.Admin);
+            user.P["username"] = "josé";
+            user.P["password"] = "pässwörd";
+            Assert.Contains(user.Handle + " logged in", Window.Run("login " + url + " josé pässwörd\n"));
+        }
+
+        [Fact]
         public void WebLoginPassesTheHttpAuthenticationInFrontOfTheServer()
         {
             using (var guarded = new DocServer.Server(DocServer.Server.FreePort(), "ann", "pw", "web", "webpw"))
@@ -92,11 +103,24 @@ namespace DorsaZo.Tests
         [Fact]
         public void GetSchemaListsEveryClassOrOneAndRefusesAnUnknownClass()
         {
-            string result = Window.Run(fixture.Login + "getschema\nupdateschema\nclearcache\ngetschema group\ngetschema Nothing\n");
+            string result = Window.Run(fixture.Login + "getschema\nupdateschema\nclearcache\ngetschema group\nresumeonerror on\ngetschema Nothing\ngetschema v_document\n");
             Assert.Contains("Class-0.Name: Collection", result);
             Assert.Contains("Class-6.Name: Group", result);
             Assert.Contains("Class-0.Name: Group", result);
             Assert.Contains("GetSchema: No such class: Nothing", result);
+            Assert.Contains("GetSchema: No such class: v_Document", result);
+        }
+
+        [Fact]
+        public void GetSchemaShowsAPropertyWithoutLabelOrTypeAsEmpty()
+        {
+            DocServer.Store.Schema["Memo"] = new[] { "Memo", "", "note" };
+            try
+            {
+                string result = Window.Run(fixture.Login + "getschema Memo\n").Replace("\r", "");
+                Assert.Contains("Memo.note.Label: \nMemo.note.Type: \nMemo.note.Help: \n", result);
+            }
+            finally { DocServer.Store.Schema.Remove("Memo"); }
         }
 
         [Fact]
