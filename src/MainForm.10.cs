@@ -512,8 +512,8 @@ namespace DorsaZo
 
         /// <summary>
         /// Returns the handle attribute of the dsref under the response's handle element, e.g.
-        /// "Document-9773". If any part of that path is missing, it returns null with the exception
-        /// message.
+        /// "Document-9773", where that element sits under the root or under its prop element. If
+        /// any part of that path is missing, it returns null with the exception message.
         /// </summary>
         private string ParseCreatedDocument(XmlDocument doc, out string errorMessage)
         {
@@ -536,7 +536,7 @@ namespace DorsaZo
             string handle = null;
             try
             {
-                handle = doc.SelectSingleNode("./*/handle/dsref").Attributes["handle"].InnerText;
+                handle = doc.SelectSingleNode("./*/handle/dsref | ./*/prop/handle/dsref").Attributes["handle"].InnerText;
             }
             catch (Exception ex)
             {

@@ -320,7 +320,8 @@ public partial class Server
         if (cls == "MailMessage") ReadMailHeaders(d, file.Data);
         Place(d, target, user);
         Obj first = Store.AddVersion(d, file.Data, fileName, file.Type, comment, user);
-        return Created(d, X("prop", E("displayname", d.Title), X("handle", Dsref(d)), X("preferred_version", X("handle", Dsref(first)), E("videntifier", 1))));
+        return Created(d, X("propstat", X("prop", E("displayname", d.Title), X("handle", Dsref(d)), X("preferred_version", X("handle", Dsref(first)), E("videntifier", 1))),
+            E("status", "HTTP/1.1 200 OK")));
     }
 
     /// <summary>Fills unset mail properties from the RFC 822 header block at the start of the content.</summary>
