@@ -332,7 +332,7 @@ namespace DorsaZo {
 			return result;
 		}
 
-		private int GetCollection(CommandNode node, string collectionHandle, string mask, out string errorMessage) {
+		private int GetCollection(CommandNode node, string collectionHandle, string mask, out string errorMessage, bool member = false) {
 			HashSet<string> showProp = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "handle", "displayname", "document" };
 
 			string xml;
@@ -364,6 +364,8 @@ namespace DorsaZo {
 				}
 			}
 			if (lstDownloadEntries.Count == 0) {
+				// An empty member collection has nothing to download, which is no failure of its parent's get.
+				if (member) { errorMessage = null; return 0; }
 				errorMessage = node.name + ": Object not found with title matching \"" + mask + "\"";
 				SetRegistryForError(node.name);
 				return -1;
@@ -384,7 +386,7 @@ namespace DorsaZo {
 					// handle is a document
 					result = GetDocument(node, dsObj.Handle, out errmsg);
 				} else if (DocuXML.ClassCollection.Contains(prefix)) {
-					result = GetCollection(node, dsObj.Handle, null, out errmsg);
+					result = GetCollection(node, dsObj.Handle, null, out errmsg, true);
 				} else if (DocuXML.ClassMailMessage.Contains(prefix)) {
 					result = GetMailMessage(node, dsObj.Handle, out errmsg);
 				} else {
@@ -427,6 +429,11 @@ namespace DorsaZo {
 					Write("File(s) downloaded to: ");
 					WriteLine(destPath);
 				}
+			}
+			// Downloads that failed are reported after the results of those that succeeded are kept.
+			if (!String.IsNullOrEmpty(errorMessage)) {
+				SetRegistryForError(node.name);
+				return -1;
 			}
 			SetRegistryClear(node.name);
 			errorMessage = null;

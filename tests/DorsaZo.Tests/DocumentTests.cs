@@ -261,6 +261,18 @@ namespace DorsaZo.Tests
         }
 
         [Fact]
+        public void GetOfACollectionReportsAMemberThatFailsToDownload()
+        {
+            Obj top = Folder("Partly"), good = Doc(top, "a.txt", "a.txt", "A");
+            Folder("Nothing", top);
+            Doc(top, "Bare", "bare.txt");
+            string dir = Window.Folder();
+            string result = Run($"resumeonerror on\nlcd {dir}\nget {top.Handle}\necho %DSResultCount% %DSResult-1%\n");
+            Assert.Equal("A", File.ReadAllText(Path.Combine(dir, "a.txt")));
+            Assert.EndsWith($"5: get {top.Handle}\nHTTP BadRequest: Bad Request\n2 {good.Handle}\nExitCode=0\n", result);
+        }
+
+        [Fact]
         public void GetOfATitleDownloadsEveryMatchAndReportsNone()
         {
             Obj top = Folder("Titles"), a = Doc(top, "a.txt", "a.txt", "A"), b = Doc(top, "b.txt", "b.txt", "B");
