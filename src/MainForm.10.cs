@@ -1465,8 +1465,9 @@ namespace DorsaZo
 
                     newCount++;
                     // Destination version labels are counted locally in upload order, starting at
-                    // 1: three copied versions give "/1", "/2" and "/3" after the new handle.
-                    newHandles.Add(newDocumentHandle + "/" + (iNewHandle+1).ToString());
+                    // 2 because the placeholder is version 1: three copied versions give "/2", "/3"
+                    // and "/4" after the new handle.
+                    newHandles.Add(newDocumentHandle + "/" + (iNewHandle+2).ToString());
                     iNewHandle++;
                 }
                 catch (Exception e)

@@ -390,8 +390,9 @@ namespace DorsaZo.Tests
             Assert.Equal(new[] { "one", "two" }, copy.Versions.Select(v => Encoding.UTF8.GetString(v.Data)));
             Assert.Equal(new[] { "v1", "v2" }, copy.Versions.Select(v => v.Get("revision_comments")));
             Assert.Equal(new[] { "kept", "Inner", "Plan", "two" }, new[] { tree.Get("summary"), tree.Members[0].Title, tree.Members[1].Title, Encoding.UTF8.GetString(tree.Members[1].Preferred.Data) });
-            Assert.Contains($"Result handle pair 2: {doc.Handle}/2 --> {copy.Handle}/2\n4 {copy.Handle}/2 {copy.Handle}/1\n", result);
-            Assert.EndsWith($"Result handle pair 2: {inner.Handle} --> {tree.Members[0].Handle}\nResult handle pair 3: {doc.Handle}/2 --> {tree.Members[1].Handle}/1\n7: replicate File-999\nReplicate: Object failed PROPFIND (does not exist?); handle: File-999\n", result);
+            Assert.Equal(new[] { 2, 3 }, copy.Versions.Select(v => v.VNum));
+            Assert.Contains($"Result handle pair 2: {doc.Handle}/2 --> {copy.Handle}/3\n4 {copy.Handle}/3 {copy.Handle}/2\n", result);
+            Assert.EndsWith($"Result handle pair 2: {inner.Handle} --> {tree.Members[0].Handle}\nResult handle pair 3: {doc.Handle}/2 --> {tree.Members[1].Handle}/2\n7: replicate File-999\nReplicate: Object failed PROPFIND (does not exist?); handle: File-999\n", result);
         }
 
         [Fact]
