@@ -36,7 +36,7 @@ namespace DorsaZo
 				return false;
 			if ( first.Length > 1 && first[ 0 ] == '?' && second.Length == 0 )
 				return WinMatch( first.Substring( 1 ) , second );
-			if ( ( first.Length > 1 && first[ 0 ] == '?' )
+			if ( ( first.Length != 0 && second.Length != 0 && first[ 0 ] == '?' )
 			        || ( first.Length != 0 && second.Length != 0
 			             && char.ToUpperInvariant( first[ 0 ] ) ==
 			             char.ToUpperInvariant( second[ 0 ] ) ) )

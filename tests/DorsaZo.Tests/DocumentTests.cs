@@ -73,13 +73,14 @@ namespace DorsaZo.Tests
             Obj top = Folder("Listed"), sub = Folder("Sub", top);
             Obj a = Doc(top, "a.txt", "a.txt", "12345"), b = Doc(top, "b.txt", "b.txt", "1");
             a.LockOwner = Store.Admin;
-            string result = Run($"cd {top.Handle}\ndir\necho %DSItemCount% %DSItem-1% %DSHandle%\ndir -long \"*.txt\"\ndir -regex \"S.*\"\ndir -regex \"[\"\n");
+            string result = Run($"cd {top.Handle}\ndir\necho %DSItemCount% %DSItem-1% %DSHandle%\ndir -long \"*.txt\"\ndir -regex \"S.*\"\ndir \"?.tx?\"\ndir -regex \"[\"\n");
             Func<DateTime, string> at = t => t.ToLocalTime().ToString("MM/dd/yyyy HH:mm:ss");
             Assert.Equal($"Directory of Listed ({top.Handle})\n{a.Handle}: a.txt (a.txt 5B)\n{b.Handle}: b.txt (b.txt 1B)\n{sub.Handle}: Sub\n" +
                 $"3 {a.Handle} {top.Id}\nDirectory of Listed ({top.Handle})\n" +
                 $"{a.Handle} (5B, created {at(a.Created)}, modified {at(a.Modified)})\n Title: a.txt\n Owner: admin (User-1)\n Filename: a.txt\n Locked: Yes\n MIME type: text/plain\n" +
                 $"{b.Handle} (1B, created {at(b.Created)}, modified {at(b.Modified)})\n Title: b.txt\n Owner: admin (User-1)\n Filename: b.txt\n Locked: No\n MIME type: text/plain\n" +
-                $"Directory of Listed ({top.Handle})\n{sub.Handle}: Sub\nDirectory of Listed ({top.Handle})\n8: dir -regex \"[\"\nparsing \"[\" - Unterminated [] set.\n", result);
+                $"Directory of Listed ({top.Handle})\n{sub.Handle}: Sub\nDirectory of Listed ({top.Handle})\n{a.Handle}: a.txt (a.txt 5B)\n{b.Handle}: b.txt (b.txt 1B)\n" +
+                $"Directory of Listed ({top.Handle})\n9: dir -regex \"[\"\nparsing \"[\" - Unterminated [] set.\n", result);
         }
 
         [Theory]
