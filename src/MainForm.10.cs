@@ -120,7 +120,7 @@ namespace DorsaZo
                         if (DateTime.TryParse(value, out DateTime date))
                         {
                             DateTime dt = date.ToUniversalTime();
-                            value = dt.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+                            value = dt.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
                     else if (timeFormat == "rfc1123")
@@ -130,7 +130,7 @@ namespace DorsaZo
                         if (DateTime.TryParse(value, out DateTime date))
                         {
                             DateTime dt = date.ToUniversalTime();
-                            value = dt.ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'");
+                            value = dt.ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
                 }

@@ -154,13 +154,13 @@ namespace DorsaZo {
                         if (String.Equals(dateFormat, "iso8601")) {
                             DateTime raw;
                             if (DateTime.TryParse(val, out raw)) {
-                                val = raw.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+                                val = raw.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
                             }
                         }
                         else if (String.Equals(dateFormat, "rfc1123")) {
                             DateTime raw;
                             if (DateTime.TryParse(val, out raw)) {
-                                val = raw.ToUniversalTime().ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'");
+                                val = raw.ToUniversalTime().ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
                             }
                         }
                     }

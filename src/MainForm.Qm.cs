@@ -323,13 +323,13 @@ namespace DorsaZo {
                         // local.
                         if(System.DateTime.TryParse(value, out DateTime dateValue)) {
                             value = dateValue.ToUniversalTime().
-                                ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+                                ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
                     else if(fmt == "rfc1123") {
                         if(System.DateTime.TryParse(value, out DateTime dateValue)) {
                             value = dateValue.ToUniversalTime().
-                                ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'");
+                                ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
                 }

@@ -1,8 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using DocServer;
 using Xunit;
 
@@ -132,6 +134,21 @@ namespace DorsaZo.Tests
                 "7: mkdir -type=File Bad\nMkdir: custom object name is not a Collection-derived custom object: File\n", result);
             Assert.Equal(new[] { "Q1 2024", "First quarter", "Typed" }, new[] { q1.Title, q1.Get("summary"), typed.Title });
             Assert.Contains($"/MKCOL/{top.Handle}/collection -> 201", log.ToString());
+        }
+
+        [Fact]
+        public void MkdirAndPutSendDatesInTheServersFormatWhateverTheRegionalSetting()
+        {
+            Obj top = Folder("Dated");
+            string dir = LocalFiles("d.txt"), result = null;
+            Window.With(form =>
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");
+                result = Window.Run(form, $"@echo off\n{fixture.Login}lcd {dir}\ncd {top.Handle}\nmkdir -q Due \"expiration_date=2024-03-07 10:00:00\"\n" +
+                    "put -q d.txt \"expiration_date=2024-03-07 10:00:00\"\n");
+            });
+            string expected = new DateTime(2024, 3, 7, 10, 0, 0).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+            Assert.Equal(new[] { expected, expected }, top.Members.Select(m => m.Get("expiration_date")));
         }
 
         [Fact]
