@@ -259,6 +259,7 @@ namespace DorsaZo {
                 else {
                     errorMessage = errorMessage + ", " + ex.Message;
                 }
+                SetRegistryForError(node.name);
                 return -1;
             }
             return 0;
