@@ -341,8 +341,12 @@ namespace DorsaZo {
                 else {
                     key = DocuXML.ClarifyProperties[name];
                 }
-                // Dictionary.Add throws ArgumentException on a repeated key, so giving comment=
-                // twice ends this method with an exception.
+                // A repeated key, such as comment= given twice, is refused with an error.
+                if(versionProperties.ContainsKey(key)) {
+                    errorMessage = node.name + ": Property given more than once: " + keyvalue[0];
+                    SetRegistryForError(node.name);
+                    return -1;
+                }
                 versionProperties.Add(key, value);    //	Use the tidied key
             }
             // Relative paths resolve against the process working directory, not the server's
