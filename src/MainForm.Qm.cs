@@ -367,9 +367,9 @@ namespace DorsaZo {
             XmlDocument doc = null;
             try {
                 // Any exception from DoPut is handled as a failed upload, the same as a null
-                // result.
+                // result, with the exception's message.
                 doc = DocuXML.DoPut(source, versionProperties, target, out errorMessage);
-            } catch(Exception) { } 
+            } catch(Exception e) { errorMessage = e.Message; } 
             if(doc == null) {
                 SetRegistryForError(node.name);
                 return -1;
