@@ -169,6 +169,7 @@ namespace DorsaZo {
           // values are left as they were.
           string tempHandle = DocuXML.DoDelete(dsobj.Handle, null, out errorMessage);
           if (string.IsNullOrEmpty(tempHandle)) {
+            cdlg.Dispose();
             SetRegistryForError(node.name);
             return -1;
           }
@@ -176,6 +177,7 @@ namespace DorsaZo {
           i++;
 	  handles.Add(tempHandle);
         }
+        cdlg.Dispose();
 
         DSResultCount = i;
         if (i > 0) {
