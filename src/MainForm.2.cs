@@ -392,13 +392,14 @@ namespace DorsaZo {
       errorMessage = null;
 
       // Any exception is treated the same as a null result, which the next check reports as an
-      // error.
+      // error with the exception's message.
       try {
         xmldoc = DocuXML.DoPropFind(collHandle,
                                     propertySet,
                                     "1",
                                     out errorMessage);
-      } catch (Exception) {
+      } catch (Exception e) {
+        errorMessage = e.Message;
       }
 
       if (xmldoc == null) {
