@@ -1064,14 +1064,14 @@ namespace DorsaZo
                     }
                     else
                     {
-                        errorMessage = node.name + ": Object class not recognized; handle: " + handle;
+                        errorMessage = node.name + ": Object class not recognized; handle: " + destHandle;
                         SetRegistryForError(node.name);
                         return -1;
                     }
                 }
                 else
                 {
-                    errorMessage = node.name + ": Object not recognized; handle: " + handle;
+                    errorMessage = node.name + ": Object not recognized; handle: " + destHandle;
                     SetRegistryForError(node.name);
                     return -1;
                 }
