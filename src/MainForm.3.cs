@@ -649,6 +649,12 @@ namespace DorsaZo {
 					}
 				}
 			}
+			// Without a propstat that could be read there is no message to save.
+			if (email == null) {
+				errorMessage = commandNode.name + ": Do not understand server response to PROPFIND for handle \"" + mailMessageHandle + "\": " + errorMessage;
+				SetRegistryForError(commandNode.name);
+				return -1;
+			}
 			string extension = Path.GetExtension(filename);
 			if (String.IsNullOrEmpty(extension) || !extension.Equals(".msg")) {
 				filename += ".msg";
