@@ -655,6 +655,8 @@ namespace DorsaZo {
 				SetRegistryForError(commandNode.name);
 				return -1;
 			}
+			// A property that could not be read leaves the message incomplete: it is saved, then reported.
+			string propertyErrors = errorMessage;
 			string extension = Path.GetExtension(filename);
 			if (String.IsNullOrEmpty(extension) || !extension.Equals(".msg")) {
 				filename += ".msg";
@@ -757,7 +759,11 @@ namespace DorsaZo {
 				System.IO.File.Delete(temporaryAttachmentPath);
 			}
 			System.IO.Directory.Delete(mailtmp, false);
-			errorMessage = null;
+			errorMessage = propertyErrors;
+			if (errorMessage != null) {
+				SetRegistryForError(commandNode.name);
+				return -1;
+			}
 			return 0;
 		}
 
