@@ -744,6 +744,11 @@ namespace DorsaZo {
 						string displayname = CleanFilename(child.SelectSingleNode("displayname").InnerText);
 						string attachment = Path.Combine(mailtmp, displayname);
 						if (String.IsNullOrEmpty(DocuXML.DoGet(attachmentHandle, attachment, false, out errorMessage))) {
+							// The temporary attachment files and their folder go as they do after a save.
+							email.Dispose();
+							System.IO.File.Delete(attachment);
+							temporaryAttachmentPaths.ForEach(System.IO.File.Delete);
+							System.IO.Directory.Delete(mailtmp, false);
 							return -1;
 						}
 						email.Attachments.Add(attachment, -1, false, "");
