@@ -120,7 +120,7 @@ namespace DorsaZo
                         if (DateTime.TryParse(value, out DateTime date))
                         {
                             DateTime dt = date.ToUniversalTime();
-                            value = dt.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+                            value = dt.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
                     else if (timeFormat == "rfc1123")
@@ -130,7 +130,7 @@ namespace DorsaZo
                         if (DateTime.TryParse(value, out DateTime date))
                         {
                             DateTime dt = date.ToUniversalTime();
-                            value = dt.ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'");
+                            value = dt.ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
                 }
@@ -512,8 +512,8 @@ namespace DorsaZo
 
         /// <summary>
         /// Returns the handle attribute of the dsref under the response's handle element, e.g.
-        /// "Document-9773". If any part of that path is missing, it returns null with the exception
-        /// message.
+        /// "Document-9773", where that element sits under the root or under its prop element. If
+        /// any part of that path is missing, it returns null with the exception message.
         /// </summary>
         private string ParseCreatedDocument(XmlDocument doc, out string errorMessage)
         {
@@ -536,7 +536,7 @@ namespace DorsaZo
             string handle = null;
             try
             {
-                handle = doc.SelectSingleNode("./*/handle/dsref").Attributes["handle"].InnerText;
+                handle = doc.SelectSingleNode("./*/handle/dsref | ./*/prop/handle/dsref").Attributes["handle"].InnerText;
             }
             catch (Exception ex)
             {
@@ -1064,14 +1064,14 @@ namespace DorsaZo
                     }
                     else
                     {
-                        errorMessage = node.name + ": Object class not recognized; handle: " + handle;
+                        errorMessage = node.name + ": Object class not recognized; handle: " + destHandle;
                         SetRegistryForError(node.name);
                         return -1;
                     }
                 }
                 else
                 {
-                    errorMessage = node.name + ": Object not recognized; handle: " + handle;
+                    errorMessage = node.name + ": Object not recognized; handle: " + destHandle;
                     SetRegistryForError(node.name);
                     return -1;
                 }
@@ -1465,8 +1465,9 @@ namespace DorsaZo
 
                     newCount++;
                     // Destination version labels are counted locally in upload order, starting at
-                    // 1: three copied versions give "/1", "/2" and "/3" after the new handle.
-                    newHandles.Add(newDocumentHandle + "/" + (iNewHandle+1).ToString());
+                    // 2 because the placeholder is version 1: three copied versions give "/2", "/3"
+                    // and "/4" after the new handle.
+                    newHandles.Add(newDocumentHandle + "/" + (iNewHandle+2).ToString());
                     iNewHandle++;
                 }
                 catch (Exception e)

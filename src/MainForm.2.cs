@@ -169,6 +169,7 @@ namespace DorsaZo {
           // values are left as they were.
           string tempHandle = DocuXML.DoDelete(dsobj.Handle, null, out errorMessage);
           if (string.IsNullOrEmpty(tempHandle)) {
+            cdlg.Dispose();
             SetRegistryForError(node.name);
             return -1;
           }
@@ -176,6 +177,7 @@ namespace DorsaZo {
           i++;
 	  handles.Add(tempHandle);
         }
+        cdlg.Dispose();
 
         DSResultCount = i;
         if (i > 0) {
@@ -390,13 +392,14 @@ namespace DorsaZo {
       errorMessage = null;
 
       // Any exception is treated the same as a null result, which the next check reports as an
-      // error.
+      // error with the exception's message.
       try {
         xmldoc = DocuXML.DoPropFind(collHandle,
                                     propertySet,
                                     "1",
                                     out errorMessage);
-      } catch (Exception) {
+      } catch (Exception e) {
+        errorMessage = e.Message;
       }
 
       if (xmldoc == null) {

@@ -332,7 +332,7 @@ namespace DorsaZo {
 			return result;
 		}
 
-		private int GetCollection(CommandNode node, string collectionHandle, string mask, out string errorMessage) {
+		private int GetCollection(CommandNode node, string collectionHandle, string mask, out string errorMessage, bool member = false) {
 			HashSet<string> showProp = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "handle", "displayname", "document" };
 
 			string xml;
@@ -364,6 +364,8 @@ namespace DorsaZo {
 				}
 			}
 			if (lstDownloadEntries.Count == 0) {
+				// An empty member collection has nothing to download, which is no failure of its parent's get.
+				if (member) { errorMessage = null; return 0; }
 				errorMessage = node.name + ": Object not found with title matching \"" + mask + "\"";
 				SetRegistryForError(node.name);
 				return -1;
@@ -384,7 +386,7 @@ namespace DorsaZo {
 					// handle is a document
 					result = GetDocument(node, dsObj.Handle, out errmsg);
 				} else if (DocuXML.ClassCollection.Contains(prefix)) {
-					result = GetCollection(node, dsObj.Handle, null, out errmsg);
+					result = GetCollection(node, dsObj.Handle, null, out errmsg, true);
 				} else if (DocuXML.ClassMailMessage.Contains(prefix)) {
 					result = GetMailMessage(node, dsObj.Handle, out errmsg);
 				} else {
@@ -427,6 +429,11 @@ namespace DorsaZo {
 					Write("File(s) downloaded to: ");
 					WriteLine(destPath);
 				}
+			}
+			// Downloads that failed are reported after the results of those that succeeded are kept.
+			if (!String.IsNullOrEmpty(errorMessage)) {
+				SetRegistryForError(node.name);
+				return -1;
 			}
 			SetRegistryClear(node.name);
 			errorMessage = null;
@@ -642,6 +649,14 @@ namespace DorsaZo {
 					}
 				}
 			}
+			// Without a propstat that could be read there is no message to save.
+			if (email == null) {
+				errorMessage = commandNode.name + ": Do not understand server response to PROPFIND for handle \"" + mailMessageHandle + "\": " + errorMessage;
+				SetRegistryForError(commandNode.name);
+				return -1;
+			}
+			// A property that could not be read leaves the message incomplete: it is saved, then reported.
+			string propertyErrors = errorMessage;
 			string extension = Path.GetExtension(filename);
 			if (String.IsNullOrEmpty(extension) || !extension.Equals(".msg")) {
 				filename += ".msg";
@@ -729,6 +744,11 @@ namespace DorsaZo {
 						string displayname = CleanFilename(child.SelectSingleNode("displayname").InnerText);
 						string attachment = Path.Combine(mailtmp, displayname);
 						if (String.IsNullOrEmpty(DocuXML.DoGet(attachmentHandle, attachment, false, out errorMessage))) {
+							// The temporary attachment files and their folder go as they do after a save.
+							email.Dispose();
+							System.IO.File.Delete(attachment);
+							temporaryAttachmentPaths.ForEach(System.IO.File.Delete);
+							System.IO.Directory.Delete(mailtmp, false);
 							return -1;
 						}
 						email.Attachments.Add(attachment, -1, false, "");
@@ -744,7 +764,11 @@ namespace DorsaZo {
 				System.IO.File.Delete(temporaryAttachmentPath);
 			}
 			System.IO.Directory.Delete(mailtmp, false);
-			errorMessage = null;
+			errorMessage = propertyErrors;
+			if (errorMessage != null) {
+				SetRegistryForError(commandNode.name);
+				return -1;
+			}
 			return 0;
 		}
 

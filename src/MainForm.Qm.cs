@@ -323,13 +323,13 @@ namespace DorsaZo {
                         // local.
                         if(System.DateTime.TryParse(value, out DateTime dateValue)) {
                             value = dateValue.ToUniversalTime().
-                                ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+                                ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
                     else if(fmt == "rfc1123") {
                         if(System.DateTime.TryParse(value, out DateTime dateValue)) {
                             value = dateValue.ToUniversalTime().
-                                ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'");
+                                ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
                         }
                     }
                 }
@@ -341,8 +341,12 @@ namespace DorsaZo {
                 else {
                     key = DocuXML.ClarifyProperties[name];
                 }
-                // Dictionary.Add throws ArgumentException on a repeated key, so giving comment=
-                // twice ends this method with an exception.
+                // A repeated key, such as comment= given twice, is refused with an error.
+                if(versionProperties.ContainsKey(key)) {
+                    errorMessage = node.name + ": Property given more than once: " + keyvalue[0];
+                    SetRegistryForError(node.name);
+                    return -1;
+                }
                 versionProperties.Add(key, value);    //	Use the tidied key
             }
             // Relative paths resolve against the process working directory, not the server's
@@ -363,9 +367,9 @@ namespace DorsaZo {
             XmlDocument doc = null;
             try {
                 // Any exception from DoPut is handled as a failed upload, the same as a null
-                // result.
+                // result, with the exception's message.
                 doc = DocuXML.DoPut(source, versionProperties, target, out errorMessage);
-            } catch(Exception) { } 
+            } catch(Exception e) { errorMessage = e.Message; } 
             if(doc == null) {
                 SetRegistryForError(node.name);
                 return -1;

@@ -1,8 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using DocServer;
 using Xunit;
 
@@ -73,13 +75,14 @@ namespace DorsaZo.Tests
             Obj top = Folder("Listed"), sub = Folder("Sub", top);
             Obj a = Doc(top, "a.txt", "a.txt", "12345"), b = Doc(top, "b.txt", "b.txt", "1");
             a.LockOwner = Store.Admin;
-            string result = Run($"cd {top.Handle}\ndir\necho %DSItemCount% %DSItem-1% %DSHandle%\ndir -long \"*.txt\"\ndir -regex \"S.*\"\ndir -regex \"[\"\n");
+            string result = Run($"cd {top.Handle}\ndir\necho %DSItemCount% %DSItem-1% %DSHandle%\ndir -long \"*.txt\"\ndir -regex \"S.*\"\ndir \"?.tx?\"\ndir -regex \"[\"\n");
             Func<DateTime, string> at = t => t.ToLocalTime().ToString("MM/dd/yyyy HH:mm:ss");
             Assert.Equal($"Directory of Listed ({top.Handle})\n{a.Handle}: a.txt (a.txt 5B)\n{b.Handle}: b.txt (b.txt 1B)\n{sub.Handle}: Sub\n" +
                 $"3 {a.Handle} {top.Id}\nDirectory of Listed ({top.Handle})\n" +
                 $"{a.Handle} (5B, created {at(a.Created)}, modified {at(a.Modified)})\n Title: a.txt\n Owner: admin (User-1)\n Filename: a.txt\n Locked: Yes\n MIME type: text/plain\n" +
                 $"{b.Handle} (1B, created {at(b.Created)}, modified {at(b.Modified)})\n Title: b.txt\n Owner: admin (User-1)\n Filename: b.txt\n Locked: No\n MIME type: text/plain\n" +
-                $"Directory of Listed ({top.Handle})\n{sub.Handle}: Sub\nDirectory of Listed ({top.Handle})\n8: dir -regex \"[\"\nparsing \"[\" - Unterminated [] set.\n", result);
+                $"Directory of Listed ({top.Handle})\n{sub.Handle}: Sub\nDirectory of Listed ({top.Handle})\n{a.Handle}: a.txt (a.txt 5B)\n{b.Handle}: b.txt (b.txt 1B)\n" +
+                $"Directory of Listed ({top.Handle})\n9: dir -regex \"[\"\nparsing \"[\" - Unterminated [] set.\n", result);
         }
 
         [Theory]
@@ -139,6 +142,21 @@ namespace DorsaZo.Tests
             Obj top = Folder("Made here");
             Run($"cd {top.Handle}\nmkdir \"Café Ünïcode\" \"summary=Grüße – 東京\"\n");
             Assert.Equal(("Café Ünïcode", "Grüße – 東京"), (top.Members[0].Title, top.Members[0].Get("summary")));
+        }
+
+        [Fact]
+        public void MkdirAndPutSendDatesInTheServersFormatWhateverTheRegionalSetting()
+        {
+            Obj top = Folder("Dated");
+            string dir = LocalFiles("d.txt"), result = null;
+            Window.With(form =>
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");
+                result = Window.Run(form, $"@echo off\n{fixture.Login}lcd {dir}\ncd {top.Handle}\nmkdir -q Due \"expiration_date=2024-03-07 10:00:00\"\n" +
+                    "put -q d.txt \"expiration_date=2024-03-07 10:00:00\"\n");
+            });
+            string expected = new DateTime(2024, 3, 7, 10, 0, 0).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+            Assert.Equal(new[] { expected, expected }, top.Members.Select(m => m.Get("expiration_date")));
         }
 
         [Fact]
@@ -269,6 +287,18 @@ namespace DorsaZo.Tests
         }
 
         [Fact]
+        public void GetOfACollectionReportsAMemberThatFailsToDownload()
+        {
+            Obj top = Folder("Partly"), good = Doc(top, "a.txt", "a.txt", "A");
+            Folder("Nothing", top);
+            Doc(top, "Bare", "bare.txt");
+            string dir = Window.Folder();
+            string result = Run($"resumeonerror on\nlcd {dir}\nget {top.Handle}\necho %DSResultCount% %DSResult-1%\n");
+            Assert.Equal("A", File.ReadAllText(Path.Combine(dir, "a.txt")));
+            Assert.EndsWith($"5: get {top.Handle}\nHTTP BadRequest: Bad Request\n2 {good.Handle}\nExitCode=0\n", result);
+        }
+
+        [Fact]
         public void GetOfATitleDownloadsEveryMatchAndReportsNone()
         {
             Obj top = Folder("Titles"), a = Doc(top, "a.txt", "a.txt", "A"), b = Doc(top, "b.txt", "b.txt", "B");
@@ -386,8 +416,9 @@ namespace DorsaZo.Tests
             Assert.Equal(new[] { "one", "two" }, copy.Versions.Select(v => Encoding.UTF8.GetString(v.Data)));
             Assert.Equal(new[] { "v1", "v2" }, copy.Versions.Select(v => v.Get("revision_comments")));
             Assert.Equal(new[] { "kept", "Inner", "Plan", "two" }, new[] { tree.Get("summary"), tree.Members[0].Title, tree.Members[1].Title, Encoding.UTF8.GetString(tree.Members[1].Preferred.Data) });
-            Assert.Contains($"Result handle pair 2: {doc.Handle}/2 --> {copy.Handle}/2\n4 {copy.Handle}/2 {copy.Handle}/1\n", result);
-            Assert.EndsWith($"Result handle pair 2: {inner.Handle} --> {tree.Members[0].Handle}\nResult handle pair 3: {doc.Handle}/2 --> {tree.Members[1].Handle}/1\n7: replicate File-999\nReplicate: Object failed PROPFIND (does not exist?); handle: File-999\n", result);
+            Assert.Equal(new[] { 2, 3 }, copy.Versions.Select(v => v.VNum));
+            Assert.Contains($"Result handle pair 2: {doc.Handle}/2 --> {copy.Handle}/3\n4 {copy.Handle}/3 {copy.Handle}/2\n", result);
+            Assert.EndsWith($"Result handle pair 2: {inner.Handle} --> {tree.Members[0].Handle}\nResult handle pair 3: {doc.Handle}/2 --> {tree.Members[1].Handle}/2\n7: replicate File-999\nReplicate: Object failed PROPFIND (does not exist?); handle: File-999\n", result);
         }
 
         [Fact]
