@@ -621,6 +621,14 @@ private int EvalSearch(CommandNode node, out string errorMessage)
 		return -1;
 		}
 	List<DSObj> items = this.DocuXML.ParsePropfind(viewXMLPDocument, out errorMessage);
+	if (items == null)
+		{
+		errorMessage = node.name + ": " + errorMessage;
+		SetRegistryForError(node.name);
+		DSSearchHitCount = 0;
+		DSSearchHitHandle = null;
+		return -1;
+		}
 	int num_entries = items.Count;
 	ArrayList handles = new ArrayList(num_entries);
 

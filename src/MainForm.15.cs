@@ -1000,6 +1000,11 @@ namespace DorsaZo {
 				return -1;
 			}
 			var childsAndGrandChilds = DocuXML.ParsePropfind(listing, out errorMessage);		//Not just childs, must be a better word than children for direct descendents... "Selves?"
+			if (childsAndGrandChilds == null) {
+				errorMessage = $"{node.name}: {errorMessage}";
+				SetRegistryForError(node.name);
+				return -1;
+			}
 			// Membership is tested case-insensitively against the canonical handles from the
 			// listing. Members are corrected with CorrectHandle below, so both sides compare in
 			// the same form.

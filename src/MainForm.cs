@@ -148,6 +148,10 @@ namespace DorsaZo
           }
 
         List<DSObj> dsoList = DocuXML.ParsePropfind (resultXml, out errorMessage);
+        if (dsoList == null)
+          { errorMessage = node.name + ": " + errorMessage;
+          SetRegistryForError(node.name); return -1;
+          }
 
         HashSet<string> currentMembers = new HashSet<string>(dsoList.Count, StringComparer.OrdinalIgnoreCase);
         foreach (DSObj dso in dsoList)
