@@ -570,8 +570,8 @@ private int EvalSearch(CommandNode node, out string errorMessage)
 		if (!SearchModifiers.Contains(propName.ToLower()) && DocuXML.ClarifyProperties.ContainsKey(rootQualifier +"."+propName.ToLower()))
 			{
 			propName = DocuXML.ClarifyProperties[rootQualifier + "." + propName.ToLower()];
-			// lookup common name of property and see what its format is
-			string qualifier = propName.ToLower();
+			// lookup common name of property and see what its format is (keyed "class.property")
+			string qualifier = rootQualifier + "." + propName.ToLower();
 			if (this.DocuXML.PropertyFormat.ContainsKey(qualifier))
 				{
 				string propFormat = this.DocuXML.PropertyFormat[qualifier];
