@@ -584,7 +584,7 @@ private int EvalSearch(CommandNode node, out string errorMessage)
 					if(DateTime.TryParse(value, out parsedTime))
 						{
 						DateTime utcTime = parsedTime.ToUniversalTime();
-						value = utcTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+						value = utcTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 						}
 					}
 				else if (propFormat == "rfc1123")
@@ -594,7 +594,7 @@ private int EvalSearch(CommandNode node, out string errorMessage)
 					if (DateTime.TryParse(value, out parsedTime))
 						{
 						DateTime utcTime = parsedTime.ToUniversalTime();
-						value = utcTime.ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'");
+						value = utcTime.ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
 						}
 					}
 				}

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using DocServer;
@@ -161,6 +162,17 @@ namespace DorsaZo.Tests
             string Hit(int i) => i < hits.Length ? (hits[i] == 'a' ? a : hits[i] == 'b' ? b : sub).Handle : $"%DSSearchHit-{i + 1}%";
             string result = Run(fixture, $"cd {c.Handle}\nsearch -q {search}\necho %DSHandle%|%DSSearchHit-1%|%DSSearchHit-2%\n");
             Assert.Equal($"{hits.Length}|{Hit(0)}|{Hit(1)}\nExitCode=0\n", result);
+        }
+
+        [Fact]
+        public void SearchSendsAnRfc1123DateInEnglishUnderAGermanRegionalSetting()
+        {
+            var c = Folder(store, "Dated");
+            var a = Doc(store, c, "Minutes", "minutes.txt", "x");
+            a.Modified = new DateTime(2030, 12, 2, 12, 0, 0, DateTimeKind.Utc);
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal($"1|{a.Handle}\nExitCode=0\n", Run(fixture, $"cd {c.Handle}\nsearch -q modified<2030-12-03T10:00\necho %DSHandle%|%DSSearchHit-1%\n")); }
+            finally { CultureInfo.DefaultThreadCurrentCulture = null; }
         }
     }
 }
