@@ -415,12 +415,12 @@ public partial class MainForm : System.Windows.Forms.Form {
             // ahead of UTC is sent one hour earlier with a "Z" suffix. A value that does not parse
             // is sent unchanged.
             if ( System.DateTime.TryParse ( propValue, out System.DateTime localDate ) ) {
-              propValue = localDate.ToUniversalTime ().ToString ( "yyyy-MM-dd'T'HH:mm:ss'Z'" );
+              propValue = localDate.ToUniversalTime ().ToString ( "yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture );
             }
           }
           else if ( prop == "rfc1123" ) {
             if ( System.DateTime.TryParse ( propValue, out System.DateTime localDate ) ) {
-              propValue = localDate.ToUniversalTime ().ToString ( "ddd, d MMM yyyy HH:mm:ss 'GMT'" );
+              propValue = localDate.ToUniversalTime ().ToString ( "ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture );
             }
           }
         }

@@ -81,6 +81,16 @@ namespace DorsaZo.Tests
         }
 
         [Fact]
+        public void SetPropsSendsADateInItsOwnFormUnderANorwegianRegionalSetting()
+        {
+            var d = Doc(store, store.Root, "Dated", "dated.txt", "x");
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("nb-NO");   // its time separator is "."
+            try { Assert.Equal("ExitCode=0\n", Run(fixture, $"setprops {d.Handle} expiration_date=2030-01-02T10:00\n")); }
+            finally { CultureInfo.DefaultThreadCurrentCulture = null; }
+            Assert.Equal(DateTime.Parse("2030-01-02T10:00").ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture), d.Get("expiration_date"));
+        }
+
+        [Fact]
         public void RemovePropsClearsEachPropertyAndItsVariable()
         {
             var d = Doc(store, store.Root, "Old", "old.txt", "x");
