@@ -525,8 +525,8 @@ namespace DorsaZo
 				}
 				catch (Exception ex)
 				{
-					// The exception text is added after any status messages without the command
-					// name. The registry error is not set on this path.
+					// The exception text is added after any status messages, the command name goes
+					// first and the registry error is set.
 					if (string.IsNullOrEmpty(errorMessage))
 					{
 						errorMessage = ex.Message;
@@ -535,6 +535,8 @@ namespace DorsaZo
 					{
 						errorMessage += ", " + ex.Message;
 					}
+					errorMessage = node.name + ": " + errorMessage;
+					this.SetRegistryForError(node.name);
 					return -1;
 				}
 
