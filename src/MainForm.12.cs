@@ -45,10 +45,11 @@ public partial class MainForm : System.Windows.Forms.Form {
   }
 
   /// <summary>
-  /// Every entry for the handle is removed whole, with all its grants.
+  /// Every entry for the handle is removed whole, with all its grants. The entries are copied
+  /// first, as removing one ends a walk of the live node list.
   /// </summary>
   private void PurgePrincipal ( System.Xml.XmlDocumentFragment acl, string handle ) {
-    foreach ( System.Xml.XmlNode ace in acl.SelectNodes ( "./acl/*" ) ) {
+    foreach ( System.Xml.XmlNode ace in System.Linq.Enumerable.ToList ( System.Linq.Enumerable.Cast<System.Xml.XmlNode> ( acl.SelectNodes ( "./acl/*" ) ) ) ) {
       System.Xml.XmlNode? principal = ace.SelectSingleNode ( "./principal/dsref" );
       if ( principal? .Attributes! [ "handle" ].InnerText.Equals ( handle ) == true ) {
         acl.SelectSingleNode ( "./acl" ) ! .RemoveChild ( ace );
