@@ -134,11 +134,11 @@ namespace DorsaZo
         try
           {
           // currentOnly "1" returns the group together with its direct members. An exception is
-          // swallowed and handled like a null result.
+          // handled like a null result, with its message as the error.
           resultXml = DocuXML.DoPropFind (groupHandle, memberQuery, /* currentOnly */ "1", out errorMessage);
           }
-        catch
-          { }
+        catch (Exception ex)
+          { errorMessage = ex.Message; }
 
         if (resultXml == null)
           {
