@@ -991,8 +991,9 @@ namespace DorsaZo {
 			errorMessage = null;
 			try {
 				listing = DocuXML.DoPropFind(handle, requestedDisplayProperties, "1", out errorMessage); // Replace errorMessage only if this succeeds
-			} catch (Exception) {
-				// Ignore.  Errors will be caught by the next chunk
+			} catch (Exception ex) {
+				// Reported by the next chunk
+				errorMessage = ex.Message;
 			}
 			if (listing == null) {
 				errorMessage = $"{node.name}: {errorMessage}";
