@@ -678,13 +678,13 @@ namespace DorsaZo
               {
               DateTime parsedValue;
               if (DateTime.TryParse (value, out parsedValue))
-                value = parsedValue.ToUniversalTime().ToString ("yyyy-MM-dd'T'HH:mm:ss'Z'");
+                value = parsedValue.ToUniversalTime().ToString ("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
               }
             else if (format == "rfc1123")
               {
               DateTime parsedValue;
               if (DateTime.TryParse (value, out parsedValue))
-                value = parsedValue.ToUniversalTime().ToString ("ddd, d MMM yyyy HH:mm:ss 'GMT'");
+                value = parsedValue.ToUniversalTime().ToString ("ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
               }
             }
 
@@ -764,13 +764,13 @@ namespace DorsaZo
               {
               DateTime parsedValue;
               if (DateTime.TryParse (value, out parsedValue))
-                value = parsedValue.ToUniversalTime().ToString ("yyyy-MM-dd'T'HH:mm:ss'Z'");
+                value = parsedValue.ToUniversalTime().ToString ("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
               }
             else if (format == "rfc1123")
               {
               DateTime parsedValue;
               if (DateTime.TryParse (value, out parsedValue))
-                value = parsedValue.ToUniversalTime().ToString ("ddd, d MMM yyyy HH:mm:ss 'GMT'");
+                value = parsedValue.ToUniversalTime().ToString ("ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
               }
             }
 
