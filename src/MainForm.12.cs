@@ -425,8 +425,13 @@ public partial class MainForm : System.Windows.Forms.Form {
             }
           }
         }
-        // Each server property may appear only once per command. A second occurrence makes Add
-        // throw.
+        // Each server property may appear only once per command. A second occurrence, also
+        // through another alias, fails the command and nothing is patched.
+        if ( setPropList.ContainsKey ( DocuXML.ClarifyProperties [ testKey ] ) ) {
+          errorMessage = $"{node.name}: {propAndValue [ 0 ]} property given more than once";
+          SetRegistryForError ( node.name );
+          return -1;
+        }
         setPropList.Add ( DocuXML.ClarifyProperties [ testKey ], propValue );
         diagnosticStream?.Write ( System.DateTime.Now.ToString ( "HH:mm:ss.fff " ) );
         diagnosticStream?.WriteLine ( $"Preparing to set " + DocuXML.ClarifyProperties [ testKey ] + $"=\"{propValue}\"" );
