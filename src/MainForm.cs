@@ -688,8 +688,12 @@ namespace DorsaZo
               }
             }
 
-          // Dictionary.Add throws if the same key is added twice, so giving the same property
-          // twice in one command raises an exception instead of returning an error message.
+          // The same property given twice, or the display name given as a property, fails the
+          // command.
+          if (PropertyList.ContainsKey (DocuXML.ClarifyProperties[docuprop]))
+            { errorMessage = node.name + ": " + assignment[0] + " property given more than once";
+            SetRegistryForError(node.name); return -1;
+            }
           PropertyList.Add (DocuXML.ClarifyProperties[docuprop], value);
           }
 
@@ -774,6 +778,12 @@ namespace DorsaZo
               }
             }
 
+          // As in CreateGroup: a property given twice, or the user name or password again,
+          // fails the command.
+          if (PropertyList.ContainsKey (DocuXML.ClarifyProperties[docuprop]))
+            { errorMessage = node.name + ": " + assignment[0] + " property given more than once";
+            SetRegistryForError(node.name); return -1;
+            }
           PropertyList.Add (DocuXML.ClarifyProperties[docuprop], value);
           }
 
