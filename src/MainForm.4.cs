@@ -594,7 +594,7 @@ namespace DorsaZo
 					if (DateTime.TryParse(formattedValue, out DateTime todate))
 					{
 						// Output has the form yyyy-MM-ddTHH:mm:ssZ, at whole seconds.
-						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 					}
 				}
 			}
@@ -636,7 +636,7 @@ namespace DorsaZo
 				{
 					if (DateTime.TryParse(formattedValue, out DateTime todate))
 					{
-						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 					}
 				}
 			}
@@ -685,7 +685,7 @@ namespace DorsaZo
 				{
 					if (DateTime.TryParse(formattedValue, out DateTime todate))
 					{
-						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 					}
 				}
 			}
@@ -727,7 +727,7 @@ namespace DorsaZo
 				{
 					if (DateTime.TryParse(formattedValue, out DateTime todate))
 					{
-						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 					}
 				}
 			}

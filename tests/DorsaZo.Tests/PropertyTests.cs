@@ -81,13 +81,14 @@ namespace DorsaZo.Tests
         }
 
         [Fact]
-        public void SetPropsSendsADateInItsOwnFormUnderANorwegianRegionalSetting()
+        public void SetPropsSendsAndGetPropsShowsADateInItsOwnFormUnderANorwegianRegionalSetting()
         {
             var d = Doc(store, store.Root, "Dated", "dated.txt", "x");
+            string utc = DateTime.Parse("2030-01-02T10:00").ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
             CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("nb-NO");   // its time separator is "."
-            try { Assert.Equal("ExitCode=0\n", Run(fixture, $"setprops {d.Handle} expiration_date=2030-01-02T10:00\n")); }
+            try { Assert.Equal($"handle={d.Handle}\nexpiration_date={utc}\nExitCode=0\n", Run(fixture, $"setprops {d.Handle} expiration_date=2030-01-02T10:00\ngetprops {d.Handle} expiration_date\n")); }
             finally { CultureInfo.DefaultThreadCurrentCulture = null; }
-            Assert.Equal(DateTime.Parse("2030-01-02T10:00").ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture), d.Get("expiration_date"));
+            Assert.Equal(utc, d.Get("expiration_date"));
         }
 
         [Fact]
