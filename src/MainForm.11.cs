@@ -570,8 +570,8 @@ private int EvalSearch(CommandNode node, out string errorMessage)
 		if (!SearchModifiers.Contains(propName.ToLower()) && DocuXML.ClarifyProperties.ContainsKey(rootQualifier +"."+propName.ToLower()))
 			{
 			propName = DocuXML.ClarifyProperties[rootQualifier + "." + propName.ToLower()];
-			// lookup common name of property and see what its format is
-			string qualifier = propName.ToLower();
+			// lookup common name of property and see what its format is (keyed "class.property")
+			string qualifier = rootQualifier + "." + propName.ToLower();
 			if (this.DocuXML.PropertyFormat.ContainsKey(qualifier))
 				{
 				string propFormat = this.DocuXML.PropertyFormat[qualifier];
@@ -584,7 +584,7 @@ private int EvalSearch(CommandNode node, out string errorMessage)
 					if(DateTime.TryParse(value, out parsedTime))
 						{
 						DateTime utcTime = parsedTime.ToUniversalTime();
-						value = utcTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+						value = utcTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 						}
 					}
 				else if (propFormat == "rfc1123")
@@ -594,7 +594,7 @@ private int EvalSearch(CommandNode node, out string errorMessage)
 					if (DateTime.TryParse(value, out parsedTime))
 						{
 						DateTime utcTime = parsedTime.ToUniversalTime();
-						value = utcTime.ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'");
+						value = utcTime.ToString("ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
 						}
 					}
 				}
@@ -621,6 +621,14 @@ private int EvalSearch(CommandNode node, out string errorMessage)
 		return -1;
 		}
 	List<DSObj> items = this.DocuXML.ParsePropfind(viewXMLPDocument, out errorMessage);
+	if (items == null)
+		{
+		errorMessage = node.name + ": " + errorMessage;
+		SetRegistryForError(node.name);
+		DSSearchHitCount = 0;
+		DSSearchHitHandle = null;
+		return -1;
+		}
 	int num_entries = items.Count;
 	ArrayList handles = new ArrayList(num_entries);
 

@@ -45,10 +45,11 @@ public partial class MainForm : System.Windows.Forms.Form {
   }
 
   /// <summary>
-  /// Every entry for the handle is removed whole, with all its grants.
+  /// Every entry for the handle is removed whole, with all its grants. The entries are copied
+  /// first, as removing one ends a walk of the live node list.
   /// </summary>
   private void PurgePrincipal ( System.Xml.XmlDocumentFragment acl, string handle ) {
-    foreach ( System.Xml.XmlNode ace in acl.SelectNodes ( "./acl/*" ) ) {
+    foreach ( System.Xml.XmlNode ace in System.Linq.Enumerable.ToList ( System.Linq.Enumerable.Cast<System.Xml.XmlNode> ( acl.SelectNodes ( "./acl/*" ) ) ) ) {
       System.Xml.XmlNode? principal = ace.SelectSingleNode ( "./principal/dsref" );
       if ( principal? .Attributes! [ "handle" ].InnerText.Equals ( handle ) == true ) {
         acl.SelectSingleNode ( "./acl" ) ! .RemoveChild ( ace );
@@ -415,17 +416,22 @@ public partial class MainForm : System.Windows.Forms.Form {
             // ahead of UTC is sent one hour earlier with a "Z" suffix. A value that does not parse
             // is sent unchanged.
             if ( System.DateTime.TryParse ( propValue, out System.DateTime localDate ) ) {
-              propValue = localDate.ToUniversalTime ().ToString ( "yyyy-MM-dd'T'HH:mm:ss'Z'" );
+              propValue = localDate.ToUniversalTime ().ToString ( "yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture );
             }
           }
           else if ( prop == "rfc1123" ) {
             if ( System.DateTime.TryParse ( propValue, out System.DateTime localDate ) ) {
-              propValue = localDate.ToUniversalTime ().ToString ( "ddd, d MMM yyyy HH:mm:ss 'GMT'" );
+              propValue = localDate.ToUniversalTime ().ToString ( "ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture );
             }
           }
         }
-        // Each server property may appear only once per command. A second occurrence makes Add
-        // throw.
+        // Each server property may appear only once per command. A second occurrence, also
+        // through another alias, fails the command and nothing is patched.
+        if ( setPropList.ContainsKey ( DocuXML.ClarifyProperties [ testKey ] ) ) {
+          errorMessage = $"{node.name}: {propAndValue [ 0 ]} property given more than once";
+          SetRegistryForError ( node.name );
+          return -1;
+        }
         setPropList.Add ( DocuXML.ClarifyProperties [ testKey ], propValue );
         diagnosticStream?.Write ( System.DateTime.Now.ToString ( "HH:mm:ss.fff " ) );
         diagnosticStream?.WriteLine ( $"Preparing to set " + DocuXML.ClarifyProperties [ testKey ] + $"=\"{propValue}\"" );

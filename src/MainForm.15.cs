@@ -991,8 +991,9 @@ namespace DorsaZo {
 			errorMessage = null;
 			try {
 				listing = DocuXML.DoPropFind(handle, requestedDisplayProperties, "1", out errorMessage); // Replace errorMessage only if this succeeds
-			} catch (Exception) {
-				// Ignore.  Errors will be caught by the next chunk
+			} catch (Exception ex) {
+				// Reported by the next chunk
+				errorMessage = ex.Message;
 			}
 			if (listing == null) {
 				errorMessage = $"{node.name}: {errorMessage}";
@@ -1000,6 +1001,11 @@ namespace DorsaZo {
 				return -1;
 			}
 			var childsAndGrandChilds = DocuXML.ParsePropfind(listing, out errorMessage);		//Not just childs, must be a better word than children for direct descendents... "Selves?"
+			if (childsAndGrandChilds == null) {
+				errorMessage = $"{node.name}: {errorMessage}";
+				SetRegistryForError(node.name);
+				return -1;
+			}
 			// Membership is tested case-insensitively against the canonical handles from the
 			// listing. Members are corrected with CorrectHandle below, so both sides compare in
 			// the same form.

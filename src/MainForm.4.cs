@@ -525,8 +525,8 @@ namespace DorsaZo
 				}
 				catch (Exception ex)
 				{
-					// The exception text is added after any status messages without the command
-					// name. The registry error is not set on this path.
+					// The exception text is added after any status messages, the command name goes
+					// first and the registry error is set.
 					if (string.IsNullOrEmpty(errorMessage))
 					{
 						errorMessage = ex.Message;
@@ -535,6 +535,8 @@ namespace DorsaZo
 					{
 						errorMessage += ", " + ex.Message;
 					}
+					errorMessage = node.name + ": " + errorMessage;
+					this.SetRegistryForError(node.name);
 					return -1;
 				}
 
@@ -592,7 +594,7 @@ namespace DorsaZo
 					if (DateTime.TryParse(formattedValue, out DateTime todate))
 					{
 						// Output has the form yyyy-MM-ddTHH:mm:ssZ, at whole seconds.
-						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 					}
 				}
 			}
@@ -634,7 +636,7 @@ namespace DorsaZo
 				{
 					if (DateTime.TryParse(formattedValue, out DateTime todate))
 					{
-						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 					}
 				}
 			}
@@ -683,7 +685,7 @@ namespace DorsaZo
 				{
 					if (DateTime.TryParse(formattedValue, out DateTime todate))
 					{
-						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 					}
 				}
 			}
@@ -725,7 +727,7 @@ namespace DorsaZo
 				{
 					if (DateTime.TryParse(formattedValue, out DateTime todate))
 					{
-						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+						formattedValue = todate.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 					}
 				}
 			}

@@ -134,11 +134,11 @@ namespace DorsaZo
         try
           {
           // currentOnly "1" returns the group together with its direct members. An exception is
-          // swallowed and handled like a null result.
+          // handled like a null result, with its message as the error.
           resultXml = DocuXML.DoPropFind (groupHandle, memberQuery, /* currentOnly */ "1", out errorMessage);
           }
-        catch
-          { }
+        catch (Exception ex)
+          { errorMessage = ex.Message; }
 
         if (resultXml == null)
           {
@@ -148,6 +148,10 @@ namespace DorsaZo
           }
 
         List<DSObj> dsoList = DocuXML.ParsePropfind (resultXml, out errorMessage);
+        if (dsoList == null)
+          { errorMessage = node.name + ": " + errorMessage;
+          SetRegistryForError(node.name); return -1;
+          }
 
         HashSet<string> currentMembers = new HashSet<string>(dsoList.Count, StringComparer.OrdinalIgnoreCase);
         foreach (DSObj dso in dsoList)
@@ -674,18 +678,22 @@ namespace DorsaZo
               {
               DateTime parsedValue;
               if (DateTime.TryParse (value, out parsedValue))
-                value = parsedValue.ToUniversalTime().ToString ("yyyy-MM-dd'T'HH:mm:ss'Z'");
+                value = parsedValue.ToUniversalTime().ToString ("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
               }
             else if (format == "rfc1123")
               {
               DateTime parsedValue;
               if (DateTime.TryParse (value, out parsedValue))
-                value = parsedValue.ToUniversalTime().ToString ("ddd, d MMM yyyy HH:mm:ss 'GMT'");
+                value = parsedValue.ToUniversalTime().ToString ("ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
               }
             }
 
-          // Dictionary.Add throws if the same key is added twice, so giving the same property
-          // twice in one command raises an exception instead of returning an error message.
+          // The same property given twice, or the display name given as a property, fails the
+          // command.
+          if (PropertyList.ContainsKey (DocuXML.ClarifyProperties[docuprop]))
+            { errorMessage = node.name + ": " + assignment[0] + " property given more than once";
+            SetRegistryForError(node.name); return -1;
+            }
           PropertyList.Add (DocuXML.ClarifyProperties[docuprop], value);
           }
 
@@ -760,16 +768,22 @@ namespace DorsaZo
               {
               DateTime parsedValue;
               if (DateTime.TryParse (value, out parsedValue))
-                value = parsedValue.ToUniversalTime().ToString ("yyyy-MM-dd'T'HH:mm:ss'Z'");
+                value = parsedValue.ToUniversalTime().ToString ("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
               }
             else if (format == "rfc1123")
               {
               DateTime parsedValue;
               if (DateTime.TryParse (value, out parsedValue))
-                value = parsedValue.ToUniversalTime().ToString ("ddd, d MMM yyyy HH:mm:ss 'GMT'");
+                value = parsedValue.ToUniversalTime().ToString ("ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
               }
             }
 
+          // As in CreateGroup: a property given twice, or the user name or password again,
+          // fails the command.
+          if (PropertyList.ContainsKey (DocuXML.ClarifyProperties[docuprop]))
+            { errorMessage = node.name + ": " + assignment[0] + " property given more than once";
+            SetRegistryForError(node.name); return -1;
+            }
           PropertyList.Add (DocuXML.ClarifyProperties[docuprop], value);
           }
 
