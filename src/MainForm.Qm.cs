@@ -343,7 +343,7 @@ namespace DorsaZo {
                 }
                 // A repeated key, such as comment= given twice, is refused with an error.
                 if(versionProperties.ContainsKey(key)) {
-                    errorMessage = node.name + ": Property given more than once: " + keyvalue[0];
+                    errorMessage = node.name + ": " + keyvalue[0] + " property given more than once";
                     SetRegistryForError(node.name);
                     return -1;
                 }
