@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Security.AccessControl;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -141,30 +142,36 @@ namespace DorsaZo
 			string retString = inObject.ToString();
 			Match match;
 			int filterStart = 0;
+			// Each value put in: its variable and the length of the text after it. A reference
+			// inside a value put in for the same variable stays as written, so a value that refers
+			// to itself, or two that refer to each other, cannot make the scan go on for ever.
+			var putIn = new List<KeyValuePair<string , int>>();
 			while ( filterStart < retString.Length
 			        && ( match = Substitutable.Match( retString , filterStart ) ).Success ) {
 				string matchedKey = match.Groups[ 1 ].Value;
 				string lowKey = matchedKey.ToLower();
+				bool inOwnValue = putIn.Exists( p => p.Key == lowKey && match.Index < retString.Length - p.Value );
 
-				if ( IsDefined( lowKey ) ) {
+				if ( ! inOwnValue && IsDefined( lowKey ) ) {
 					object variableValue = GetVariable( lowKey );
 
 					if ( match.Groups[ 0 ].Length == retString.Length )
 						return variableValue;
 
-					// Replace swaps every copy of this reference. Scanning restarts at 0 because
-					// the string has changed.
-					retString = retString.Replace( "%" + matchedKey + "%" , variableValue.ToString() );
+					// Replace swaps this reference, and the value put in is scanned in turn.
+					// Scanning restarts at 0 because the string has changed.
+					retString = retString.Remove( match.Index , match.Length ).Insert( match.Index , variableValue.ToString() );
+					putIn.Add( new KeyValuePair<string , int>( lowKey , retString.Length - match.Index - variableValue.ToString().Length ) );
 					filterStart = 0;
 				} else {
-					string envValue = System.Environment.GetEnvironmentVariable( matchedKey );
+					string envValue = inOwnValue ? null : System.Environment.GetEnvironmentVariable( matchedKey );
 					if ( envValue != null ) {
 
 						if ( match.Groups[ 0 ].Length == retString.Length )
 							return envValue;
 
-						retString = retString.Replace(
-						                "%" + matchedKey + "%" , envValue );
+						retString = retString.Remove( match.Index , match.Length ).Insert( match.Index , envValue );
+						putIn.Add( new KeyValuePair<string , int>( lowKey , retString.Length - match.Index - envValue.Length ) );
 						filterStart = 0;
 					} else
 						filterStart = match.Index + matchedKey.Length + 1;

@@ -931,15 +931,23 @@ namespace DorsaZo
             }
             string content1;
             // Substitution repeats until a pass changes nothing, so a variable whose value holds
-            // another reference is fully expanded.
+            // another reference is fully expanded. It also ends after a pass that leaves only
+            // references met before, as a value that refers to itself leaves, which every further
+            // pass would put in again.
+            List<string> met = new List<string>();
             while (content.Length > 0)
             {
+                met.AddRange(Substitutable.Matches(content).Cast<Match>().Select(m => m.Value.ToLower()));
                 content1 = Substitute(content).ToString();
                 if (content.Equals(content1))
                 {
                     break;
                 }
                 content = content1;
+                if (Substitutable.Matches(content).Cast<Match>().All(m => met.Contains(m.Value.ToLower())))
+                {
+                    break;
+                }
             }
 
             if (string.IsNullOrEmpty(content))
@@ -1337,14 +1345,22 @@ namespace DorsaZo
                 content = content + node.args[i].ToString();
             }
             string content1;
+            // As in EvalIf: repeated until a pass changes nothing or leaves only references met
+            // before.
+            List<string> met = new List<string>();
             while (content.Length > 0)
             {
+                met.AddRange(Substitutable.Matches(content).Cast<Match>().Select(m => m.Value.ToLower()));
                 content1 = Substitute(content).ToString();
                 if (content.Equals(content1))
                 {
                     break;
                 }
                 content = content1;
+                if (Substitutable.Matches(content).Cast<Match>().All(m => met.Contains(m.Value.ToLower())))
+                {
+                    break;
+                }
             }
             // Only text made of digits, '.', '+', '-', '*' and '/' is evaluated. For example,
             // "2+3*4" stores 14, while "(1+2)" or "abc" is stored as text.

@@ -25,6 +25,16 @@ namespace DorsaZo.Tests
         }
 
         [Fact]
+        public void AValueThatRefersToItselfOrToOneReferringBackIsPutInOnce()
+        {
+            Environment.SetEnvironmentVariable("DORSAZO_A", "a%DORSAZO_B%");
+            Environment.SetEnvironmentVariable("DORSAZO_B", "b%DORSAZO_A%");
+            string result = Window.Run("@echo off\nlet list = %list%-one\nlet list = %list%-two\n" +
+                "if \"%list%\" contains two then echo %list%|[%DORSAZO_A%]\n");
+            Assert.Equal("%list%-one-two|[ab%DORSAZO_A%]\nExitCode=0\n", result);
+        }
+
+        [Fact]
         public void LetComputesArithmeticAndKeepsOtherValuesAsJoinedText()
         {
             string result = Window.Run("@echo off\nlet n = 2 + 3 * 4\nlet n = %n% + 1\nlet d = 1/4\nlet t = Quarterly Report\n" +
