@@ -131,8 +131,9 @@ namespace DorsaZo
                     if (Value != null)
                     {
                         // Compared after ToLower, so "1", "true" and "yes" in any letter case mean
-                        // true, and any other text means false.
-                        ValueAsString = ((String)Value).ToLower();
+                        // true, and any other text means false. A number (DWORD) compares as its
+                        // digits, so 1 means true.
+                        ValueAsString = Value.ToString().ToLower();
 
                         switch (ValueAsString)
                         {
@@ -150,7 +151,7 @@ namespace DorsaZo
                     Value = MyKey.GetValue("LogDiagnostic");
                     if (Value != null)
                     {
-                        ValueAsString = ((String)Value).ToLower();
+                        ValueAsString = Value.ToString().ToLower();
 
                         switch (ValueAsString)
                         {
@@ -172,7 +173,7 @@ namespace DorsaZo
                     if (Value != null)
                     {
                         // Stored on the type, not on this form instance.
-                        DorsaZo.BrowserCommand = (String)Value;
+                        DorsaZo.BrowserCommand = Value.ToString();
                     }
                 }
             }

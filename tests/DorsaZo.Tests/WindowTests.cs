@@ -231,6 +231,23 @@ namespace DorsaZo.Tests
         }
 
         [Fact]
+        public void PreferencesStoredAsNumbersAreReadAtTheStart()
+        {
+            string result = null;
+            Window.OnStaThread(() =>
+            {
+                Window.Set(Registry.CurrentUser, @"Software\RalraVio\DorsaZo", "ClearResultBeforeRunning", 1);
+                Window.Set(Registry.CurrentUser, @"Software\RalraVio\DorsaZo", "LogDiagnostic", 0);
+                using (var form = new MainForm())
+                {
+                    Window.Run(form, "echo a\n");
+                    result = Window.Run(form, "echo b\n");
+                }
+            });
+            Assert.Equal("echo b\nb\nExitCode=0\n", result);
+        }
+
+        [Fact]
         public void OpenDiagLogOpensTheLogThatPreferencesTurnedOn()
         {
             string path = Script(), dir = Path.GetDirectoryName(path), log = Path.ChangeExtension(path, ".diag.log");
