@@ -13,7 +13,7 @@ namespace DorsaZo
   {
     /// <summary>
     /// Returns the user's choice; callers abort only on Cancel, while Yes saves first and No
-    /// discards.
+    /// discards. Yes whose Save As dialog is cancelled returns Cancel, as nothing was saved.
     /// </summary>
     DialogResult AskToSave()
     {
@@ -22,7 +22,7 @@ namespace DorsaZo
       switch (result)
       {
         case DialogResult.Yes:
-          DoSave();
+          if (!DoSave()) result = DialogResult.Cancel;
           break;
         case DialogResult.Cancel:
           break;

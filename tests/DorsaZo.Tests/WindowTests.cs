@@ -36,6 +36,7 @@ namespace DorsaZo.Tests
         [Theory]
         [InlineData("No", "", "")]
         [InlineData("Cancel", "echo typed", " - *(new)")]
+        [InlineData("Yes", "echo typed", " - *(new)")]
         public void NewEmptiesTheEditorUnlessTheUserCancelsSavingAChangedScript(string answer, string left, string title)
         {
             Window.With(form =>
@@ -43,6 +44,8 @@ namespace DorsaZo.Tests
                 form.Show();
                 Editor(form).Text = "echo typed";
                 Window.Answer("Unsaved Changes", answer);
+                // Yes asks for a file, as the script has none; the user cancels that too.
+                if (answer == "Yes") Window.Answer("Save Script", "Cancel");
                 Window.Menu(form, "MenuFileNew");
                 Assert.Equal(left, Editor(form).Text);
                 Assert.Equal(Title() + title, form.Text);
