@@ -1102,7 +1102,10 @@ namespace DorsaZo {
 				// "dsitem-" is 7 characters, so for "DSItem-3" the suffix is "3". That gives index
 				// 2, which is defined only when 2 < DSItemCount and DSItemHandle holds at least 3
 				// entries. "DSItem-0" maps to -1 and is never defined.
-				var p = int.Parse(name.Substring(7));		// any problems yield an exception which kills the program. 
+				// A suffix that is no int, as one too long, names no item.
+				if (!int.TryParse(name.Substring(7), out var p)) {
+					return false;
+				}
 				p--;									// convert from 1-up numbering to 0-up numbering
 				if (p >= 0 && p < DSItemCount) {
 					if (DSItemHandle != null && p < DSItemHandle.Length) {
@@ -1116,7 +1119,10 @@ namespace DorsaZo {
 			}
 			if (v.StartsWith("dsresult-")) {
 				// "dsresult-" is 9 characters. The numbering is 1-based, as with dsitem-.
-				var p = int.Parse(name.Substring(9));		// any problems yield an exception which kills the program. 
+				// A suffix that is no int, as one too long, names no item.
+				if (!int.TryParse(name.Substring(9), out var p)) {
+					return false;
+				}
 				p--;									// convert from 1-up numbering to 0-up numbering
 				if (p >= 0 && p < DSResultCount) {
 					if (DSResultHandle != null && p < DSResultHandle.Length) {
@@ -1130,7 +1136,10 @@ namespace DorsaZo {
 			}
 			if (v.StartsWith("dssearchhit-")) {
 				// "dssearchhit-" is 12 characters. The numbering is 1-based, as with dsitem-.
-				var p = int.Parse(name.Substring(12));		// any problems yield an exception which kills the program. 
+				// A suffix that is no int, as one too long, names no item.
+				if (!int.TryParse(name.Substring(12), out var p)) {
+					return false;
+				}
 				p--;									// convert from 1-up numbering to 0-up numbering
 				if (p >= 0 && p < DSSearchHitCount) {
 					if (DSSearchHitHandle != null && p < DSSearchHitHandle.Length) {

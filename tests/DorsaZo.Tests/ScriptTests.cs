@@ -20,8 +20,8 @@ namespace DorsaZo.Tests
         public void VariablesComeFromLetThenTheEnvironmentAndOtherwiseStayAsWritten()
         {
             Environment.SetEnvironmentVariable("DORSAZO_TEST", "from-env");
-            string result = Window.Run("@echo off\nlet Name = x\necho %name%|%NAME%|%DORSAZO_TEST%|%nosuch%|%DSItem-1%\n");
-            Assert.Equal("x|x|from-env|%nosuch%|%DSItem-1%\nExitCode=0\n", result);
+            string result = Window.Run("@echo off\nlet Name = x\necho %name%|%NAME%|%DORSAZO_TEST%|%nosuch%|%DSItem-1%|%DSItem-99999999999%\n");
+            Assert.Equal("x|x|from-env|%nosuch%|%DSItem-1%|%DSItem-99999999999%\nExitCode=0\n", result);
         }
 
         [Fact]
