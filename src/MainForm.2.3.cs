@@ -116,11 +116,13 @@ namespace DorsaZo
 		}
 
 		/// <summary>
-		/// Strips one enclosing pair of "", '' or curly quotes. Mismatched or unquoted strings are
-		/// returned unchanged.
+		/// Strips one enclosing pair of "", '' or curly quotes. Mismatched or unquoted strings, and
+		/// a lone quote, are returned unchanged.
 		/// </summary>
 		private string Dequote( string inString )
 		{
+			if (inString.Length < 2)
+				return inString;
 			if (inString.StartsWith("\"") && inString.EndsWith("\""))
 				inString = inString.Substring(1, inString.Length - 2);
 			else if (inString.StartsWith("'") && inString.EndsWith("'"))
