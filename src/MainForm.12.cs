@@ -549,7 +549,7 @@ public partial class MainForm : System.Windows.Forms.Form {
       return -1;
     }
     // A missing duration stays 0. Zero or less prints the wait-until-Resume message instead of a
-    // timed one.
+    // timed one, and the dialog, which takes no negative duration, is given 0.
     int duration = 0;
     if ( node.args.Count > 0 ) {
       string value = Substitute ( node.args [ 0 ] ).ToString () ! ;
@@ -568,7 +568,7 @@ public partial class MainForm : System.Windows.Forms.Form {
         WriteLine ( "Pausing until user Resumes" );
       }
     }
-    PauseDialog dlg = new PauseDialog ( duration );
+    PauseDialog dlg = new PauseDialog ( duration > 0 ? duration : 0 );
     // Cancel in the dialog stops the script with the same "User abort" as a stop request.
     if ( dlg.ShowDialog () == System.Windows.Forms.DialogResult.Cancel ) {
       if ( node.quiet == false ) {

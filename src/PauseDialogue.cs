@@ -33,7 +33,7 @@ namespace DorsaZo
             get { return _Duration; }
             set
             {
-                if (_Duration >= 0)
+                if (value >= 0)
                     _Duration = value;
                 else
                     throw new ArgumentException("Duration must be greater than or equal to 0");
