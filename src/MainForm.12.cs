@@ -568,7 +568,7 @@ public partial class MainForm : System.Windows.Forms.Form {
         WriteLine ( "Pausing until user Resumes" );
       }
     }
-    PauseDialog dlg = new PauseDialog ( duration > 0 ? duration : 0 );
+    using PauseDialog dlg = new PauseDialog ( duration > 0 ? duration : 0 );
     // Cancel in the dialog stops the script with the same "User abort" as a stop request.
     if ( dlg.ShowDialog () == System.Windows.Forms.DialogResult.Cancel ) {
       if ( node.quiet == false ) {

@@ -10,6 +10,9 @@ namespace DorsaZo
             {
                 components.Dispose();
             }
+            // The countdown may still run when Cancel or Resume closed the dialog.
+            if (disposing)
+                timer?.Dispose();
             base.Dispose(disposing);
         }
 
