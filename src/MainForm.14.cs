@@ -224,7 +224,7 @@ namespace DorsaZo
 
     void AboutToolStripMenuItem_Click(object sender, EventArgs e)
     {
-      AboutForm form = new AboutForm();
+      using AboutForm form = new AboutForm();
       form.ShowDialog();
     }
 
