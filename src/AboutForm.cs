@@ -36,6 +36,12 @@ namespace DorsaZo
 
         }
 
+        // Opens the product page, as the same link in the registration dialog does.
+        private void LinkLabelGARRATIA_Clicked(object sender, LinkLabelLinkClickedEventArgs e)
+        {
+            Process.Start(DorsaZo.URL_To_Product);
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (disposing && this.components != null)
@@ -88,6 +94,7 @@ namespace DorsaZo
             this.LinkLabelGARRATIA.TabIndex = 3;
             this.LinkLabelGARRATIA.TabStop = true;
             this.LinkLabelGARRATIA.Text = "productinfo.example";
+            this.LinkLabelGARRATIA.LinkClicked += new LinkLabelLinkClickedEventHandler(LinkLabelGARRATIA_Clicked);
             this.Label3.Font = new System.Drawing.Font("Verdana", 9.75f);
             this.Label3.Location = new System.Drawing.Point(12, 166);
             this.Label3.Name = "Label3";
