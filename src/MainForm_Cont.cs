@@ -1092,11 +1092,11 @@ namespace DorsaZo
                 // Return codes differ by cause: 1 for a missing value and 2 for a failed change.
                 return 1;
             }
-            // Relative paths resolve against the process current directory, which this command
-            // itself changes.
-            dir = Path.GetFullPath(dir);
             try
             {
+                // Relative paths resolve against the process current directory, which this
+                // command itself changes.
+                dir = Path.GetFullPath(dir);
                 Directory.SetCurrentDirectory(dir);
             }
             catch (Exception ex)
