@@ -895,7 +895,7 @@ namespace DorsaZo {
 		} //SaveWindow()
 
 		//Opens (creating where missing) each level of a backslash-separated key path under HKEY_CURRENT_USER,
-		//	one subkey at a time, and returns the innermost key.
+		//	one subkey at a time, and returns the innermost key. Each outer key is closed once the next is open.
 		private Microsoft.Win32.RegistryKey CreateKey(string fullPath) {
 			Microsoft.Win32.RegistryKey result = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Default);
 			foreach (string s in fullPath.Split('\\')) {
@@ -903,11 +903,11 @@ namespace DorsaZo {
 				if (!string.IsNullOrEmpty(s)) {
 					var rk = result.OpenSubKey(s, true);
 					if (rk == null) {
-						result.CreateSubKey(s);
-						result = result.OpenSubKey(s, true);
-					} else {
-						result = rk;
+						// CreateSubKey gives the new key open for writing.
+						rk = result.CreateSubKey(s);
 					}
+					result.Close();
+					result = rk;
 				}
 			}
 			return result;
