@@ -76,7 +76,7 @@ namespace DorsaZo {
 			}
 
 			startInfo.Arguments = cmdline != null ? cmdline.ToString() : String.Empty;
-			Process exec = Process.Start(startInfo);
+			using Process exec = Process.Start(startInfo);
 			if (exec == null) {
 				SetRegistryForError(node.name);
 				errorMessage = "Error: " + node.name + ": unable to launch process: " + fileFound;
