@@ -850,6 +850,11 @@ namespace DorsaZo
                     // "contains" becomes LIKE: the previous operand is quoted and the next token
                     // is wrapped in wildcards. For example, x contains abc becomes "x" LIKE
                     // "*abc*", and not-contains inserts NOT before LIKE.
+                    if (node.args.Count == 0)
+                    {
+                        errorMessage = "Syntax error: " + node.name + ": missing value before " + lex.TokenContents;
+                        return null;
+                    }
                     like = true;
                     string content1 = Dequote(node.args[node.args.Count - 1].ToString());
                     node.args[node.args.Count - 1] = "\"" + content1 + "\"";
