@@ -895,7 +895,7 @@ namespace DorsaZo {
 		} //SaveWindow()
 
 		//Opens (creating where missing) each level of a backslash-separated key path under HKEY_CURRENT_USER,
-		//	one subkey at a time, and returns the innermost key.
+		//	one subkey at a time, and returns the innermost key. Each outer key is closed once the next is open.
 		private Microsoft.Win32.RegistryKey CreateKey(string fullPath) {
 			Microsoft.Win32.RegistryKey result = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Default);
 			foreach (string s in fullPath.Split('\\')) {
@@ -903,11 +903,11 @@ namespace DorsaZo {
 				if (!string.IsNullOrEmpty(s)) {
 					var rk = result.OpenSubKey(s, true);
 					if (rk == null) {
-						result.CreateSubKey(s);
-						result = result.OpenSubKey(s, true);
-					} else {
-						result = rk;
+						// CreateSubKey gives the new key open for writing.
+						rk = result.CreateSubKey(s);
 					}
+					result.Close();
+					result = rk;
 				}
 			}
 			return result;
@@ -1108,7 +1108,10 @@ namespace DorsaZo {
 				// "dsitem-" is 7 characters, so for "DSItem-3" the suffix is "3". That gives index
 				// 2, which is defined only when 2 < DSItemCount and DSItemHandle holds at least 3
 				// entries. "DSItem-0" maps to -1 and is never defined.
-				var p = int.Parse(name.Substring(7));		// any problems yield an exception which kills the program. 
+				// A suffix that is no int, as one too long, names no item.
+				if (!int.TryParse(name.Substring(7), out var p)) {
+					return false;
+				}
 				p--;									// convert from 1-up numbering to 0-up numbering
 				if (p >= 0 && p < DSItemCount) {
 					if (DSItemHandle != null && p < DSItemHandle.Length) {
@@ -1122,7 +1125,10 @@ namespace DorsaZo {
 			}
 			if (v.StartsWith("dsresult-")) {
 				// "dsresult-" is 9 characters. The numbering is 1-based, as with dsitem-.
-				var p = int.Parse(name.Substring(9));		// any problems yield an exception which kills the program. 
+				// A suffix that is no int, as one too long, names no item.
+				if (!int.TryParse(name.Substring(9), out var p)) {
+					return false;
+				}
 				p--;									// convert from 1-up numbering to 0-up numbering
 				if (p >= 0 && p < DSResultCount) {
 					if (DSResultHandle != null && p < DSResultHandle.Length) {
@@ -1136,7 +1142,10 @@ namespace DorsaZo {
 			}
 			if (v.StartsWith("dssearchhit-")) {
 				// "dssearchhit-" is 12 characters. The numbering is 1-based, as with dsitem-.
-				var p = int.Parse(name.Substring(12));		// any problems yield an exception which kills the program. 
+				// A suffix that is no int, as one too long, names no item.
+				if (!int.TryParse(name.Substring(12), out var p)) {
+					return false;
+				}
 				p--;									// convert from 1-up numbering to 0-up numbering
 				if (p >= 0 && p < DSSearchHitCount) {
 					if (DSSearchHitHandle != null && p < DSSearchHitHandle.Length) {

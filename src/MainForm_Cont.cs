@@ -858,6 +858,11 @@ namespace DorsaZo
                     // "contains" becomes LIKE: the previous operand is quoted and the next token
                     // is wrapped in wildcards. For example, x contains abc becomes "x" LIKE
                     // "*abc*", and not-contains inserts NOT before LIKE.
+                    if (node.args.Count == 0)
+                    {
+                        errorMessage = "Syntax error: " + node.name + ": missing value before " + lex.TokenContents;
+                        return null;
+                    }
                     like = true;
                     string content1 = Dequote(node.args[node.args.Count - 1].ToString());
                     node.args[node.args.Count - 1] = "\"" + content1 + "\"";
@@ -939,15 +944,23 @@ namespace DorsaZo
             }
             string content1;
             // Substitution repeats until a pass changes nothing, so a variable whose value holds
-            // another reference is fully expanded.
+            // another reference is fully expanded. It also ends after a pass that leaves only
+            // references met before, as a value that refers to itself leaves, which every further
+            // pass would put in again.
+            List<string> met = new List<string>();
             while (content.Length > 0)
             {
+                met.AddRange(Substitutable.Matches(content).Cast<Match>().Select(m => m.Value.ToLower()));
                 content1 = Substitute(content).ToString();
                 if (content.Equals(content1))
                 {
                     break;
                 }
                 content = content1;
+                if (Substitutable.Matches(content).Cast<Match>().All(m => met.Contains(m.Value.ToLower())))
+                {
+                    break;
+                }
             }
 
             if (string.IsNullOrEmpty(content))
@@ -1092,11 +1105,11 @@ namespace DorsaZo
                 // Return codes differ by cause: 1 for a missing value and 2 for a failed change.
                 return 1;
             }
-            // Relative paths resolve against the process current directory, which this command
-            // itself changes.
-            dir = Path.GetFullPath(dir);
             try
             {
+                // Relative paths resolve against the process current directory, which this
+                // command itself changes.
+                dir = Path.GetFullPath(dir);
                 Directory.SetCurrentDirectory(dir);
             }
             catch (Exception ex)
@@ -1345,14 +1358,22 @@ namespace DorsaZo
                 content = content + node.args[i].ToString();
             }
             string content1;
+            // As in EvalIf: repeated until a pass changes nothing or leaves only references met
+            // before.
+            List<string> met = new List<string>();
             while (content.Length > 0)
             {
+                met.AddRange(Substitutable.Matches(content).Cast<Match>().Select(m => m.Value.ToLower()));
                 content1 = Substitute(content).ToString();
                 if (content.Equals(content1))
                 {
                     break;
                 }
                 content = content1;
+                if (Substitutable.Matches(content).Cast<Match>().All(m => met.Contains(m.Value.ToLower())))
+                {
+                    break;
+                }
             }
             // Only text made of digits, '.', '+', '-', '*' and '/' is evaluated. For example,
             // "2+3*4" stores 14, while "(1+2)" or "abc" is stored as text.

@@ -20,8 +20,18 @@ namespace DorsaZo.Tests
         public void VariablesComeFromLetThenTheEnvironmentAndOtherwiseStayAsWritten()
         {
             Environment.SetEnvironmentVariable("DORSAZO_TEST", "from-env");
-            string result = Window.Run("@echo off\nlet Name = x\necho %name%|%NAME%|%DORSAZO_TEST%|%nosuch%|%DSItem-1%\n");
-            Assert.Equal("x|x|from-env|%nosuch%|%DSItem-1%\nExitCode=0\n", result);
+            string result = Window.Run("@echo off\nlet Name = x\necho %name%|%NAME%|%DORSAZO_TEST%|%nosuch%|%DSItem-1%|%DSItem-99999999999%\n");
+            Assert.Equal("x|x|from-env|%nosuch%|%DSItem-1%|%DSItem-99999999999%\nExitCode=0\n", result);
+        }
+
+        [Fact]
+        public void AValueThatRefersToItselfOrToOneReferringBackIsPutInOnce()
+        {
+            Environment.SetEnvironmentVariable("DORSAZO_A", "a%DORSAZO_B%");
+            Environment.SetEnvironmentVariable("DORSAZO_B", "b%DORSAZO_A%");
+            string result = Window.Run("@echo off\nlet list = %list%-one\nlet list = %list%-two\n" +
+                "if \"%list%\" contains two then echo %list%|[%DORSAZO_A%]\n");
+            Assert.Equal("%list%-one-two|[ab%DORSAZO_A%]\nExitCode=0\n", result);
         }
 
         [Fact]

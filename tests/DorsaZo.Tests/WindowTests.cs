@@ -36,6 +36,7 @@ namespace DorsaZo.Tests
         [Theory]
         [InlineData("No", "", "")]
         [InlineData("Cancel", "echo typed", " - *(new)")]
+        [InlineData("Yes", "echo typed", " - *(new)")]
         public void NewEmptiesTheEditorUnlessTheUserCancelsSavingAChangedScript(string answer, string left, string title)
         {
             Window.With(form =>
@@ -43,6 +44,8 @@ namespace DorsaZo.Tests
                 form.Show();
                 Editor(form).Text = "echo typed";
                 Window.Answer("Unsaved Changes", answer);
+                // Yes asks for a file, as the script has none; the user cancels that too.
+                if (answer == "Yes") Window.Answer("Save Script", "Cancel");
                 Window.Menu(form, "MenuFileNew");
                 Assert.Equal(left, Editor(form).Text);
                 Assert.Equal(Title() + title, form.Text);
@@ -228,6 +231,23 @@ namespace DorsaZo.Tests
             });
             Assert.True(logging);
             Assert.Contains(" saved" + Environment.NewLine, File.ReadAllText(log, Encoding.Unicode));
+        }
+
+        [Fact]
+        public void PreferencesStoredAsNumbersAreReadAtTheStart()
+        {
+            string result = null;
+            Window.OnStaThread(() =>
+            {
+                Window.Set(Registry.CurrentUser, @"Software\RalraVio\DorsaZo", "ClearResultBeforeRunning", 1);
+                Window.Set(Registry.CurrentUser, @"Software\RalraVio\DorsaZo", "LogDiagnostic", 0);
+                using (var form = new MainForm())
+                {
+                    Window.Run(form, "echo a\n");
+                    result = Window.Run(form, "echo b\n");
+                }
+            });
+            Assert.Equal("echo b\nb\nExitCode=0\n", result);
         }
 
         [Fact]
