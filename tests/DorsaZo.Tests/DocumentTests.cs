@@ -148,11 +148,11 @@ namespace DorsaZo.Tests
         public void MkdirAndPutSendDatesInTheServersFormatWhateverTheRegionalSetting()
         {
             Obj top = Folder("Dated");
-            string dir = LocalFiles("d.txt"), result = null;
+            string dir = LocalFiles("d.txt");
             Window.With(form =>
             {
                 Thread.CurrentThread.CurrentCulture = new CultureInfo("fi-FI");
-                result = Window.Run(form, $"@echo off\n{fixture.Login}lcd {dir}\ncd {top.Handle}\nmkdir -q Due \"expiration_date=2024-03-07 10:00:00\"\n" +
+                Window.Run(form, $"@echo off\n{fixture.Login}lcd {dir}\ncd {top.Handle}\nmkdir -q Due \"expiration_date=2024-03-07 10:00:00\"\n" +
                     "put -q d.txt \"expiration_date=2024-03-07 10:00:00\"\n");
             });
             string expected = new DateTime(2024, 3, 7, 10, 0, 0).ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
