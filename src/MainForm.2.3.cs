@@ -181,5 +181,21 @@ namespace DorsaZo
 			}
 			return retString;
 		}
+
+		/// <summary>
+		/// The %name% references in a string that Substitute can put a value in for, those of a
+		/// defined or environment variable, found as Substitute scans: the closing percent sign
+		/// of one reference may open the next.
+		/// </summary>
+		private List<string> SubstitutableReferences( string inString )
+		{
+			var references = new List<string>();
+			for ( Match match = Substitutable.Match( inString ) ; match.Success ; match = Substitutable.Match( inString , match.Index + match.Length - 1 ) ) {
+				string matchedKey = match.Groups[ 1 ].Value;
+				if ( IsDefined( matchedKey.ToLower() ) || System.Environment.GetEnvironmentVariable( matchedKey ) != null )
+					references.Add( match.Value.ToLower() );
+			}
+			return references;
+		}
 	}
 }

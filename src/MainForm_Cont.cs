@@ -944,20 +944,20 @@ namespace DorsaZo
             }
             string content1;
             // Substitution repeats until a pass changes nothing, so a variable whose value holds
-            // another reference is fully expanded. It also ends after a pass that leaves only
-            // references met before, as a value that refers to itself leaves, which every further
-            // pass would put in again.
+            // another reference is fully expanded. It also ends after a pass that leaves no
+            // reference to a variable other than those met before, as a value that refers to itself
+            // leaves, which every further pass would put in again.
             List<string> met = new List<string>();
             while (content.Length > 0)
             {
-                met.AddRange(Substitutable.Matches(content).Cast<Match>().Select(m => m.Value.ToLower()));
+                met.AddRange(SubstitutableReferences(content));
                 content1 = Substitute(content).ToString();
                 if (content.Equals(content1))
                 {
                     break;
                 }
                 content = content1;
-                if (Substitutable.Matches(content).Cast<Match>().All(m => met.Contains(m.Value.ToLower())))
+                if (SubstitutableReferences(content).All(met.Contains))
                 {
                     break;
                 }
@@ -1358,19 +1358,19 @@ namespace DorsaZo
                 content = content + node.args[i].ToString();
             }
             string content1;
-            // As in EvalIf: repeated until a pass changes nothing or leaves only references met
-            // before.
+            // As in EvalIf: repeated until a pass changes nothing or leaves no reference to a
+            // variable other than those met before.
             List<string> met = new List<string>();
             while (content.Length > 0)
             {
-                met.AddRange(Substitutable.Matches(content).Cast<Match>().Select(m => m.Value.ToLower()));
+                met.AddRange(SubstitutableReferences(content));
                 content1 = Substitute(content).ToString();
                 if (content.Equals(content1))
                 {
                     break;
                 }
                 content = content1;
-                if (Substitutable.Matches(content).Cast<Match>().All(m => met.Contains(m.Value.ToLower())))
+                if (SubstitutableReferences(content).All(met.Contains))
                 {
                     break;
                 }

@@ -30,8 +30,9 @@ namespace DorsaZo.Tests
             Environment.SetEnvironmentVariable("DORSAZO_A", "a%DORSAZO_B%");
             Environment.SetEnvironmentVariable("DORSAZO_B", "b%DORSAZO_A%");
             string result = Window.Run("@echo off\nlet list = %list%-one\nlet list = %list%-two\n" +
-                "if \"%list%\" contains two then echo %list%|[%DORSAZO_A%]\n");
-            Assert.Equal("%list%-one-two|[ab%DORSAZO_A%]\nExitCode=0\n", result);
+                "if \"%list%\" contains two then echo %list%|[%DORSAZO_A%]\n" +
+                "let a = one%a%\nlet s = \"100%%a%\"\nif \"100%%a%\" contains one then echo %s%\n");
+            Assert.Equal("%list%-one-two|[ab%DORSAZO_A%]\n100%one%a%\nExitCode=0\n", result);
         }
 
         [Fact]
