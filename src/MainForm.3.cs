@@ -744,8 +744,10 @@ namespace DorsaZo {
 						string displayname = CleanFilename(child.SelectSingleNode("displayname").InnerText);
 						string attachment = Path.Combine(mailtmp, displayname);
 						if (String.IsNullOrEmpty(DocuXML.DoGet(attachmentHandle, attachment, false, out errorMessage))) {
-							// The temporary attachment files and their folder go as they do after a save.
-							email.Dispose();
+							// The temporary attachment files and their folder go as they do after a save. Dispose
+							// closes the attachments added; with none, MsgKit's Dispose throws.
+							if (temporaryAttachmentPaths.Count > 0)
+								email.Dispose();
 							System.IO.File.Delete(attachment);
 							temporaryAttachmentPaths.ForEach(System.IO.File.Delete);
 							System.IO.Directory.Delete(mailtmp, false);

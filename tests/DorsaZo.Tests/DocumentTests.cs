@@ -310,19 +310,25 @@ namespace DorsaZo.Tests
         }
 
         [Fact]
-        public void GetOfAMailMessageWritesItAsAMsgFile()
+        public void GetOfAMailMessageWritesItAsAMsgFileOrReportsAnAttachmentThatFails()
         {
             var mail = Store.New("MailMessage", Store.Admin);
             mail.Title = "Budget";
             foreach (var p in new[] { ("from", "ann@example.com"), ("to", "bob@example.com"), ("subject", "Budget"), ("body", "Hello Bob") }) mail.P[p.Item1] = p.Item2;
             Store.Link(mail, Folder("Mail"));
             Store.AddVersion(mail, Encoding.UTF8.GetBytes("Subject: Budget\r\n\r\nHello Bob\r\n"), "note.eml", "message/rfc822", null, Store.Admin);
+            var broken = Store.New("MailMessage", Store.Admin);
+            broken.Title = "Broken";
+            var attachment = Store.New("File", Store.Admin);
+            attachment.Title = "never-uploaded.txt";
+            Store.Link(attachment, broken);
             string dir = Window.Folder();
-            string result = Run($"get {mail.Handle} {dir}\n");
-            Assert.Equal("Downloading item: Budget.msg\nExitCode=0\n", result);
+            string result = Run($"get {mail.Handle} {dir}\nget {broken.Handle} {dir}\n");
+            Assert.Equal($"Downloading item: Budget.msg\nDownloading item: Broken.msg\n4: get {broken.Handle} {dir}\nHTTP BadRequest: Bad Request\n", result);
             byte[] msg = File.ReadAllBytes(Path.Combine(dir, "Budget.msg"));
             Assert.Equal(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 }, msg.Take(4));
             Assert.Contains("bob@example.com", Encoding.Unicode.GetString(msg));
+            Assert.Equal(new[] { Path.Combine(dir, "Budget.msg") }, Directory.GetFileSystemEntries(dir));
         }
 
         [Fact]
