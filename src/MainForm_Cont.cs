@@ -947,20 +947,21 @@ namespace DorsaZo
             // another reference is fully expanded. It also ends after a pass that leaves no
             // reference to a variable other than those met before, as a value that refers to itself
             // leaves, which every further pass would put in again.
-            List<string> met = new List<string>();
+            List<string> met = SubstitutableReferences(content);
             while (content.Length > 0)
             {
-                met.AddRange(SubstitutableReferences(content));
                 content1 = Substitute(content).ToString();
                 if (content.Equals(content1))
                 {
                     break;
                 }
                 content = content1;
-                if (SubstitutableReferences(content).All(met.Contains))
+                List<string> references = SubstitutableReferences(content);
+                if (references.All(met.Contains))
                 {
                     break;
                 }
+                met.AddRange(references);
             }
 
             if (string.IsNullOrEmpty(content))
@@ -1360,20 +1361,21 @@ namespace DorsaZo
             string content1;
             // As in EvalIf: repeated until a pass changes nothing or leaves no reference to a
             // variable other than those met before.
-            List<string> met = new List<string>();
+            List<string> met = SubstitutableReferences(content);
             while (content.Length > 0)
             {
-                met.AddRange(SubstitutableReferences(content));
                 content1 = Substitute(content).ToString();
                 if (content.Equals(content1))
                 {
                     break;
                 }
                 content = content1;
-                if (SubstitutableReferences(content).All(met.Contains))
+                List<string> references = SubstitutableReferences(content);
+                if (references.All(met.Contains))
                 {
                     break;
                 }
+                met.AddRange(references);
             }
             // Only text made of digits, '.', '+', '-', '*' and '/' is evaluated. For example,
             // "2+3*4" stores 14, while "(1+2)" or "abc" is stored as text.
