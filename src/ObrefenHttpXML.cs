@@ -756,11 +756,11 @@ namespace DorsaZo
         private void AddEntries(ref HashSet<PropComparison> props, in string searchKey, in TokenType inOper, in string[] valueBlob)
         {
             // An outString.Split(',')-type blob
-            PropComparison collection = FindComparison(ref props, in searchKey, in inOper);
+            PropComparison comparison = FindComparison(ref props, in searchKey, in inOper);
             HashSet<string> workingSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            if ( null != collection )
+            if ( null != comparison )
             {
-                foreach (string existingEntry in collection.propValues )
+                foreach (string existingEntry in comparison.propValues )
                     workingSet.Add( existingEntry );
             }
             foreach (string blob in valueBlob)
@@ -773,12 +773,12 @@ namespace DorsaZo
             string[] updatedValues = new string[workingSet.Count];
             workingSet.CopyTo(updatedValues);
 
-            if (null != collection)
-                collection.propValues = updatedValues;
+            if (null != comparison)
+                comparison.propValues = updatedValues;
             else
-                collection = new PropComparison { propName = searchKey, oper = inOper, propValues = updatedValues };
+                comparison = new PropComparison { propName = searchKey, oper = inOper, propValues = updatedValues };
 
-            props.Add(collection);
+            props.Add(comparison);
         }
 
         // Find and detach an existing comparison on the same property and operator
