@@ -930,8 +930,7 @@ namespace DorsaZo
 
         public XmlDocument DoPut(string filePath, Dictionary<string, string> props, string parentHandle, out string errorMessage)
         {
-            XmlDocument responseDoc = DoPut(filePath, props, parentHandle, null, out errorMessage);
-            return responseDoc;
+            return DoPut(filePath, props, parentHandle, null, out errorMessage);
         }
 
         public XmlDocument DoPut(string filePath, Dictionary<string, string> props, string parentHandle, string objectClass, out string errorMessage)   
@@ -1835,8 +1834,7 @@ namespace DorsaZo
         public string DoMkdir(string parentHandle,
             Dictionary<string, string> props, out string errorMessage)
         {
-            string restHandle = DoMkdir(parentHandle, props, null, out errorMessage);
-            return restHandle;
+            return DoMkdir(parentHandle, props, null, out errorMessage);
         }
 
         public string DoMkdir(string parentHandle,
