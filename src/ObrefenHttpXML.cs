@@ -1081,9 +1081,9 @@ namespace DorsaZo
                         + ": " + httpWebResponse.StatusDescription;
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                errorMessage = ex2.ToString();
+                errorMessage = ex.ToString();
             }
             finally
             {
