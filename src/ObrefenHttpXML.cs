@@ -1099,7 +1099,7 @@ namespace DorsaZo
 
         public string DoGet(string fileHandle, string filePath, bool locked, out string errorMessage)
         {
-            string docuShareFileName = null;
+            string resultHandle = null;
             errorMessage = null;
 
             if (String.IsNullOrEmpty(AuthToken))
@@ -1175,7 +1175,7 @@ namespace DorsaZo
                         errorMessage = e.ToString();
                         return null;
                     }
-                    docuShareFileName = fileHandle;
+                    resultHandle = fileHandle;
                 }
                 else
                 {
@@ -1195,7 +1195,7 @@ namespace DorsaZo
                 if (httpWebResponse != null) httpWebResponse.Close();
             }
 
-            return docuShareFileName;
+            return resultHandle;
         }
 
 
@@ -1951,7 +1951,7 @@ namespace DorsaZo
 
         public string DoDelete(string handle, string parentHandle, out string errorMessage)
         {
-            string docuShareFileName = null;
+            string resultHandle = null;
             errorMessage = null;
 
             if (String.IsNullOrEmpty(AuthToken))
@@ -2016,7 +2016,7 @@ namespace DorsaZo
                     LastDateHeader = httpWebResponse.GetResponseHeader("Date");
                     errorMessage = null;
 
-                    docuShareFileName = handle; // good
+                    resultHandle = handle; // good
                 }
                 else
                 {
@@ -2035,7 +2035,7 @@ namespace DorsaZo
                 if (httpWebResponse != null) httpWebResponse.Close();
             }
 
-            return docuShareFileName;   // null: error (and check message)
+            return resultHandle;   // null: error (and check message)
 
 
         }
@@ -2045,7 +2045,7 @@ namespace DorsaZo
 
         public string DoCopy(string handle, string destinationHandle, out string errorMessage)
         {
-            string docuShareFileName = null;
+            string resultHandle = null;
             errorMessage = null;
 
             if (String.IsNullOrEmpty(AuthToken))
@@ -2102,7 +2102,7 @@ namespace DorsaZo
                     LastDateHeader = httpWebResponse.GetResponseHeader("Date");
                     errorMessage = null;
 
-                    docuShareFileName = handle; // good
+                    resultHandle = handle; // good
                 }
                 else
                 {
@@ -2121,14 +2121,14 @@ namespace DorsaZo
                 if (httpWebResponse != null) httpWebResponse.Close();
             }
 
-            return docuShareFileName;   // null: error (and check message)
+            return resultHandle;   // null: error (and check message)
 
 
         }
 
         public string DoMove(string handle, string newParentHandle, out string errorMessage)
         {
-            string docuShareFileName = null;
+            string resultHandle = null;
             errorMessage = null;
 
             if (String.IsNullOrEmpty(AuthToken))
@@ -2187,7 +2187,7 @@ namespace DorsaZo
                     LastDateHeader = httpWebResponse.GetResponseHeader("Date");
                     errorMessage = null;
 
-                    docuShareFileName = handle; // good
+                    resultHandle = handle; // good
                 }
                 else
                 {
@@ -2206,7 +2206,7 @@ namespace DorsaZo
                 if (httpWebResponse != null) httpWebResponse.Close();
             }
 
-            return docuShareFileName;   // null: error (and check message)
+            return resultHandle;   // null: error (and check message)
 
 
         }
