@@ -1604,7 +1604,7 @@ namespace DorsaZo
 
             // REST reply
             HttpWebResponse httpWebResponse = null;
-            int doomsdayCounter = 0;
+            int attempts = 0;
             try
             {
                 do
@@ -1675,7 +1675,7 @@ namespace DorsaZo
                         else errorMessage = "HTTP response is null";
                     }
                 }
-                while (errorMessage == "HTTP response is null" && ++doomsdayCounter < 3);
+                while (errorMessage == "HTTP response is null" && ++attempts < 3);
             }
             catch (Exception ex)
             {
