@@ -1840,7 +1840,7 @@ namespace DorsaZo
         public string DoMkdir(string parentHandle,
             Dictionary<string, string> props, string objectClass, out string errorMessage)
         {
-            string DocuShareHandle = null;
+            string docuShareHandle = null;
             errorMessage = null;
 
             if (String.IsNullOrEmpty(AuthToken))
@@ -1925,7 +1925,7 @@ namespace DorsaZo
                     LastDateHeader = httpWebResponse.GetResponseHeader("Date");
                     errorMessage = null;
 
-                    DocuShareHandle = httpWebResponse.GetResponseHeader("DocuShare-handle");
+                    docuShareHandle = httpWebResponse.GetResponseHeader("DocuShare-handle");
                 }
                 else
                 {
@@ -1944,7 +1944,7 @@ namespace DorsaZo
                 if (requestWriter != null) requestWriter.Close();
             }
 
-            return DocuShareHandle;
+            return docuShareHandle;
         }
 
         // ******* Deleting objects ************
