@@ -53,24 +53,24 @@ namespace DorsaZo
 			// Orders by title ignoring case, with a null title first. Ties go to the handle prefix
 			// ignoring case, then to the number after "-", so "doc-9" sorts before "doc-10".
 			// Handles must have that shape or parsing throws.
-			int temp = String.Compare(this.Title, other.Title , true);
-			if (temp != 0)
-				return temp;
+			int result = String.Compare(this.Title, other.Title , true);
+			if (result != 0)
+				return result;
 
 			string[] hParts1 = this.Handle.Split(new char[] {  '-' });
 			string[] hParts2 = other.Handle.Split(new char[] {  '-' });
 
-			temp = String.Compare(hParts1[0], hParts2[0] , true);
+			result = String.Compare(hParts1[0], hParts2[0] , true);
 
-			if (temp != 0)
-				return temp;
+			if (result != 0)
+				return result;
 
-			int hInt1 = int.Parse(hParts1[1]);
-			int hInt2 = int.Parse(hParts2[1]);
+			int number1 = int.Parse(hParts1[1]);
+			int number2 = int.Parse(hParts2[1]);
 
-			if (hInt1 < hInt2)
+			if (number1 < number2)
 				return -1;
-			else if (hInt1 > hInt2)
+			else if (number1 > number2)
 				return 1;
 			else
 				return 0;
