@@ -604,7 +604,7 @@ namespace DorsaZo
 
             HashSet<String> props = new HashSet<String>(StringComparer.OrdinalIgnoreCase) { "handle", "displayname", "versions", "document_tree" };
 
-            XmlDocument results = (XmlDocument)DocuXML.DoPropFind(docHandle, props, "1", out errorMessage);
+            XmlDocument results = DocuXML.DoPropFind(docHandle, props, "1", out errorMessage);
 
             if (results != null)
             {
@@ -774,7 +774,7 @@ namespace DorsaZo
 
             HashSet<String> props = new HashSet<String>(StringComparer.OrdinalIgnoreCase) { "handle", "displayname", "mail_message_tree" };
 
-            XmlDocument results = (XmlDocument)DocuXML.DoPropFind(docHandle, props, "1", out errorMessage);
+            XmlDocument results = DocuXML.DoPropFind(docHandle, props, "1", out errorMessage);
 
             if (results != null)
             {
@@ -871,7 +871,7 @@ namespace DorsaZo
                     // Help opens the manual section and returns null with a message, which stops
                     // parsing of the script.
                     DorsaZo.OpenManualSection(in node.name);
-                    errorMessage = string.Concat("Parsing stopped by 'help' request");
+                    errorMessage = "Parsing stopped by 'help' request";
                     return null;
                 }
                 else
@@ -1000,7 +1000,7 @@ namespace DorsaZo
                     string.Equals(nextWord, "-?"))
                 {
                     DorsaZo.OpenManualSection(in node.name);
-                    errorMessage = string.Concat("Parsing stopped by 'help' request");
+                    errorMessage = "Parsing stopped by 'help' request";
                     return null;
                 }
                 else
@@ -1094,7 +1094,7 @@ namespace DorsaZo
                            string.Equals(nextWord, "-?"))
                 {
                     DorsaZo.OpenManualSection(in node.name);
-                    errorMessage = string.Concat("Parsing stopped by 'help' request");
+                    errorMessage = "Parsing stopped by 'help' request";
                     return null;
                 }
                 else
@@ -1181,7 +1181,7 @@ namespace DorsaZo
                     string.Equals(nextWord, "-?"))
                 {
                     DorsaZo.OpenManualSection(in node.name);
-                    errorMessage = string.Concat("Parsing stopped by 'help' request");
+                    errorMessage = "Parsing stopped by 'help' request";
                     return null;
                 }
                 else
@@ -1299,7 +1299,7 @@ namespace DorsaZo
                     string.Equals(nextWord, "-?"))
                 {
                     DorsaZo.OpenManualSection(in node.name);
-                    errorMessage = string.Concat("Parsing stopped by 'help' request");
+                    errorMessage = "Parsing stopped by 'help' request";
                     return null;
                 }
                 else
@@ -1438,7 +1438,7 @@ namespace DorsaZo
                     string.Equals(nextWord, "-?"))
                 {
                     DorsaZo.OpenManualSection(in node.name);
-                    errorMessage = string.Concat("Parsing stopped by 'help' request");
+                    errorMessage = "Parsing stopped by 'help' request";
                     return null;
                 }
                 else
