@@ -393,13 +393,13 @@ namespace DorsaZo
 
             // node.lineNumber counts from 1, while GetFirstCharIndexFromLine counts from 0. A line
             // number outside the script makes it return -1, and Substring then throws.
-            int i = TextScript.GetFirstCharIndexFromLine(node.lineNumber - 1);
-            int i2 = TextScript.Text.IndexOf(Environment.NewLine, i);
+            int lineStart = TextScript.GetFirstCharIndexFromLine(node.lineNumber - 1);
+            int lineEnd = TextScript.Text.IndexOf(Environment.NewLine, lineStart);
             // When no line break follows, this is the last line, so the echo runs to the end of
             // the text.
-            if (i2 < 0)
-                i2 = TextScript.Text.Length;
-            WriteLine(TextScript.Text.Substring(i, i2 - i));
+            if (lineEnd < 0)
+                lineEnd = TextScript.Text.Length;
+            WriteLine(TextScript.Text.Substring(lineStart, lineEnd - lineStart));
 
             // Lets the echoed line paint and lets pending UI events run before the command
             // executes. Any change those events make to isRunning is seen by the Eval methods,
