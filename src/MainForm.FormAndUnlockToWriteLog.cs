@@ -713,8 +713,7 @@ namespace DorsaZo
                                         Write(" (ContElem-");
                                         // Post-increment: prints the current number, then
                                         // advances, matching the file branch.
-                                        int j = i++;
-                                        Write(j.ToString());
+                                        Write((i++).ToString());
                                         WriteLine(")");
                                     }
                                 }
