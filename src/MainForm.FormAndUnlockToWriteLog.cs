@@ -781,13 +781,13 @@ namespace DorsaZo
                 {
                     XmlNode result = results.SelectSingleNode("descendant::response[propstat/status='HTTP/1.1 200 OK']").SelectSingleNode("./propstat");
                     XmlNodeList attachments = result.SelectNodes("./prop/mail_message_tree/attachment-document");
-                    foreach (XmlNode version_listItem in attachments)
+                    foreach (XmlNode attachment in attachments)
                     {
                             // Inner Text of the Attachment Handle (handle="1234-0-0:r-DOCUMENT-0:ver-1234-5")
-                        String attachmentHandle = version_listItem.SelectSingleNode("./handle/dsref").Attributes["handle"].InnerText;
+                        String attachmentHandle = attachment.SelectSingleNode("./handle/dsref").Attributes["handle"].InnerText;
 
                             // Inner Text of the Attachment title
-                        String attachmentTitle = version_listItem.SelectSingleNode("./handle/dsref/displayname").InnerText;
+                        String attachmentTitle = attachment.SelectSingleNode("./handle/dsref/displayname").InnerText;
 
                         string attachmentType;
                         // String overload of CorrectHandle: it normalizes the handle in place and
