@@ -286,16 +286,16 @@ namespace DorsaZo
     /// </summary>
     void CleanupPropertiesFiles()
     {
-      var empyrusers = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(
+      var companyFolder = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(
         Environment.SpecialFolder.LocalApplicationData), @"RalraVio,_Inc"));
-      if (!empyrusers.Exists) return;
+      if (!companyFolder.Exists) return;
       // Each matching folder is deleted with its contents; the parent goes only when empty, since
       // a non-recursive Delete throws otherwise.
-      foreach (var exelevel in empyrusers.GetDirectories(@"DorsaZo.exe*"))
-        exelevel.Delete(true);
+      foreach (var exeFolder in companyFolder.GetDirectories(@"DorsaZo.exe*"))
+        exeFolder.Delete(true);
       // After that, if the here are no folders or files in the main folder, remove it as well.
-      if (empyrusers.GetDirectories().Length == 0 && empyrusers.GetFiles().Length == 0)
-        empyrusers.Delete(false);
+      if (companyFolder.GetDirectories().Length == 0 && companyFolder.GetFiles().Length == 0)
+        companyFolder.Delete(false);
     }
 
     void OpenDiagLogToolStripMenuItem_Click(object sender, EventArgs e)
