@@ -184,8 +184,7 @@ namespace DorsaZo
           lineNumber = 1;
         }
         isRunning = true;
-        int linenum;
-        int result = RunScript(code, lineNumber, out linenum);
+        int result = RunScript(code, lineNumber, out _);
         isRunning = false;
         // A failed run's result becomes the process exit code; a run that succeeded keeps the
         // code its exit command set, or 0.
