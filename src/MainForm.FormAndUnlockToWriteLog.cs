@@ -393,13 +393,13 @@ namespace DorsaZo
 
             // node.lineNumber counts from 1, while GetFirstCharIndexFromLine counts from 0. A line
             // number outside the script makes it return -1, and Substring then throws.
-            int i = TextScript.GetFirstCharIndexFromLine(node.lineNumber - 1);
-            int i2 = TextScript.Text.IndexOf(Environment.NewLine, i);
+            int lineStart = TextScript.GetFirstCharIndexFromLine(node.lineNumber - 1);
+            int lineEnd = TextScript.Text.IndexOf(Environment.NewLine, lineStart);
             // When no line break follows, this is the last line, so the echo runs to the end of
             // the text.
-            if (i2 < 0)
-                i2 = TextScript.Text.Length;
-            WriteLine(TextScript.Text.Substring(i, i2 - i));
+            if (lineEnd < 0)
+                lineEnd = TextScript.Text.Length;
+            WriteLine(TextScript.Text.Substring(lineStart, lineEnd - lineStart));
 
             // Lets the echoed line paint and lets pending UI events run before the command
             // executes. Any change those events make to isRunning is seen by the Eval methods,
@@ -604,7 +604,7 @@ namespace DorsaZo
 
             HashSet<String> props = new HashSet<String>(StringComparer.OrdinalIgnoreCase) { "handle", "displayname", "versions", "document_tree" };
 
-            XmlDocument results = (XmlDocument)DocuXML.DoPropFind(docHandle, props, "1", out errorMessage);
+            XmlDocument results = DocuXML.DoPropFind(docHandle, props, "1", out errorMessage);
 
             if (results != null)
             {
@@ -713,8 +713,7 @@ namespace DorsaZo
                                         Write(" (ContElem-");
                                         // Post-increment: prints the current number, then
                                         // advances, matching the file branch.
-                                        int j = i++;
-                                        Write(j.ToString());
+                                        Write((i++).ToString());
                                         WriteLine(")");
                                     }
                                 }
@@ -774,7 +773,7 @@ namespace DorsaZo
 
             HashSet<String> props = new HashSet<String>(StringComparer.OrdinalIgnoreCase) { "handle", "displayname", "mail_message_tree" };
 
-            XmlDocument results = (XmlDocument)DocuXML.DoPropFind(docHandle, props, "1", out errorMessage);
+            XmlDocument results = DocuXML.DoPropFind(docHandle, props, "1", out errorMessage);
 
             if (results != null)
             {
@@ -782,13 +781,13 @@ namespace DorsaZo
                 {
                     XmlNode result = results.SelectSingleNode("descendant::response[propstat/status='HTTP/1.1 200 OK']").SelectSingleNode("./propstat");
                     XmlNodeList attachments = result.SelectNodes("./prop/mail_message_tree/attachment-document");
-                    foreach (XmlNode version_listItem in attachments)
+                    foreach (XmlNode attachment in attachments)
                     {
                             // Inner Text of the Attachment Handle (handle="1234-0-0:r-DOCUMENT-0:ver-1234-5")
-                        String attachmentHandle = version_listItem.SelectSingleNode("./handle/dsref").Attributes["handle"].InnerText;
+                        String attachmentHandle = attachment.SelectSingleNode("./handle/dsref").Attributes["handle"].InnerText;
 
                             // Inner Text of the Attachment title
-                        String attachmentTitle = version_listItem.SelectSingleNode("./handle/dsref/displayname").InnerText;
+                        String attachmentTitle = attachment.SelectSingleNode("./handle/dsref/displayname").InnerText;
 
                         string attachmentType;
                         // String overload of CorrectHandle: it normalizes the handle in place and
@@ -871,7 +870,7 @@ namespace DorsaZo
                     // Help opens the manual section and returns null with a message, which stops
                     // parsing of the script.
                     DorsaZo.OpenManualSection(in node.name);
-                    errorMessage = string.Concat("Parsing stopped by 'help' request");
+                    errorMessage = "Parsing stopped by 'help' request";
                     return null;
                 }
                 else
@@ -1000,7 +999,7 @@ namespace DorsaZo
                     string.Equals(nextWord, "-?"))
                 {
                     DorsaZo.OpenManualSection(in node.name);
-                    errorMessage = string.Concat("Parsing stopped by 'help' request");
+                    errorMessage = "Parsing stopped by 'help' request";
                     return null;
                 }
                 else
@@ -1094,7 +1093,7 @@ namespace DorsaZo
                            string.Equals(nextWord, "-?"))
                 {
                     DorsaZo.OpenManualSection(in node.name);
-                    errorMessage = string.Concat("Parsing stopped by 'help' request");
+                    errorMessage = "Parsing stopped by 'help' request";
                     return null;
                 }
                 else
@@ -1181,7 +1180,7 @@ namespace DorsaZo
                     string.Equals(nextWord, "-?"))
                 {
                     DorsaZo.OpenManualSection(in node.name);
-                    errorMessage = string.Concat("Parsing stopped by 'help' request");
+                    errorMessage = "Parsing stopped by 'help' request";
                     return null;
                 }
                 else
@@ -1299,7 +1298,7 @@ namespace DorsaZo
                     string.Equals(nextWord, "-?"))
                 {
                     DorsaZo.OpenManualSection(in node.name);
-                    errorMessage = string.Concat("Parsing stopped by 'help' request");
+                    errorMessage = "Parsing stopped by 'help' request";
                     return null;
                 }
                 else
@@ -1438,7 +1437,7 @@ namespace DorsaZo
                     string.Equals(nextWord, "-?"))
                 {
                     DorsaZo.OpenManualSection(in node.name);
-                    errorMessage = string.Concat("Parsing stopped by 'help' request");
+                    errorMessage = "Parsing stopped by 'help' request";
                     return null;
                 }
                 else
