@@ -198,7 +198,7 @@ namespace DorsaZo
             // No match counts as an error; the message quotes the argument before substitution.
             if (fileMatches.Length < 1)
             {
-                errorMessage = node.name + ": No matches for: " + (string)node.args[0];
+                errorMessage = node.name + ": No matches for: " + node.args[0];
                 SetRegistryForError(node.name);
                 return -1;
             }
@@ -651,7 +651,7 @@ namespace DorsaZo
                 return -1;
             }
 
-            string handle = Substitute((string)node.args[0]).ToString();
+            string handle = Substitute(node.args[0]).ToString();
             errorMessage = CorrectHandle(ref handle, out string handleClass, out int handleIndex);
             if (errorMessage != null)
             {
@@ -803,7 +803,7 @@ namespace DorsaZo
             }
 
             // First arg is handle of target object
-            string handle = Substitute((string)node.args[0]).ToString();
+            string handle = Substitute(node.args[0]).ToString();
             // A non-null result from CorrectHandle is an error message.
             errorMessage = CorrectHandle(ref handle, out int theHandle);
             if (errorMessage != null)
@@ -813,7 +813,7 @@ namespace DorsaZo
                 return -1;
             }
 
-            string title = Substitute((string)node.args[1]).ToString();
+            string title = Substitute(node.args[1]).ToString();
             Dictionary<string, string> props = new Dictionary<string, string>
             {
                 { "displayname", title }
