@@ -164,8 +164,8 @@ namespace DorsaZo
                 filespec = split[split.Length - 1];
 
                 // Path:
-                string[] fileStrs2 = split.Take(split.Length - 1).ToArray();
-                currentPath = string.Join("\\", fileStrs2);
+                string[] folderParts = split.Take(split.Length - 1).ToArray();
+                currentPath = string.Join("\\", folderParts);
             }
             else
             {
@@ -242,12 +242,12 @@ namespace DorsaZo
             for (int i = 0; i < fileMatches.Length; i++)
             {
                 string uploadpath = fileMatches[i];
-                string uploader = Path.GetFileName(uploadpath);
+                string uploadTitle = Path.GetFileName(uploadpath);
                 // A title property gives every matched file the same title, so with a wildcard all
                 // files are compared against one name.
                 if (properties.ContainsKey("title"))
                 {
-                    uploader = properties["title"]; // use title
+                    uploadTitle = properties["title"]; // use title
                 }
 
                 // Cleared for each file so the check after the try block reacts only to a failure
@@ -277,7 +277,7 @@ namespace DorsaZo
                                 var dlg = new ConfirmationDialog
                                 {
                                     Alert = dsObj.Handle.Split('-')[0] + ":",
-                                    Detail = uploader,
+                                    Detail = uploadTitle,
                                     ObjectHandle = dsObj.Handle,
                                     ConfirmLabel = "Upload"
                                 };
@@ -313,14 +313,14 @@ namespace DorsaZo
                             }
 
                             // Title clash detected, and prompt for clash is enabled:
-                            if (uploader.Equals(dsObj.Title, StringComparison.OrdinalIgnoreCase))
+                            if (uploadTitle.Equals(dsObj.Title, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (ParamUploadClashPrompt != 0)
                                 {
                                     var dlg = new ConfirmationDialog
                                     {
                                         Alert = dsObj.Handle.Split('-')[0] + " already exists:",
-                                        Detail = uploader,
+                                        Detail = uploadTitle,
                                         ObjectHandle = dsObj.Handle,
                                         ConfirmLabel = "Upload",
                                         Elaboration = ParamUploadAsNewDoc == 0
