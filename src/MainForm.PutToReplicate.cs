@@ -805,7 +805,7 @@ namespace DorsaZo
             // First arg is handle of target object
             string handle = Substitute(node.args[0]).ToString();
             // A non-null result from CorrectHandle is an error message.
-            errorMessage = CorrectHandle(ref handle, out int theHandle);
+            errorMessage = CorrectHandle(ref handle, out int handleIndex);
             if (errorMessage != null)
             {
                 errorMessage = node.name + ": " + errorMessage;
@@ -848,7 +848,7 @@ namespace DorsaZo
                 }
             }
 
-            SetVariable("DSHandle", theHandle);
+            SetVariable("DSHandle", handleIndex);
             SetVariable("DSObject", handle);
             SetRegistryClear(node.name);
             errorMessage = null;
