@@ -1385,15 +1385,15 @@ namespace DorsaZo
                     hdrs.Add("isPlaceholder", "1");
 
                     // First version creates the destination document, with an empty file as native content:
-                    var dummy = Path.Combine(tmpFilePath, "placeholder.txt");
+                    var placeholderFile = Path.Combine(tmpFilePath, "placeholder.txt");
                     // must have a native file, else DS will error;
-                    var file = File.CreateText(dummy);
+                    var file = File.CreateText(placeholderFile);
                     file.Close();
                     try
                     {
                         // A class of "file", in any case, sends no class. Any other class is
                         // passed as spelled in the source handle prefix.
-                        var docu = destServer.DoPut(dummy, hdrs, destParentHandle, loClass != "file" ? sourceClass : null, out errorMessage);
+                        var docu = destServer.DoPut(placeholderFile, hdrs, destParentHandle, loClass != "file" ? sourceClass : null, out errorMessage);
                         if (docu == null)
                         {
                             // Report failure; subsequent versions need a taget imto which to POST new revisions
@@ -1422,7 +1422,7 @@ namespace DorsaZo
                         errorMessage = e.Message;
                         return -1;
                     }
-                    File.Delete(dummy);
+                    File.Delete(placeholderFile);
                 }
 
                 // Current or older version:
