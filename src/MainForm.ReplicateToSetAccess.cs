@@ -883,7 +883,7 @@ private int EvalSetAccess(CommandNode node, out string errorMessage)
 		return -1;
 		}
 
-	string targetHandle = Substitute(((String)node.args[0])).ToString();
+	string targetHandle = Substitute(node.args[0]).ToString();
 	int targetId;
 	// CorrectHandle canonicalises targetHandle in place and gives the numeric id later stored in
 	// DSHandle.
