@@ -65,15 +65,15 @@ private int ReplicateCollection(CommandNode node, string sourceCollHandle, strin
 		return -1;
 		}
 
-	List<DSObj> foo = DocuXML.ParsePropfind(results, out errorMessage);
-	if (foo == null || foo.Count < 1)
+	List<DSObj> objList = DocuXML.ParsePropfind(results, out errorMessage);
+	if (objList == null || objList.Count < 1)
 		{
 		errorMessage = node.name + ": Do not understand server response to PROPFIND for handle \"" + sourceCollHandle + "\": " + errorMessage;
 		return -1;
 		}
 	Dictionary<string, string> sourceProps = new Dictionary<string, string>();
 	string destClass = destCollClass.ToLower();
-	DSObj sourceMetadata = foo[0];
+	DSObj sourceMetadata = objList[0];
 	// displayname goes in first and the ContainsKey check below keeps it, so Title wins over any
 	// displayname in the property list.
 	sourceProps.Add("displayname", sourceMetadata.Title); // Add Title first
@@ -112,7 +112,7 @@ private int ReplicateCollection(CommandNode node, string sourceCollHandle, strin
 
 	if (!node.quiet)
 		{
-		WriteLine(foo[0].Title + " (" + destCollHandle + ")");
+		WriteLine(objList[0].Title + " (" + destCollHandle + ")");
 		}
 
 	// Record the source-destination handles
@@ -144,16 +144,16 @@ private int ReplicateCollection(CommandNode node, string sourceCollHandle, strin
 		errorMessage = node.name + ": No properties retrieved for " + sourceCollHandle;
 		return -1;
 		}
-	foo = DocuXML.ParsePropfind(results, out errorMessage);
-	if (foo == null || foo.Count < 1)
+	objList = DocuXML.ParsePropfind(results, out errorMessage);
+	if (objList == null || objList.Count < 1)
 		{
 		errorMessage = node.name + ": Do not understand server response to PROPFIND for handle \"" + sourceCollHandle + "\": " + errorMessage;
 		return -1;
 		}
 	// Sort by handle. This is known to work for this form of handle (class-id).
-	foo.Sort();
+	objList.Sort();
 
-	foreach (DSObj item in foo)
+	foreach (DSObj item in objList)
 		{
 		string itemHandle = item.Handle;
 		// The depth "1" listing includes the collection itself, which must be skipped or the
