@@ -192,7 +192,7 @@ namespace DorsaZo {
                 var thisTitle = props[0].SelectSingleNode("./handle/dsref/displayname").InnerText;
                 // Added before recursing, so the list order is item, parent, grandparent and so
                 // on.
-                ParentHandles.Add((object)thisHandle);
+                ParentHandles.Add(thisHandle);
 
                 // The header, DSHandle and DSObject describe only the starting item. Ancestor
                 // levels print just their own line.
