@@ -120,8 +120,8 @@ namespace DorsaZo {
             // Each level does one PROPFIND and records this item's handle. It then recurses into
             // the first parent only, so ParentHandles runs from the item outward.
             String cleanHandle = origHandle;
-            String urlHandle;
-            errorMessage = this.CorrectHandle(ref cleanHandle, out urlHandle);
+            String handleClass;
+            errorMessage = this.CorrectHandle(ref cleanHandle, out handleClass);
             if (!String.IsNullOrEmpty(errorMessage)) {
                 // CorrectHandle's own text is replaced by a message naming the handle as it was
                 // passed in.
@@ -207,11 +207,11 @@ namespace DorsaZo {
                     }
                     {
                         // prepare some Variable updates for user programming
-                        int hInt;
+                        int handleIndex;
                         // DSObject gets the handle as adjusted by CorrectHandle, and DSHandle gets
                         // the integer it produces.
-                        this.CorrectHandle(ref thisHandle, out hInt);
-                        SetVariable("DSHandle", hInt);
+                        this.CorrectHandle(ref thisHandle, out handleIndex);
+                        SetVariable("DSHandle", handleIndex);
                         SetVariable("DSObject", thisHandle);
                     }
                     SetRegistryClear(node.name);
