@@ -164,8 +164,8 @@ namespace DorsaZo
                 filespec = split[split.Length - 1];
 
                 // Path:
-                string[] fileStrs2 = split.Take(split.Length - 1).ToArray();
-                currentPath = string.Join("\\", fileStrs2);
+                string[] folderParts = split.Take(split.Length - 1).ToArray();
+                currentPath = string.Join("\\", folderParts);
             }
             else
             {
@@ -198,7 +198,7 @@ namespace DorsaZo
             // No match counts as an error; the message quotes the argument before substitution.
             if (fileMatches.Length < 1)
             {
-                errorMessage = node.name + ": No matches for: " + (string)node.args[0];
+                errorMessage = node.name + ": No matches for: " + node.args[0];
                 SetRegistryForError(node.name);
                 return -1;
             }
@@ -242,12 +242,12 @@ namespace DorsaZo
             for (int i = 0; i < fileMatches.Length; i++)
             {
                 string uploadpath = fileMatches[i];
-                string uploader = Path.GetFileName(uploadpath);
+                string uploadTitle = Path.GetFileName(uploadpath);
                 // A title property gives every matched file the same title, so with a wildcard all
                 // files are compared against one name.
                 if (properties.ContainsKey("title"))
                 {
-                    uploader = properties["title"]; // use title
+                    uploadTitle = properties["title"]; // use title
                 }
 
                 // Cleared for each file so the check after the try block reacts only to a failure
@@ -277,7 +277,7 @@ namespace DorsaZo
                                 var dlg = new ConfirmationDialog
                                 {
                                     Alert = dsObj.Handle.Split('-')[0] + ":",
-                                    Detail = uploader,
+                                    Detail = uploadTitle,
                                     ObjectHandle = dsObj.Handle,
                                     ConfirmLabel = "Upload"
                                 };
@@ -313,14 +313,14 @@ namespace DorsaZo
                             }
 
                             // Title clash detected, and prompt for clash is enabled:
-                            if (uploader.Equals(dsObj.Title, StringComparison.OrdinalIgnoreCase))
+                            if (uploadTitle.Equals(dsObj.Title, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (ParamUploadClashPrompt != 0)
                                 {
                                     var dlg = new ConfirmationDialog
                                     {
                                         Alert = dsObj.Handle.Split('-')[0] + " already exists:",
-                                        Detail = uploader,
+                                        Detail = uploadTitle,
                                         ObjectHandle = dsObj.Handle,
                                         ConfirmLabel = "Upload",
                                         Elaboration = ParamUploadAsNewDoc == 0
@@ -651,7 +651,7 @@ namespace DorsaZo
                 return -1;
             }
 
-            string handle = Substitute((string)node.args[0]).ToString();
+            string handle = Substitute(node.args[0]).ToString();
             errorMessage = CorrectHandle(ref handle, out string handleClass, out int handleIndex);
             if (errorMessage != null)
             {
@@ -803,9 +803,9 @@ namespace DorsaZo
             }
 
             // First arg is handle of target object
-            string handle = Substitute((string)node.args[0]).ToString();
+            string handle = Substitute(node.args[0]).ToString();
             // A non-null result from CorrectHandle is an error message.
-            errorMessage = CorrectHandle(ref handle, out int theHandle);
+            errorMessage = CorrectHandle(ref handle, out int handleIndex);
             if (errorMessage != null)
             {
                 errorMessage = node.name + ": " + errorMessage;
@@ -813,7 +813,7 @@ namespace DorsaZo
                 return -1;
             }
 
-            string title = Substitute((string)node.args[1]).ToString();
+            string title = Substitute(node.args[1]).ToString();
             Dictionary<string, string> props = new Dictionary<string, string>
             {
                 { "displayname", title }
@@ -848,7 +848,7 @@ namespace DorsaZo
                 }
             }
 
-            SetVariable("DSHandle", theHandle);
+            SetVariable("DSHandle", handleIndex);
             SetVariable("DSObject", handle);
             SetRegistryClear(node.name);
             errorMessage = null;
@@ -1385,15 +1385,15 @@ namespace DorsaZo
                     hdrs.Add("isPlaceholder", "1");
 
                     // First version creates the destination document, with an empty file as native content:
-                    var dummy = Path.Combine(tmpFilePath, "placeholder.txt");
+                    var placeholderFile = Path.Combine(tmpFilePath, "placeholder.txt");
                     // must have a native file, else DS will error;
-                    var file = File.CreateText(dummy);
+                    var file = File.CreateText(placeholderFile);
                     file.Close();
                     try
                     {
                         // A class of "file", in any case, sends no class. Any other class is
                         // passed as spelled in the source handle prefix.
-                        var docu = destServer.DoPut(dummy, hdrs, destParentHandle, loClass != "file" ? sourceClass : null, out errorMessage);
+                        var docu = destServer.DoPut(placeholderFile, hdrs, destParentHandle, loClass != "file" ? sourceClass : null, out errorMessage);
                         if (docu == null)
                         {
                             // Report failure; subsequent versions need a taget imto which to POST new revisions
@@ -1422,7 +1422,7 @@ namespace DorsaZo
                         errorMessage = e.Message;
                         return -1;
                     }
-                    File.Delete(dummy);
+                    File.Delete(placeholderFile);
                 }
 
                 // Current or older version:
