@@ -258,7 +258,7 @@ namespace DorsaZo {
         return -1;
       }
 
-      string  objHandle = Substitute((string) node.args[0]).ToString(),
+      string  objHandle = Substitute(node.args[0]).ToString(),
               handle;
       int n;
 
