@@ -183,8 +183,8 @@ namespace DorsaZo {
         if (i > 0) {
           DSResultHandle = (string[]) handles.ToArray(typeof(string));
           // The first result handle yields the number stored in DSHandle.
-          this.CorrectHandle(ref DSResultHandle[0], out int n);
-          SetVariable("DSHandle", n);
+          this.CorrectHandle(ref DSResultHandle[0], out int handleIndex);
+          SetVariable("DSHandle", handleIndex);
           SetVariable("DSObject", DSResultHandle[0]);
         } else {
           DSResultHandle = null;
@@ -260,11 +260,11 @@ namespace DorsaZo {
 
       string  objHandle = Substitute(node.args[0]).ToString(),
               handle;
-      int n;
+      int handleIndex;
 
       handle = objHandle;
       // Unlike EvalDelete, there is no title fallback; the argument must be accepted as a handle.
-      errorMessage = CorrectHandle(ref handle, out n);
+      errorMessage = CorrectHandle(ref handle, out handleIndex);
       if (errorMessage != null) {
         errorMessage = node.name + ": " + errorMessage;
         SetRegistryForError(node.name);
@@ -284,7 +284,7 @@ namespace DorsaZo {
         return -1;
       }
 
-      SetVariable("DSHandle", n);
+      SetVariable("DSHandle", handleIndex);
       // DSObject receives the requested handle, not the one returned by DoDelete.
       SetVariable("DSObject", handle);
       if (! node.quiet) {
@@ -617,8 +617,8 @@ namespace DorsaZo {
         // DSHandle and DSObject name the current collection, not the one listed. CurrentCollection
         // is passed by ref, so any rewrite by CorrectHandle lands in it directly.
         if (!string.IsNullOrEmpty(DocuXML.CurrentCollection)) {
-          this.CorrectHandle(ref DocuXML.CurrentCollection, out int n1);
-          SetVariable("DSHandle", n1);
+          this.CorrectHandle(ref DocuXML.CurrentCollection, out int handleIndex);
+          SetVariable("DSHandle", handleIndex);
           SetVariable("DSObject", DocuXML.CurrentCollection);
         } else {
           SetVariable("DSHandle", -1);
@@ -872,8 +872,8 @@ namespace DorsaZo {
       DSResultCount = i;
       if (i > 0) {
         DSResultHandle = (string[]) handles.ToArray(typeof(string));
-        this.CorrectHandle (ref DSResultHandle[0], out int n1);
-        SetVariable("DSHandle", n1);
+        this.CorrectHandle (ref DSResultHandle[0], out int handleIndex);
+        SetVariable("DSHandle", handleIndex);
         SetVariable("DSObject", DSResultHandle[0]);
       } else {
         DSResultHandle = null;
