@@ -41,27 +41,27 @@ namespace DorsaZo
 			else if ( lowName.StartsWith( "dsitem-" ) ) {
 				// Indexed forms are 1-based, so "dsitem-3" reads DSItemHandle[2]. A suffix that is
 				// not an integer makes int.Parse throw.
-				int itemCount = int.Parse( name.Substring( 7 ) );
-				--itemCount;
+				int index = int.Parse( name.Substring( 7 ) );
+				--index;
 				// The index is checked against both the count and the array length. Past either
 				// one, the reference is returned unresolved.
-				if (itemCount >= 0 && itemCount < DSItemCount && DSItemHandle != null && itemCount < DSItemHandle.Length){
-					return DSItemHandle[ itemCount ];
+				if (index >= 0 && index < DSItemCount && DSItemHandle != null && index < DSItemHandle.Length){
+					return DSItemHandle[ index ];
 				} else {
 					return string.Format( "%{0}%" , name );
 				}
 			} else if ( lowName.StartsWith( "dsresult-" ) ) {
-				int itemCount = int.Parse( name.Substring( 9 ) );
-				--itemCount;
-				if (itemCount >= 0 && itemCount < DSResultCount && DSResultHandle != null && itemCount < DSResultHandle.Length)
-					return DSResultHandle[ itemCount ];
+				int index = int.Parse( name.Substring( 9 ) );
+				--index;
+				if (index >= 0 && index < DSResultCount && DSResultHandle != null && index < DSResultHandle.Length)
+					return DSResultHandle[ index ];
 				else
 					return string.Format( "%{0}%" , name );
 			} else if ( lowName.StartsWith( "dssearchhit-" ) ) {
-				int itemCount = int.Parse( name.Substring( 12 ) );
-				--itemCount;
-				if (itemCount >= 0 && itemCount < DSSearchHitCount && DSSearchHitHandle != null && itemCount < DSSearchHitHandle.Length)
-					return DSSearchHitHandle[ itemCount ];
+				int index = int.Parse( name.Substring( 12 ) );
+				--index;
+				if (index >= 0 && index < DSSearchHitCount && DSSearchHitHandle != null && index < DSSearchHitHandle.Length)
+					return DSSearchHitHandle[ index ];
 				else
 					return string.Format( "%{0}%" , name );
 			} else if ( UserVariables.ContainsKey( lowName ) )
