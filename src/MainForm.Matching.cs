@@ -24,27 +24,27 @@ namespace DorsaZo
 		    new Dictionary< string , ObrefenHttpXML >();
 
 		/// <summary>
-		/// Case-insensitive recursive match of pattern first against name second. * consumes any
+		/// Case-insensitive recursive match of pattern against name. * consumes any
 		/// run of characters, including none. ? consumes one character, or none once the name is
 		/// used up and more pattern follows. "*.TXT" matches "notes.txt".
 		/// </summary>
-		public static bool WinMatch( string first , string second )
+		public static bool WinMatch( string pattern , string name )
 		{
-			if ( first.Length == 0 && second.Length == 0 )
+			if ( pattern.Length == 0 && name.Length == 0 )
 				return true;
-			if ( first.Length > 1 && first[ 0 ] == '*' && second.Length == 0 )
+			if ( pattern.Length > 1 && pattern[ 0 ] == '*' && name.Length == 0 )
 				return false;
-			if ( first.Length > 1 && first[ 0 ] == '?' && second.Length == 0 )
-				return WinMatch( first.Substring( 1 ) , second );
-			if ( ( first.Length != 0 && second.Length != 0 && first[ 0 ] == '?' )
-			        || ( first.Length != 0 && second.Length != 0
-			             && char.ToUpperInvariant( first[ 0 ] ) ==
-			             char.ToUpperInvariant( second[ 0 ] ) ) )
-				return WinMatch( first.Substring( 1 ) , second.Substring( 1 ) );
+			if ( pattern.Length > 1 && pattern[ 0 ] == '?' && name.Length == 0 )
+				return WinMatch( pattern.Substring( 1 ) , name );
+			if ( ( pattern.Length != 0 && name.Length != 0 && pattern[ 0 ] == '?' )
+			        || ( pattern.Length != 0 && name.Length != 0
+			             && char.ToUpperInvariant( pattern[ 0 ] ) ==
+			             char.ToUpperInvariant( name[ 0 ] ) ) )
+				return WinMatch( pattern.Substring( 1 ) , name.Substring( 1 ) );
 			// Try * as empty first, then let it swallow one more character of the name.
-			return first.Length > 0 && first[ 0 ] == '*'
-			       && ( WinMatch( first.Substring( 1 ) , second )
-			            || WinMatch( first , second.Substring( 1 ) ) );
+			return pattern.Length > 0 && pattern[ 0 ] == '*'
+			       && ( WinMatch( pattern.Substring( 1 ) , name )
+			            || WinMatch( pattern , name.Substring( 1 ) ) );
 
 		}
 
