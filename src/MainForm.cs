@@ -288,8 +288,8 @@ namespace DorsaZo
 
         if (errorMessage == null)
           {
-          string tempString;
-          diskResult = DocuXML.DoPropFind (handle, diskQuery, /* currentOnly */ "0", out tempString);
+          string ignoredError;
+          diskResult = DocuXML.DoPropFind (handle, diskQuery, /* currentOnly */ "0", out ignoredError);
 
           // A valid-looking handle that the server does not return is treated like a title, so the
           // current collection is listed and searched instead.
@@ -300,7 +300,7 @@ namespace DorsaZo
               */
             handle = null;
             // Setting handle to null routes the code below into title matching.
-            diskResult = DocuXML.DoPropFind (DocuXML.CurrentCollection, diskQuery, /* currentOnly */ "1", out tempString);
+            diskResult = DocuXML.DoPropFind (DocuXML.CurrentCollection, diskQuery, /* currentOnly */ "1", out ignoredError);
             }
           }
         else
