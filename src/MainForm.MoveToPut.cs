@@ -98,7 +98,7 @@ namespace DorsaZo {
                 errorMessage = "No current directory; please 'CD' first";
                 return -1;
             }
-            string variableValue;
+            string moveResult;
             // Variables are substituted before handle correction, so a variable may hold a handle
             // in any form CorrectHandle accepts.
             string source = Substitute(node.args[0]).ToString();
@@ -123,8 +123,8 @@ namespace DorsaZo {
             }
             // DoMove reports failure only through an empty result. Its text is not used beyond
             // that check.
-            variableValue = DocuXML.DoMove(source, target, out errorMessage);
-            if(string.IsNullOrEmpty(variableValue)) {
+            moveResult = DocuXML.DoMove(source, target, out errorMessage);
+            if(string.IsNullOrEmpty(moveResult)) {
                 errorMessage = node.name + ": " + errorMessage;
                 SetRegistryForError(node.name);
                 return -1;
