@@ -282,15 +282,15 @@ namespace DorsaZo {
             }
 
             string target = Substitute(node.args[1]).ToString();
-            errorMessage = CorrectHandle(ref target, out string fixedTarget);
+            errorMessage = CorrectHandle(ref target, out string targetClass);
             if(errorMessage != null) {
                 errorMessage = node.name + ": " + errorMessage;
                 SetRegistryForError(node.name);
                 return -1;
             }
-            // Property lookups use the lower-cased fixedTarget, a dot and the lower-cased key. A
-            // fixedTarget of Document with comment= looks up document.summary.
-            string targetLower = fixedTarget.ToLower();
+            // Property lookups use the lower-cased target class, a dot and the lower-cased key. A
+            // target class of Document with comment= looks up document.summary.
+            string targetLower = targetClass.ToLower();
             Dictionary<string, string> versionProperties = new Dictionary<string, string>();
             for(int idx = 2; idx < node.args.Count; ++idx) {
                 //
@@ -307,7 +307,7 @@ namespace DorsaZo {
                     name = targetLower + ".summary";
                 }
                 if(!DocuXML.ClarifyProperties.ContainsKey(name)) {
-                    errorMessage = node.name + ": Not a recognized property: " + fixedTarget + "." + keyvalue[0];
+                    errorMessage = node.name + ": Not a recognized property: " + targetClass + "." + keyvalue[0];
                     SetRegistryForError(node.name);
                     return -1;
                 }
