@@ -608,14 +608,14 @@ namespace DorsaZo {
                 OpenCollection(node, resultHandle, out errorMessage);
             }
             else if(DocuXML.ClassDocument.Contains(idClass)) {
-                string outFixHandle = resultHandle;
-                TranslateHandle(ref outFixHandle);
-                if(!resultHandle.Equals(outFixHandle)) {
+                string translatedHandle = resultHandle;
+                TranslateHandle(ref translatedHandle);
+                if(!resultHandle.Equals(translatedHandle)) {
                     //
                     //	This handle refers to a specific version IID rather than the document IID
                     //	Make a new request to get the document IID and any other properties needed
                     //
-                    outXML = DocuXML.DoPropFind(outFixHandle, properties, "1", out errorMessage);
+                    outXML = DocuXML.DoPropFind(translatedHandle, properties, "1", out errorMessage);
                     if(outXML == null) {
                         errorMessage = node.name + ": " + errorMessage;
                         SetRegistryForError(node.name);
