@@ -825,7 +825,6 @@ namespace DorsaZo {
         }
 
         private string GetRegisteredApplication(string extension, string mode) {
-            string retv;
             // The extension key's default value names the file type, whose shell, mode, command
             // key holds the launch command. A .txt key with default txtfile leads to
             // txtfile\shell\open\command.
@@ -844,8 +843,7 @@ namespace DorsaZo {
             if(commandPath == null) {
                 return null;
             }
-            retv = commandPath;
-            return retv;
+            return commandPath;
         }
 
         /// <summary>
