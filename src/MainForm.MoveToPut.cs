@@ -745,7 +745,7 @@ namespace DorsaZo {
         private int OpenThisFile(in string filePath, in string extension, out string errorMessage, string verb = "open") {
             //	Get the command for the verb, else the open command
             string commandPath = GetRegisteredApplication(extension, verb) ?? GetRegisteredApplication(extension, "open");
-            string filter;
+            string arguments;
             if(string.IsNullOrEmpty(commandPath)) {
                 //
                 //	Fall back to finding an application any old way for this file format
@@ -769,12 +769,12 @@ namespace DorsaZo {
                     //
                     //	Extract the template string out of the registry
                     //
-                    filter = commandPath.Substring(exeIndex + 5).Trim();
+                    arguments = commandPath.Substring(exeIndex + 5).Trim();
                 }
                 else {
                     // With nothing after the executable, the file path is passed as a single
                     // quoted argument.
-                    filter = "\"%1\"";
+                    arguments = "\"%1\"";
                 }
                 //
                 //	Extract only the executable itself
@@ -788,10 +788,10 @@ namespace DorsaZo {
                         //
                         //	Extract the template string out of the registry
                         //
-                        filter = commandPath.Substring(exeIndex + 5).Trim();
+                        arguments = commandPath.Substring(exeIndex + 5).Trim();
                     }
                     else {
-                        filter = "\"%1\"";
+                        arguments = "\"%1\"";
                     }
                     //
                     //	Extract only the executable itself
@@ -802,7 +802,7 @@ namespace DorsaZo {
                     //
                     //	No executable name was extracted from the registry template
                     //
-                    filter = filePath;
+                    arguments = filePath;
                     //
                     //	Keep the executable we found earlier
                     //
@@ -810,11 +810,11 @@ namespace DorsaZo {
             }
             //	The template result assumes the command is to open a single file
             //	Substitute our file information in the template
-            filter = filter.Replace("%1", filePath).Replace("%u", "");
+            arguments = arguments.Replace("%1", filePath).Replace("%u", "");
             // Only one local file is ever passed, so %1 has been replaced by its path and %u has
             // been dropped.
-            if(commandPath != null && filter != null) {
-                Process.Start(commandPath, filter);
+            if(commandPath != null && arguments != null) {
+                Process.Start(commandPath, arguments);
             }
             else {
                 errorMessage = "Do not know how to open file of type " + extension;
