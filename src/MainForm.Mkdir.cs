@@ -107,7 +107,7 @@ namespace DorsaZo {
                 return -1;
             }
 
-            string title = Substitute((string)node.args[0]).ToString();
+            string title = Substitute(node.args[0]).ToString();
             string className = "Collection";
             // Lower-cased because it is used both to check ClassCollection and as the prefix of
             // property keys.
