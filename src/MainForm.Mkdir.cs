@@ -138,16 +138,16 @@ namespace DorsaZo {
 
             if (node.args.Count > 1) {
                 for (int j = 1; j < node.args.Count; j++) {
-                    // The parser ensured every word here has '=', so tweaked[1] exists. The lookup
+                    // The parser ensured every word here has '=', so assignment[1] exists. The lookup
                     // key has the form "custom.peopleplace.due_date".
-                    var tweaked = ((String)node.args[j]).Split(new char[] { '=' }, 2);
-                    String propName = typeDerived + "." + tweaked[0].ToLower();
+                    var assignment = ((String)node.args[j]).Split(new char[] { '=' }, 2);
+                    String propName = typeDerived + "." + assignment[0].ToLower();
                     if (!DocuXML.ClarifyProperties.ContainsKey(propName)) {
-                        errorMessage = node.name + ": Not a recognized property: " + className + "." + tweaked[0];
+                        errorMessage = node.name + ": Not a recognized property: " + className + "." + assignment[0];
                         SetRegistryForError(node.name);
                         return -1;
                     }
-                    string val = Substitute(tweaked[1]).ToString();
+                    string val = Substitute(assignment[1]).ToString();
                     // date, time conversion if required
                     if (DocuXML.PropertyFormat.ContainsKey(propName)) {
                         string dateFormat = DocuXML.PropertyFormat[propName];
