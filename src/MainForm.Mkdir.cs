@@ -132,7 +132,7 @@ namespace DorsaZo {
 
             // displayname always comes from the name argument. If a property resolves to the same
             // key, Add below throws ArgumentException.
-            var propertList = new Dictionary<String, String>() {
+            var propertyList = new Dictionary<String, String>() {
                 { "displayname", title }
             };
 
@@ -166,12 +166,12 @@ namespace DorsaZo {
                     }
                     // The value is stored under the name ClarifyProperties maps to, not the name
                     // the script used.
-                    propertList.Add(DocuXML.ClarifyProperties[propName], val);
+                    propertyList.Add(DocuXML.ClarifyProperties[propName], val);
                 }
             }
 
             string surrogateCollectionHandle = DocuXML.DoMkdir(DocuXML.CurrentCollection,
-                                                                propertList,
+                                                                propertyList,
                                                                 className,
                                                                 out errorMessage);
 
