@@ -183,11 +183,11 @@ namespace DorsaZo {
             }
             {
                 // prepare some Variable updates for user programming
-                int hInt;
+                int handleNum;
                 // DSHandle and DSObject are set before the -q check, so scripts get them even when
                 // output is suppressed.
-                this.CorrectHandle(ref surrogateCollectionHandle, out hInt);
-                SetVariable("DSHandle", hInt);
+                this.CorrectHandle(ref surrogateCollectionHandle, out handleNum);
+                SetVariable("DSHandle", handleNum);
                 SetVariable("DSObject", surrogateCollectionHandle);
             }
 
