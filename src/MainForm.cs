@@ -491,10 +491,10 @@ namespace DorsaZo
         errorMessage = CorrectHandle(ref tempHandle);
         if (errorMessage == null)
           {
-          string p;
+          string ignoredError;
           // currentOnly "0" is used for a single object. Listing the current collection's contents
           // uses "1".
-          diskResult = DocuXML.DoPropFind (tempHandle, diskQuery, /* currentOnly */ "0", out p);
+          diskResult = DocuXML.DoPropFind (tempHandle, diskQuery, /* currentOnly */ "0", out ignoredError);
           if (diskResult == null)
             {
             tempHandle = null;
