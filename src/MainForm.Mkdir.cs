@@ -107,7 +107,7 @@ namespace DorsaZo {
                 return -1;
             }
 
-            string title = Substitute((string)node.args[0]).ToString();
+            string title = Substitute(node.args[0]).ToString();
             string className = "Collection";
             // Lower-cased because it is used both to check ClassCollection and as the prefix of
             // property keys.
@@ -132,22 +132,22 @@ namespace DorsaZo {
 
             // displayname always comes from the name argument. If a property resolves to the same
             // key, Add below throws ArgumentException.
-            var propertList = new Dictionary<String, String>() {
+            var propertyList = new Dictionary<String, String>() {
                 { "displayname", title }
             };
 
             if (node.args.Count > 1) {
                 for (int j = 1; j < node.args.Count; j++) {
-                    // The parser ensured every word here has '=', so tweaked[1] exists. The lookup
+                    // The parser ensured every word here has '=', so assignment[1] exists. The lookup
                     // key has the form "custom.peopleplace.due_date".
-                    var tweaked = ((String)node.args[j]).Split(new char[] { '=' }, 2);
-                    String propName = typeDerived + "." + tweaked[0].ToLower();
+                    var assignment = ((String)node.args[j]).Split(new char[] { '=' }, 2);
+                    String propName = typeDerived + "." + assignment[0].ToLower();
                     if (!DocuXML.ClarifyProperties.ContainsKey(propName)) {
-                        errorMessage = node.name + ": Not a recognized property: " + className + "." + tweaked[0];
+                        errorMessage = node.name + ": Not a recognized property: " + className + "." + assignment[0];
                         SetRegistryForError(node.name);
                         return -1;
                     }
-                    string val = Substitute(tweaked[1]).ToString();
+                    string val = Substitute(assignment[1]).ToString();
                     // date, time conversion if required
                     if (DocuXML.PropertyFormat.ContainsKey(propName)) {
                         string dateFormat = DocuXML.PropertyFormat[propName];
@@ -166,12 +166,12 @@ namespace DorsaZo {
                     }
                     // The value is stored under the name ClarifyProperties maps to, not the name
                     // the script used.
-                    propertList.Add(DocuXML.ClarifyProperties[propName], val);
+                    propertyList.Add(DocuXML.ClarifyProperties[propName], val);
                 }
             }
 
             string surrogateCollectionHandle = DocuXML.DoMkdir(DocuXML.CurrentCollection,
-                                                                propertList,
+                                                                propertyList,
                                                                 className,
                                                                 out errorMessage);
 
@@ -183,11 +183,11 @@ namespace DorsaZo {
             }
             {
                 // prepare some Variable updates for user programming
-                int hInt;
+                int handleNum;
                 // DSHandle and DSObject are set before the -q check, so scripts get them even when
                 // output is suppressed.
-                this.CorrectHandle(ref surrogateCollectionHandle, out hInt);
-                SetVariable("DSHandle", hInt);
+                this.CorrectHandle(ref surrogateCollectionHandle, out handleNum);
+                SetVariable("DSHandle", handleNum);
                 SetVariable("DSObject", surrogateCollectionHandle);
             }
 

@@ -98,7 +98,7 @@ namespace DorsaZo {
                 errorMessage = "No current directory; please 'CD' first";
                 return -1;
             }
-            string variableValue;
+            string moveResult;
             // Variables are substituted before handle correction, so a variable may hold a handle
             // in any form CorrectHandle accepts.
             string source = Substitute(node.args[0]).ToString();
@@ -123,8 +123,8 @@ namespace DorsaZo {
             }
             // DoMove reports failure only through an empty result. Its text is not used beyond
             // that check.
-            variableValue = DocuXML.DoMove(source, target, out errorMessage);
-            if(string.IsNullOrEmpty(variableValue)) {
+            moveResult = DocuXML.DoMove(source, target, out errorMessage);
+            if(string.IsNullOrEmpty(moveResult)) {
                 errorMessage = node.name + ": " + errorMessage;
                 SetRegistryForError(node.name);
                 return -1;
@@ -282,15 +282,15 @@ namespace DorsaZo {
             }
 
             string target = Substitute(node.args[1]).ToString();
-            errorMessage = CorrectHandle(ref target, out string fixedTarget);
+            errorMessage = CorrectHandle(ref target, out string targetClass);
             if(errorMessage != null) {
                 errorMessage = node.name + ": " + errorMessage;
                 SetRegistryForError(node.name);
                 return -1;
             }
-            // Property lookups use the lower-cased fixedTarget, a dot and the lower-cased key. A
-            // fixedTarget of Document with comment= looks up document.summary.
-            string targetLower = fixedTarget.ToLower();
+            // Property lookups use the lower-cased target class, a dot and the lower-cased key. A
+            // target class of Document with comment= looks up document.summary.
+            string targetLower = targetClass.ToLower();
             Dictionary<string, string> versionProperties = new Dictionary<string, string>();
             for(int idx = 2; idx < node.args.Count; ++idx) {
                 //
@@ -307,7 +307,7 @@ namespace DorsaZo {
                     name = targetLower + ".summary";
                 }
                 if(!DocuXML.ClarifyProperties.ContainsKey(name)) {
-                    errorMessage = node.name + ": Not a recognized property: " + fixedTarget + "." + keyvalue[0];
+                    errorMessage = node.name + ": Not a recognized property: " + targetClass + "." + keyvalue[0];
                     SetRegistryForError(node.name);
                     return -1;
                 }
@@ -608,14 +608,14 @@ namespace DorsaZo {
                 OpenCollection(node, resultHandle, out errorMessage);
             }
             else if(DocuXML.ClassDocument.Contains(idClass)) {
-                string outFixHandle = resultHandle;
-                TranslateHandle(ref outFixHandle);
-                if(!resultHandle.Equals(outFixHandle)) {
+                string translatedHandle = resultHandle;
+                TranslateHandle(ref translatedHandle);
+                if(!resultHandle.Equals(translatedHandle)) {
                     //
                     //	This handle refers to a specific version IID rather than the document IID
                     //	Make a new request to get the document IID and any other properties needed
                     //
-                    outXML = DocuXML.DoPropFind(outFixHandle, properties, "1", out errorMessage);
+                    outXML = DocuXML.DoPropFind(translatedHandle, properties, "1", out errorMessage);
                     if(outXML == null) {
                         errorMessage = node.name + ": " + errorMessage;
                         SetRegistryForError(node.name);
@@ -745,7 +745,7 @@ namespace DorsaZo {
         private int OpenThisFile(in string filePath, in string extension, out string errorMessage, string verb = "open") {
             //	Get the command for the verb, else the open command
             string commandPath = GetRegisteredApplication(extension, verb) ?? GetRegisteredApplication(extension, "open");
-            string filter;
+            string arguments;
             if(string.IsNullOrEmpty(commandPath)) {
                 //
                 //	Fall back to finding an application any old way for this file format
@@ -769,12 +769,12 @@ namespace DorsaZo {
                     //
                     //	Extract the template string out of the registry
                     //
-                    filter = commandPath.Substring(exeIndex + 5).Trim();
+                    arguments = commandPath.Substring(exeIndex + 5).Trim();
                 }
                 else {
                     // With nothing after the executable, the file path is passed as a single
                     // quoted argument.
-                    filter = "\"%1\"";
+                    arguments = "\"%1\"";
                 }
                 //
                 //	Extract only the executable itself
@@ -788,10 +788,10 @@ namespace DorsaZo {
                         //
                         //	Extract the template string out of the registry
                         //
-                        filter = commandPath.Substring(exeIndex + 5).Trim();
+                        arguments = commandPath.Substring(exeIndex + 5).Trim();
                     }
                     else {
-                        filter = "\"%1\"";
+                        arguments = "\"%1\"";
                     }
                     //
                     //	Extract only the executable itself
@@ -802,7 +802,7 @@ namespace DorsaZo {
                     //
                     //	No executable name was extracted from the registry template
                     //
-                    filter = filePath;
+                    arguments = filePath;
                     //
                     //	Keep the executable we found earlier
                     //
@@ -810,11 +810,11 @@ namespace DorsaZo {
             }
             //	The template result assumes the command is to open a single file
             //	Substitute our file information in the template
-            filter = filter.Replace("%1", filePath).Replace("%u", "");
+            arguments = arguments.Replace("%1", filePath).Replace("%u", "");
             // Only one local file is ever passed, so %1 has been replaced by its path and %u has
             // been dropped.
-            if(commandPath != null && filter != null) {
-                Process.Start(commandPath, filter);
+            if(commandPath != null && arguments != null) {
+                Process.Start(commandPath, arguments);
             }
             else {
                 errorMessage = "Do not know how to open file of type " + extension;
@@ -825,7 +825,6 @@ namespace DorsaZo {
         }
 
         private string GetRegisteredApplication(string extension, string mode) {
-            string retv;
             // The extension key's default value names the file type, whose shell, mode, command
             // key holds the launch command. A .txt key with default txtfile leads to
             // txtfile\shell\open\command.
@@ -844,8 +843,7 @@ namespace DorsaZo {
             if(commandPath == null) {
                 return null;
             }
-            retv = commandPath;
-            return retv;
+            return commandPath;
         }
 
         /// <summary>

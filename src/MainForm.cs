@@ -288,8 +288,8 @@ namespace DorsaZo
 
         if (errorMessage == null)
           {
-          string tempString;
-          diskResult = DocuXML.DoPropFind (handle, diskQuery, /* currentOnly */ "0", out tempString);
+          string ignoredError;
+          diskResult = DocuXML.DoPropFind (handle, diskQuery, /* currentOnly */ "0", out ignoredError);
 
           // A valid-looking handle that the server does not return is treated like a title, so the
           // current collection is listed and searched instead.
@@ -300,7 +300,7 @@ namespace DorsaZo
               */
             handle = null;
             // Setting handle to null routes the code below into title matching.
-            diskResult = DocuXML.DoPropFind (DocuXML.CurrentCollection, diskQuery, /* currentOnly */ "1", out tempString);
+            diskResult = DocuXML.DoPropFind (DocuXML.CurrentCollection, diskQuery, /* currentOnly */ "1", out ignoredError);
             }
           }
         else
@@ -491,10 +491,10 @@ namespace DorsaZo
         errorMessage = CorrectHandle(ref tempHandle);
         if (errorMessage == null)
           {
-          string p;
+          string ignoredError;
           // currentOnly "0" is used for a single object. Listing the current collection's contents
           // uses "1".
-          diskResult = DocuXML.DoPropFind (tempHandle, diskQuery, /* currentOnly */ "0", out p);
+          diskResult = DocuXML.DoPropFind (tempHandle, diskQuery, /* currentOnly */ "0", out ignoredError);
           if (diskResult == null)
             {
             tempHandle = null;
