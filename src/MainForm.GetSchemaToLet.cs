@@ -196,15 +196,15 @@ namespace DorsaZo
                 // unchecked above, with no map loaded yet, is kept as typed when the map lacks it;
                 // one the schema has no class for (such as an alias of a class the server lacks)
                 // is refused.
-                string className1 = DocuXML.ClarifyClasses != null && DocuXML.ClarifyClasses.TryGetValue(className.ToLower(), out string mapped) ? mapped : className;
-                XmlNode classNode = doc.SelectSingleNode("//classschema[@name='" + className1 + "']");
+                string canonicalName = DocuXML.ClarifyClasses != null && DocuXML.ClarifyClasses.TryGetValue(className.ToLower(), out string mapped) ? mapped : className;
+                XmlNode classNode = doc.SelectSingleNode("//classschema[@name='" + canonicalName + "']");
                 if (classNode == null)
                 {
                     errorMessage = node.name + ": No such class: " + className;
                     return -1;
                 }
                 Write("Class-0.Name: ");
-                WriteLine(className1);
+                WriteLine(canonicalName);
                 Write("Class-0.Label: ");
                 XmlNode lblNode = classNode.SelectSingleNode("./label");
                 string label = null;
@@ -233,7 +233,7 @@ namespace DorsaZo
                 {
                     propCount += 1;
                     XmlNode propNode = classNode.SelectSingleNode("descendant::propschema[name='" + name + "']");
-                    Write(className1);
+                    Write(canonicalName);
                     Write(".Prop-");
                     Write(propCount.ToString());
                     Write(": ");
@@ -241,9 +241,9 @@ namespace DorsaZo
 
                     // Shared prefix "Class.Prop." for every detail key of this property, e.g.
                     // "Doc.Title.".
-                    string line = className1 + "." + name + ".";
+                    string prefix = canonicalName + "." + name + ".";
 
-                    Write(line);
+                    Write(prefix);
                     Write("Label: ");
                     string s = propNode.SelectSingleNode("./label")?.InnerText;
                     if (string.IsNullOrEmpty(s))
@@ -252,7 +252,7 @@ namespace DorsaZo
                     }
                     WriteLine(s);
 
-                    Write(line);
+                    Write(prefix);
                     Write("Type: ");
                     s = propNode.SelectSingleNode("./type")?.InnerText;
                     if (string.IsNullOrEmpty(s))
@@ -261,7 +261,7 @@ namespace DorsaZo
                     }
                     WriteLine(s);
 
-                    Write(line);
+                    Write(prefix);
                     Write("Help: ");
                     s = propNode.SelectSingleNode("./help")?.InnerText;
                     if (string.IsNullOrEmpty(s))
@@ -270,7 +270,7 @@ namespace DorsaZo
                     }
                     WriteLine(s);
 
-                    Write(line);
+                    Write(prefix);
                     if (propNode.SelectSingleNode("./system") != null)
                     {
                         WriteLine("IsSystem: 1");
@@ -280,7 +280,7 @@ namespace DorsaZo
                         WriteLine("IsSystem: 0");
                     }
 
-                    Write(line);
+                    Write(prefix);
                     if (propNode.SelectSingleNode("./required") != null)
                     {
                         WriteLine("IsRequired: 1");
@@ -290,7 +290,7 @@ namespace DorsaZo
                         WriteLine("IsRequired: 0");
                     }
 
-                    Write(line);
+                    Write(prefix);
                     if (propNode.SelectSingleNode("./read_only") != null)
                     {
                         WriteLine("IsReadOnly: 1");
@@ -300,7 +300,7 @@ namespace DorsaZo
                         WriteLine("IsReadOnly: 0");
                     }
 
-                    Write(line);
+                    Write(prefix);
                     if (propNode.SelectSingleNode("./searchable") != null)
                     {
                         WriteLine("IsSearchable: 1");
@@ -310,7 +310,7 @@ namespace DorsaZo
                         WriteLine("IsSearchable: 0");
                     }
 
-                    Write(line);
+                    Write(prefix);
                     if (propNode.SelectSingleNode("./visible") != null)
                     {
                         WriteLine("IsVisible: 1");
@@ -320,7 +320,7 @@ namespace DorsaZo
                         WriteLine("IsVisible: 0");
                     }
 
-                    Write(line);
+                    Write(prefix);
                     // This flag is inverted relative to the others: sort_by_label present prints
                     // UseMenuItemOrder 0, and absent prints 1.
                     if (propNode.SelectSingleNode("./sort_by_label") != null)
@@ -332,7 +332,7 @@ namespace DorsaZo
                         WriteLine("UseMenuItemOrder: 1");
                     }
 
-                    Write(line);
+                    Write(prefix);
                     if (propNode.SelectSingleNode("./multivalued") != null)
                     {
                         WriteLine("IsMultivalued: 1");
@@ -348,7 +348,7 @@ namespace DorsaZo
                         string valueText = valueNode.InnerText;
                         if (!string.IsNullOrEmpty(valueText))
                         {
-                            Write(line);
+                            Write(prefix);
                             Write("MinValue: ");
                             WriteLine(valueText);
                         }
@@ -359,7 +359,7 @@ namespace DorsaZo
                         string valueText = valueNode.InnerText;
                         if (!string.IsNullOrEmpty(valueText))
                         {
-                            Write(line);
+                            Write(prefix);
                             Write("MaxValue: ");
                             WriteLine(valueText);
                         }
@@ -370,7 +370,7 @@ namespace DorsaZo
                         string valueText = valueNode.InnerText;
                         if (!string.IsNullOrEmpty(valueText))
                         {
-                            Write(line);
+                            Write(prefix);
                             Write("DefaultValue-1: ");
                             WriteLine(valueText);
                         }
@@ -386,7 +386,7 @@ namespace DorsaZo
                         int itemCount = 0;
                         foreach (XmlNode itemNode in itemNodes)
                         {
-                            Write(line);
+                            Write(prefix);
                             Write("ValueChoice-");
                             itemCount += 1;
                             Write(itemCount.ToString());
