@@ -597,8 +597,7 @@ namespace DorsaZo
 
             if (node.args.Count == 0)
             {
-                string s1 = null;
-                DorsaZo.OpenManualSection(s1);
+                DorsaZo.OpenManualSection(null);
                 errorMessage = "Parsing stopped by 'help' request";
                 return null;
             }
