@@ -747,9 +747,9 @@ namespace DorsaZo
                     WriteLine(dsReference);
                     WriteLine();
                 }
-                foreach (XmlNode node1 in nodes)
+                foreach (XmlNode response in nodes)
                 {
-                    XmlNodeList versionNodes = node1.SelectNodes("./propstat/prop/versions/*");
+                    XmlNodeList versionNodes = response.SelectNodes("./propstat/prop/versions/*");
                     foreach (XmlNode vnode in versionNodes)
                     {
                         XmlNode videntifierNode = vnode.SelectSingleNode("./videntifier");
