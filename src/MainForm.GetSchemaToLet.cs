@@ -929,17 +929,17 @@ namespace DorsaZo
             }
 
             // <If>      ::= if ( <unary comparison> { and | or | not | xor <unary comparison> )
-            int retCode;
+            int i;
             string content = string.Empty;
             // Tokens are joined with single spaces, so operators and operands stay separate for
             // Compute.
-            for (retCode = 0; retCode < node.args.Count; retCode++)
+            for (i = 0; i < node.args.Count; i++)
             {
                 if (content.Length > 0)
                 {
                     content = content + " ";
                 }
-                content = content + node.args[retCode].ToString();
+                content = content + node.args[i].ToString();
             }
             string content1;
             // Substitution repeats until a pass changes nothing, so a variable whose value holds
