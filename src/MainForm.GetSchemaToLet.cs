@@ -941,7 +941,7 @@ namespace DorsaZo
                 }
                 content = content + node.args[i].ToString();
             }
-            string content1;
+            string substituted;
             // Substitution repeats until a pass changes nothing, so a variable whose value holds
             // another reference is fully expanded. It also ends after a pass that leaves no
             // reference to a variable other than those met before, as a value that refers to itself
@@ -949,12 +949,12 @@ namespace DorsaZo
             List<string> met = SubstitutableReferences(content);
             while (content.Length > 0)
             {
-                content1 = Substitute(content).ToString();
-                if (content.Equals(content1))
+                substituted = Substitute(content).ToString();
+                if (content.Equals(substituted))
                 {
                     break;
                 }
-                content = content1;
+                content = substituted;
                 List<string> references = SubstitutableReferences(content);
                 if (references.All(met.Contains))
                 {
@@ -1357,18 +1357,18 @@ namespace DorsaZo
             {
                 content = content + node.args[i].ToString();
             }
-            string content1;
+            string substituted;
             // As in EvalIf: repeated until a pass changes nothing or leaves no reference to a
             // variable other than those met before.
             List<string> met = SubstitutableReferences(content);
             while (content.Length > 0)
             {
-                content1 = Substitute(content).ToString();
-                if (content.Equals(content1))
+                substituted = Substitute(content).ToString();
+                if (content.Equals(substituted))
                 {
                     break;
                 }
-                content = content1;
+                content = substituted;
                 List<string> references = SubstitutableReferences(content);
                 if (references.All(met.Contains))
                 {
