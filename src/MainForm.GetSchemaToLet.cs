@@ -863,8 +863,8 @@ namespace DorsaZo
                         return null;
                     }
                     like = true;
-                    string content1 = Dequote(node.args[node.args.Count - 1].ToString());
-                    node.args[node.args.Count - 1] = "\"" + content1 + "\"";
+                    string operand = Dequote(node.args[node.args.Count - 1].ToString());
+                    node.args[node.args.Count - 1] = "\"" + operand + "\"";
                     if (lex.Token == TokenType.NotContains)
                     {
                         node.args.Add("NOT");
