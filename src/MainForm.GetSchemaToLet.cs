@@ -1380,7 +1380,7 @@ namespace DorsaZo
             // "2+3*4" stores 14, while "(1+2)" or "abc" is stored as text.
             if (Regex.IsMatch(content, "^[-0-9+*/.]+$")) {
                 DataTable dataTable = new DataTable();
-                object calc = (object)content;
+                object calc = content;
                 // If Compute fails, calc still holds the original text, so the variable gets the
                 // unevaluated string.
                 try
