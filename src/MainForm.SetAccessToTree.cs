@@ -366,15 +366,15 @@ public partial class MainForm : System.Windows.Forms.Form {
     diagnosticStream?.Write ( System.DateTime.Now.ToString ( "HH:mm:ss.fff " ) );
     diagnosticStream?.WriteLine ( "Substituted handle: " + handleText );
     diagnosticStream?.Flush ();
-    // CorrectHandle may rewrite handleText. correctedHandle supplies the class part and
+    // CorrectHandle may rewrite handleText. handleClass supplies the class part and
     // handleIndex the numeric part for DSHandle.
-    errorMessage = this.CorrectHandle ( ref handleText, out string correctedHandle, out int handleIndex );
+    errorMessage = this.CorrectHandle ( ref handleText, out string handleClass, out int handleIndex );
     if ( errorMessage != null ) {
       errorMessage = $"{node.name}: {errorMessage}";
       SetRegistryForError ( node.name );
       return -1;
     }
-    string dsClass = correctedHandle.ToLower ();
+    string dsClass = handleClass.ToLower ();
     System.Collections.Generic.Dictionary<string, string> setPropList = new ();
     if ( node.args.Count > 1 ) {
       for ( int j = 1; j < node.args.Count; j++ ) {
@@ -397,7 +397,7 @@ public partial class MainForm : System.Windows.Forms.Form {
         // Every property is checked against the server's "class.property" table before the request
         // is sent. One unknown name aborts the command, and nothing is patched.
         if ( !DocuXML.ClarifyProperties.ContainsKey ( testKey ) ) {
-          errorMessage = $"{node.name}: Not a recognized property: {correctedHandle}.{propAndValue [ 0 ]}";
+          errorMessage = $"{node.name}: Not a recognized property: {handleClass}.{propAndValue [ 0 ]}";
           SetRegistryForError ( node.name );
           return -1;
         }
