@@ -410,8 +410,8 @@ public partial class MainForm : System.Windows.Forms.Form {
         // Values are substituted only after the name checks pass, so a rejected property never has
         // its value expanded.
         string propValue = Substitute ( propAndValue [ 1 ] ).ToString () ! ;
-        if ( DocuXML.PropertyFormat.TryGetValue ( testKey, out string? prop ) == true ) {
-          if ( prop == "iso8601" ) {
+        if ( DocuXML.PropertyFormat.TryGetValue ( testKey, out string? format ) == true ) {
+          if ( format == "iso8601" ) {
             // Date properties are parsed as local time and sent in UTC. A local time one hour
             // ahead of UTC is sent one hour earlier with a "Z" suffix. A value that does not parse
             // is sent unchanged.
@@ -419,7 +419,7 @@ public partial class MainForm : System.Windows.Forms.Form {
               propValue = localDate.ToUniversalTime ().ToString ( "yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture );
             }
           }
-          else if ( prop == "rfc1123" ) {
+          else if ( format == "rfc1123" ) {
             if ( System.DateTime.TryParse ( propValue, out System.DateTime localDate ) ) {
               propValue = localDate.ToUniversalTime ().ToString ( "ddd, d MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture );
             }
