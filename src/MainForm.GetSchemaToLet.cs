@@ -196,15 +196,15 @@ namespace DorsaZo
                 // unchecked above, with no map loaded yet, is kept as typed when the map lacks it;
                 // one the schema has no class for (such as an alias of a class the server lacks)
                 // is refused.
-                string className1 = DocuXML.ClarifyClasses != null && DocuXML.ClarifyClasses.TryGetValue(className.ToLower(), out string mapped) ? mapped : className;
-                XmlNode classNode = doc.SelectSingleNode("//classschema[@name='" + className1 + "']");
+                string canonicalName = DocuXML.ClarifyClasses != null && DocuXML.ClarifyClasses.TryGetValue(className.ToLower(), out string mapped) ? mapped : className;
+                XmlNode classNode = doc.SelectSingleNode("//classschema[@name='" + canonicalName + "']");
                 if (classNode == null)
                 {
                     errorMessage = node.name + ": No such class: " + className;
                     return -1;
                 }
                 Write("Class-0.Name: ");
-                WriteLine(className1);
+                WriteLine(canonicalName);
                 Write("Class-0.Label: ");
                 XmlNode lblNode = classNode.SelectSingleNode("./label");
                 string label = null;
@@ -233,7 +233,7 @@ namespace DorsaZo
                 {
                     propCount += 1;
                     XmlNode propNode = classNode.SelectSingleNode("descendant::propschema[name='" + name + "']");
-                    Write(className1);
+                    Write(canonicalName);
                     Write(".Prop-");
                     Write(propCount.ToString());
                     Write(": ");
@@ -241,9 +241,9 @@ namespace DorsaZo
 
                     // Shared prefix "Class.Prop." for every detail key of this property, e.g.
                     // "Doc.Title.".
-                    string line = className1 + "." + name + ".";
+                    string prefix = canonicalName + "." + name + ".";
 
-                    Write(line);
+                    Write(prefix);
                     Write("Label: ");
                     string s = propNode.SelectSingleNode("./label")?.InnerText;
                     if (string.IsNullOrEmpty(s))
@@ -252,7 +252,7 @@ namespace DorsaZo
                     }
                     WriteLine(s);
 
-                    Write(line);
+                    Write(prefix);
                     Write("Type: ");
                     s = propNode.SelectSingleNode("./type")?.InnerText;
                     if (string.IsNullOrEmpty(s))
@@ -261,7 +261,7 @@ namespace DorsaZo
                     }
                     WriteLine(s);
 
-                    Write(line);
+                    Write(prefix);
                     Write("Help: ");
                     s = propNode.SelectSingleNode("./help")?.InnerText;
                     if (string.IsNullOrEmpty(s))
@@ -270,7 +270,7 @@ namespace DorsaZo
                     }
                     WriteLine(s);
 
-                    Write(line);
+                    Write(prefix);
                     if (propNode.SelectSingleNode("./system") != null)
                     {
                         WriteLine("IsSystem: 1");
@@ -280,7 +280,7 @@ namespace DorsaZo
                         WriteLine("IsSystem: 0");
                     }
 
-                    Write(line);
+                    Write(prefix);
                     if (propNode.SelectSingleNode("./required") != null)
                     {
                         WriteLine("IsRequired: 1");
@@ -290,7 +290,7 @@ namespace DorsaZo
                         WriteLine("IsRequired: 0");
                     }
 
-                    Write(line);
+                    Write(prefix);
                     if (propNode.SelectSingleNode("./read_only") != null)
                     {
                         WriteLine("IsReadOnly: 1");
@@ -300,7 +300,7 @@ namespace DorsaZo
                         WriteLine("IsReadOnly: 0");
                     }
 
-                    Write(line);
+                    Write(prefix);
                     if (propNode.SelectSingleNode("./searchable") != null)
                     {
                         WriteLine("IsSearchable: 1");
@@ -310,7 +310,7 @@ namespace DorsaZo
                         WriteLine("IsSearchable: 0");
                     }
 
-                    Write(line);
+                    Write(prefix);
                     if (propNode.SelectSingleNode("./visible") != null)
                     {
                         WriteLine("IsVisible: 1");
@@ -320,7 +320,7 @@ namespace DorsaZo
                         WriteLine("IsVisible: 0");
                     }
 
-                    Write(line);
+                    Write(prefix);
                     // This flag is inverted relative to the others: sort_by_label present prints
                     // UseMenuItemOrder 0, and absent prints 1.
                     if (propNode.SelectSingleNode("./sort_by_label") != null)
@@ -332,7 +332,7 @@ namespace DorsaZo
                         WriteLine("UseMenuItemOrder: 1");
                     }
 
-                    Write(line);
+                    Write(prefix);
                     if (propNode.SelectSingleNode("./multivalued") != null)
                     {
                         WriteLine("IsMultivalued: 1");
@@ -348,7 +348,7 @@ namespace DorsaZo
                         string valueText = valueNode.InnerText;
                         if (!string.IsNullOrEmpty(valueText))
                         {
-                            Write(line);
+                            Write(prefix);
                             Write("MinValue: ");
                             WriteLine(valueText);
                         }
@@ -359,7 +359,7 @@ namespace DorsaZo
                         string valueText = valueNode.InnerText;
                         if (!string.IsNullOrEmpty(valueText))
                         {
-                            Write(line);
+                            Write(prefix);
                             Write("MaxValue: ");
                             WriteLine(valueText);
                         }
@@ -370,7 +370,7 @@ namespace DorsaZo
                         string valueText = valueNode.InnerText;
                         if (!string.IsNullOrEmpty(valueText))
                         {
-                            Write(line);
+                            Write(prefix);
                             Write("DefaultValue-1: ");
                             WriteLine(valueText);
                         }
@@ -386,7 +386,7 @@ namespace DorsaZo
                         int itemCount = 0;
                         foreach (XmlNode itemNode in itemNodes)
                         {
-                            Write(line);
+                            Write(prefix);
                             Write("ValueChoice-");
                             itemCount += 1;
                             Write(itemCount.ToString());
@@ -597,8 +597,7 @@ namespace DorsaZo
 
             if (node.args.Count == 0)
             {
-                string s1 = null;
-                DorsaZo.OpenManualSection(s1);
+                DorsaZo.OpenManualSection(null);
                 errorMessage = "Parsing stopped by 'help' request";
                 return null;
             }
@@ -748,9 +747,9 @@ namespace DorsaZo
                     WriteLine(dsReference);
                     WriteLine();
                 }
-                foreach (XmlNode node1 in nodes)
+                foreach (XmlNode response in nodes)
                 {
-                    XmlNodeList versionNodes = node1.SelectNodes("./propstat/prop/versions/*");
+                    XmlNodeList versionNodes = response.SelectNodes("./propstat/prop/versions/*");
                     foreach (XmlNode vnode in versionNodes)
                     {
                         XmlNode videntifierNode = vnode.SelectSingleNode("./videntifier");
@@ -864,8 +863,8 @@ namespace DorsaZo
                         return null;
                     }
                     like = true;
-                    string content1 = Dequote(node.args[node.args.Count - 1].ToString());
-                    node.args[node.args.Count - 1] = "\"" + content1 + "\"";
+                    string operand = Dequote(node.args[node.args.Count - 1].ToString());
+                    node.args[node.args.Count - 1] = "\"" + operand + "\"";
                     if (lex.Token == TokenType.NotContains)
                     {
                         node.args.Add("NOT");
@@ -930,19 +929,19 @@ namespace DorsaZo
             }
 
             // <If>      ::= if ( <unary comparison> { and | or | not | xor <unary comparison> )
-            int retCode;
+            int i;
             string content = string.Empty;
             // Tokens are joined with single spaces, so operators and operands stay separate for
             // Compute.
-            for (retCode = 0; retCode < node.args.Count; retCode++)
+            for (i = 0; i < node.args.Count; i++)
             {
                 if (content.Length > 0)
                 {
                     content = content + " ";
                 }
-                content = content + node.args[retCode].ToString();
+                content = content + node.args[i].ToString();
             }
-            string content1;
+            string substituted;
             // Substitution repeats until a pass changes nothing, so a variable whose value holds
             // another reference is fully expanded. It also ends after a pass that leaves no
             // reference to a variable other than those met before, as a value that refers to itself
@@ -950,12 +949,12 @@ namespace DorsaZo
             List<string> met = SubstitutableReferences(content);
             while (content.Length > 0)
             {
-                content1 = Substitute(content).ToString();
-                if (content.Equals(content1))
+                substituted = Substitute(content).ToString();
+                if (content.Equals(substituted))
                 {
                     break;
                 }
-                content = content1;
+                content = substituted;
                 List<string> references = SubstitutableReferences(content);
                 if (references.All(met.Contains))
                 {
@@ -1358,18 +1357,18 @@ namespace DorsaZo
             {
                 content = content + node.args[i].ToString();
             }
-            string content1;
+            string substituted;
             // As in EvalIf: repeated until a pass changes nothing or leaves no reference to a
             // variable other than those met before.
             List<string> met = SubstitutableReferences(content);
             while (content.Length > 0)
             {
-                content1 = Substitute(content).ToString();
-                if (content.Equals(content1))
+                substituted = Substitute(content).ToString();
+                if (content.Equals(substituted))
                 {
                     break;
                 }
-                content = content1;
+                content = substituted;
                 List<string> references = SubstitutableReferences(content);
                 if (references.All(met.Contains))
                 {
@@ -1381,7 +1380,7 @@ namespace DorsaZo
             // "2+3*4" stores 14, while "(1+2)" or "abc" is stored as text.
             if (Regex.IsMatch(content, "^[-0-9+*/.]+$")) {
                 DataTable dataTable = new DataTable();
-                object calc = (object)content;
+                object calc = content;
                 // If Compute fails, calc still holds the original text, so the variable gets the
                 // unevaluated string.
                 try
