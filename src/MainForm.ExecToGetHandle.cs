@@ -301,9 +301,8 @@ namespace DorsaZo {
 					prefix = DocuXML.ClarifyClasses[prefix.ToLower()];
 					HashSet<string> showProp = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "handle", "displayname" };
 
-					string xml;
 					// Limit search to handle
-					XmlDocument xmlPropfind = DocuXML.DoPropFind(docHandle, showProp, "0", out xml);
+					XmlDocument xmlPropfind = DocuXML.DoPropFind(docHandle, showProp, "0", out _);
 					if (xmlPropfind != null) {
 						// handle exists
 						if (DocuXML.ClassDocument.Contains(prefix)) {
@@ -335,8 +334,7 @@ namespace DorsaZo {
 		private int GetCollection(CommandNode node, string collectionHandle, string mask, out string errorMessage, bool member = false) {
 			HashSet<string> showProp = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "handle", "displayname", "document" };
 
-			string xml;
-			XmlDocument xmlPropfind = DocuXML.DoPropFind(collectionHandle, showProp, "1", out xml);
+			XmlDocument xmlPropfind = DocuXML.DoPropFind(collectionHandle, showProp, "1", out _);
 			if (xmlPropfind == null) {
 				errorMessage = node.name + ": Object not found for handle \"" + collectionHandle + "\"";
 				SetRegistryForError(node.name);
@@ -443,8 +441,7 @@ namespace DorsaZo {
 		private int GetDocument(CommandNode node, string documentHandle, out string errorMessage) {
 			HashSet<string> showProp = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "handle", "displayname", "document", "getcontentlength" };
 
-			string xml;
-			XmlDocument xmlPropfind = DocuXML.DoPropFind(documentHandle, showProp, "0", out xml);
+			XmlDocument xmlPropfind = DocuXML.DoPropFind(documentHandle, showProp, "0", out _);
 			if (xmlPropfind == null) {
 				errorMessage = node.name + ": Object not found for handle \"" + documentHandle + "\"";
 				SetRegistryForError(node.name);
@@ -566,8 +563,7 @@ namespace DorsaZo {
 			// Temporary directory for attachments
 			string mailtmp = System.IO.Path.Combine(destPath, mailMessageHandle);
 
-			string xml;
-			XmlDocument xmlPropfind = DocuXML.DoPropFind(mailMessageHandle, showProp, "infinity", out xml);
+			XmlDocument xmlPropfind = DocuXML.DoPropFind(mailMessageHandle, showProp, "infinity", out _);
 			if (xmlPropfind == null) {
 				errorMessage = commandNode.name + ": Object not found for handle \"" + mailMessageHandle + "\"";
 				SetRegistryForError(commandNode.name);
