@@ -39,8 +39,8 @@ namespace DorsaZo
 			#region Run
 			// object
 			string uri = Substitute((string)node.args[0]).ToString();
-			string handle;
-			errorMessage = this.CorrectHandle(ref uri, out handle);
+			string handleClass;
+			errorMessage = this.CorrectHandle(ref uri, out handleClass);
 			if (errorMessage != null)
 			{
 				errorMessage = node.name + ": " + errorMessage;
@@ -49,7 +49,7 @@ namespace DorsaZo
 			}
 			// This is lower-cased because the ClarifyProperties and PropertyFormat lookups build
 			// their keys from lower-case parts.
-			string javaClass = handle.ToLower();
+			string javaClass = handleClass.ToLower();
 
 			// properties: effectively determine which propertySet to request
 			HashSet<string> propertySet;
@@ -76,7 +76,7 @@ namespace DorsaZo
 					// Names that differ only in case collapse in the set.
 					if (!this.DocuXML.ClarifyProperties.ContainsKey(internalName))
 					{
-						errorMessage = node.name + ": " + "Not a recognized property: " + handle + "." + rawProperty;
+						errorMessage = node.name + ": " + "Not a recognized property: " + handleClass + "." + rawProperty;
 						this.SetRegistryForError(node.name);
 						return -1;
 					}
