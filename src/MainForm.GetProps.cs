@@ -251,7 +251,7 @@ namespace DorsaZo
 							}
 
 							// display properties with minimum reformatting other than date expansion
-							string displayMe;
+							string propertyValue;
 							switch (propertyName)
 							{
 								// handle properties with special structure
@@ -260,22 +260,22 @@ namespace DorsaZo
 									// This assumes a dsref child with a handle attribute. If
 									// either is absent, the exception is caught below and the call
 									// returns -1.
-									displayMe = property.SelectSingleNode("./dsref").Attributes["handle"].Value;
-									objectToPublish = displayMe;
-									if (!node.quiet) DisplayProperty("handle", null, displayMe);
-									this.MaintainUV("handle", null, displayMe);
+									propertyValue = property.SelectSingleNode("./dsref").Attributes["handle"].Value;
+									objectToPublish = propertyValue;
+									if (!node.quiet) DisplayProperty("handle", null, propertyValue);
+									this.MaintainUV("handle", null, propertyValue);
 									break;
 
 								case "entityowner":
 									this.PreviousProperties.Add("owner.title");
 									this.PreviousProperties.Add("owner.handle");
 									XmlNode entityOwner = property.SelectSingleNode("./dsref");
-									displayMe = entityOwner.SelectSingleNode("./displayname").InnerText;
-									if (!node.quiet) DisplayProperty("owner.title", null, displayMe);
-									this.MaintainUV("owner.title", null, displayMe);
-									displayMe = entityOwner.Attributes["handle"].Value;
-									if (!node.quiet) DisplayProperty("owner.handle", null, displayMe);
-									this.MaintainUV("owner.handle", null, displayMe);
+									propertyValue = entityOwner.SelectSingleNode("./displayname").InnerText;
+									if (!node.quiet) DisplayProperty("owner.title", null, propertyValue);
+									this.MaintainUV("owner.title", null, propertyValue);
+									propertyValue = entityOwner.Attributes["handle"].Value;
+									if (!node.quiet) DisplayProperty("owner.handle", null, propertyValue);
+									this.MaintainUV("owner.handle", null, propertyValue);
 									break;
 								case "modified_by":
 									XmlNode modifiedBy = property.SelectSingleNode("./dsref");
@@ -283,12 +283,12 @@ namespace DorsaZo
 									{
 										this.PreviousProperties.Add("modified_by.title");
 										this.PreviousProperties.Add("modified_by.handle");
-										displayMe = modifiedBy.SelectSingleNode("./displayname").InnerText;
-										if (!node.quiet) DisplayProperty("modified_by.title", null, displayMe);
-										this.MaintainUV("modified_by.title", null, displayMe);
-										displayMe = modifiedBy.Attributes["handle"].Value;
-										if (!node.quiet) DisplayProperty("modified_by.handle", null, displayMe);
-										this.MaintainUV("modified_by.handle", null, displayMe);
+										propertyValue = modifiedBy.SelectSingleNode("./displayname").InnerText;
+										if (!node.quiet) DisplayProperty("modified_by.title", null, propertyValue);
+										this.MaintainUV("modified_by.title", null, propertyValue);
+										propertyValue = modifiedBy.Attributes["handle"].Value;
+										if (!node.quiet) DisplayProperty("modified_by.handle", null, propertyValue);
+										this.MaintainUV("modified_by.handle", null, propertyValue);
 									}
 									else
 									{
@@ -352,19 +352,19 @@ namespace DorsaZo
 										// (h1)\n\tB (h2)".
 										foreach (XmlNode parent in parentList)
 										{
-											displayMe = parent.SelectSingleNode("./displayname").InnerText;
+											propertyValue = parent.SelectSingleNode("./displayname").InnerText;
 											// Display is called before MaintainUVAccum so that the
 											// first parent still finds "parent.title" absent and
 											// prints the header. Reversing the two calls would
 											// drop the header.
-											if (!node.quiet) DisplayPropertyAccum("parent.title", null, displayMe);
-											this.MaintainUVAccum("parent.title", null, displayMe);
+											if (!node.quiet) DisplayPropertyAccum("parent.title", null, propertyValue);
+											this.MaintainUVAccum("parent.title", null, propertyValue);
 										}
 										foreach (XmlNode parent in parentList)
 										{
-											displayMe = parent.Attributes["handle"].Value;
-											if (!node.quiet) DisplayPropertyAccum("parent.handle", null, displayMe);
-											this.MaintainUVAccum("parent.handle", null, displayMe);
+											propertyValue = parent.Attributes["handle"].Value;
+											if (!node.quiet) DisplayPropertyAccum("parent.handle", null, propertyValue);
+											this.MaintainUVAccum("parent.handle", null, propertyValue);
 										}
 										foreach (XmlNode parent in parentList)
 										{
@@ -467,9 +467,9 @@ namespace DorsaZo
 									this.PreviousProperties.Add("sort_order");
 									// This reads the "value" child rather than the element's whole
 									// text.
-									displayMe = property.SelectSingleNode("value").InnerText;
-									if (!node.quiet) DisplayProperty("sort_order", propType, displayMe);
-									this.MaintainUV("sort_order", propType, displayMe);
+									propertyValue = property.SelectSingleNode("value").InnerText;
+									if (!node.quiet) DisplayProperty("sort_order", propType, propertyValue);
+									this.MaintainUV("sort_order", propType, propertyValue);
 									break;
 								case "lockdiscovery":
 									XmlNode locked_by = property.SelectSingleNode("./activelock");
@@ -479,15 +479,15 @@ namespace DorsaZo
 										this.PreviousProperties.Add("locked_by.title");
 										this.PreviousProperties.Add("locked_by.handle");
 										XmlNode lockOwner = locked_by.SelectSingleNode("./owner/dsref");
-										displayMe = lockOwner.SelectSingleNode("./displayname").InnerText;
-										if (!node.quiet) DisplayProperty("locked_by.title", null, displayMe);
-										this.MaintainUV("locked_by.title", null, displayMe);
+										propertyValue = lockOwner.SelectSingleNode("./displayname").InnerText;
+										if (!node.quiet) DisplayProperty("locked_by.title", null, propertyValue);
+										this.MaintainUV("locked_by.title", null, propertyValue);
 										// locked_by and locked_by.title both receive the lock
 										// owner's display name.
-										this.MaintainUV("locked_by", null, displayMe);
-										displayMe = lockOwner.Attributes["handle"].Value;
-										if (!node.quiet) DisplayProperty("locked_by.handle", null, displayMe);
-										this.MaintainUV("locked_by.handle", null, displayMe);
+										this.MaintainUV("locked_by", null, propertyValue);
+										propertyValue = lockOwner.Attributes["handle"].Value;
+										if (!node.quiet) DisplayProperty("locked_by.handle", null, propertyValue);
+										this.MaintainUV("locked_by.handle", null, propertyValue);
 									}
 									else
 									{
