@@ -126,14 +126,14 @@ namespace DorsaZo {
                 }
                 // A dialog result other than OK or Cancel keeps the values gathered so far and
                 // goes on to authenticate.
-                DialogResult result1 = loginPanel.ShowDialog();
-                if (result1 == DialogResult.OK) {
+                DialogResult dialogResult = loginPanel.ShowDialog();
+                if (dialogResult == DialogResult.OK) {
                     url = loginPanel.TextURL.Text;
                     usrname = loginPanel.TextUsername.Text;
                     password = loginPanel.TextPassword.Text;
                     domain = loginPanel.TextDomain.Text;
                 }
-                else if (result1 == DialogResult.Cancel) {
+                else if (dialogResult == DialogResult.Cancel) {
                     loginPanel.Dispose();
                     // Cancel stops the whole script by clearing isRunning, not just this command.
                     this.isRunning = false;
