@@ -200,15 +200,15 @@ namespace DorsaZo {
             }
 
             // Declared outside the block because UserIndex needs it below.
-            int hInt;
+            int handleIndex;
             {
                 // prepare some Variable updates for user programming
-                this.CorrectHandle(ref token, out hInt);
-                SetVariable("DSHandle", hInt);
+                this.CorrectHandle(ref token, out handleIndex);
+                SetVariable("DSHandle", handleIndex);
                 SetVariable("DSObject", token);
             }
             this.DocuXML.UserHandle = token;
-            this.DocuXML.UserIndex = hInt;
+            this.DocuXML.UserIndex = handleIndex;
             this.DocuXML.UserName = usrname;
 
             ToolStripStatus.Text = "Connected";
