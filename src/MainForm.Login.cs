@@ -173,13 +173,13 @@ namespace DorsaZo {
             // Contexts is keyed by lower-cased host plus "/" plus username, e.g. "HOST/Alice"
             // becomes "host/alice". A repeat login for that pair replaces the older context.
             Uri current = new Uri(context.DocuShareURL);
-            string host = current.Host + "/" + usrname;
-            host = host.ToLower();
+            string contextKey = current.Host + "/" + usrname;
+            contextKey = contextKey.ToLower();
 
-            if (Contexts.ContainsKey(host)) {
-                Contexts.Remove(host);
+            if (Contexts.ContainsKey(contextKey)) {
+                Contexts.Remove(contextKey);
             }
-            Contexts.Add(host, context);
+            Contexts.Add(contextKey, context);
 
             // DocuXML must be set before the schema and details steps, because GetServerDetails
             // queries DocuXML rather than its context parameter. On failure DocuXML is cleared,
