@@ -92,12 +92,12 @@ namespace DorsaZo {
             }
 
             // An empty or null return from DoLock means failure.
-            string hash = DocuXML.DoLock(restHandle, out errorMessage);
-            if (!String.IsNullOrEmpty(hash)) {
+            string ownerHandle = DocuXML.DoLock(restHandle, out errorMessage);
+            if (!String.IsNullOrEmpty(ownerHandle)) {
                 if (!node.quiet) {
                     Write(restHandle);
                     Write(" locked by ");
-                    WriteLine(hash);
+                    WriteLine(ownerHandle);
                 }
             }
             else {
@@ -111,9 +111,9 @@ namespace DorsaZo {
                 int hInt;
                 // DSObject receives the value returned by DoLock, as adjusted by CorrectHandle,
                 // not the handle that was locked.
-                this.CorrectHandle(ref hash, out hInt);
+                this.CorrectHandle(ref ownerHandle, out hInt);
                 SetVariable("DSHandle", hInt);
-                SetVariable("DSObject", hash);
+                SetVariable("DSObject", ownerHandle);
             }
             SetRegistryClear(node.name);
             errorMessage = null;
