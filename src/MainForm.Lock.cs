@@ -108,11 +108,11 @@ namespace DorsaZo {
             }
             {
                 // prepare some Variable updates for user programming
-                int hInt;
+                int handleIndex;
                 // DSObject receives the value returned by DoLock, as adjusted by CorrectHandle,
                 // not the handle that was locked.
-                this.CorrectHandle(ref ownerHandle, out hInt);
-                SetVariable("DSHandle", hInt);
+                this.CorrectHandle(ref ownerHandle, out handleIndex);
+                SetVariable("DSHandle", handleIndex);
                 SetVariable("DSObject", ownerHandle);
             }
             SetRegistryClear(node.name);
