@@ -409,8 +409,8 @@ namespace DorsaZo {
 			DSResultCount = nGood;
 			if (nGood > 0) {
 				DSResultHandle = (string[])handles.ToArray(typeof(string));
-				CorrectHandle(ref DSResultHandle[0], out Int32 handle);
-				SetVariable("DSHandle", handle);
+				CorrectHandle(ref DSResultHandle[0], out Int32 handleIndex);
+				SetVariable("DSHandle", handleIndex);
 				SetVariable("DSObject", DSResultHandle[0]);
 				if (!node.quiet) {
 					Write("File(s) downloaded to: ");
@@ -883,13 +883,13 @@ namespace DorsaZo {
 			}
 			// ######### single or/and multiple values #########
 			string handle = Substitute(node.args[0]).ToString();
-			errorMessage = TranslateHandle(ref handle, out int result);
+			errorMessage = TranslateHandle(ref handle, out int handleIndex);
 			if (errorMessage != null) {
 				errorMessage = node.name + ": " + errorMessage;
 				SetRegistryForError(node.name);
 				return -1;
 			}
-			SetVariable("DSHandle", result);
+			SetVariable("DSHandle", handleIndex);
 			SetVariable("DSObject", handle);
 			if (!node.quiet) {
 				Write("Result handle: ");
