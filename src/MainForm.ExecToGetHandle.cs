@@ -771,8 +771,8 @@ namespace DorsaZo {
 		}
 
 		private string GetPropValue(XmlNode propstat, string propName) {
-			XmlNode nNode = propstat.SelectSingleNode("./prop/" + propName);
-			return nNode==null ? null : nNode.InnerText;
+			XmlNode propNode = propstat.SelectSingleNode("./prop/" + propName);
+			return propNode==null ? null : propNode.InnerText;
 		}
 		#endregion
 
