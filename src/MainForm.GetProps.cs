@@ -543,9 +543,9 @@ namespace DorsaZo
 				// success
 				if (!string.IsNullOrEmpty(objectToPublish))
 				{
-					int objectHandle;
-					this.CorrectHandle(ref objectToPublish, out objectHandle);
-					this.SetVariable("DSHandle", objectHandle);
+					int handleIndex;
+					this.CorrectHandle(ref objectToPublish, out handleIndex);
+					this.SetVariable("DSHandle", handleIndex);
 					this.SetVariable("DSObject", objectToPublish);
 				}
 				else
