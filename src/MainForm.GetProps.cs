@@ -304,18 +304,18 @@ namespace DorsaZo
 									// The version tree is only printed. It sets no variable and is
 									// not recorded, so in quiet mode it has no effect.
 									if (!node.quiet) WriteLine("document_tree=");
-									foreach (XmlNode response in property.SelectNodes("./*"))
+									foreach (XmlNode version in property.SelectNodes("./*"))
 									{
-										if (response.Name == "version" || response.Name == "preferred_version")
+										if (version.Name == "version" || version.Name == "preferred_version")
 										{
 											if (!node.quiet)
 											{
 												Write("\t");
-												Write(response.SelectSingleNode("./handle/dsref").Attributes["handle"].Value);
+												Write(version.SelectSingleNode("./handle/dsref").Attributes["handle"].Value);
 												Write(": ");
-												WriteLine(response.SelectSingleNode("./handle/dsref/displayname").InnerText);
+												WriteLine(version.SelectSingleNode("./handle/dsref/displayname").InnerText);
 											}
-											foreach (XmlNode rendition in response.SelectNodes("./*"))
+											foreach (XmlNode rendition in version.SelectNodes("./*"))
 											{
 												if (rendition.Name == "rendition" || rendition.Name == "preferred_rendition")
 												{
