@@ -92,12 +92,12 @@ namespace DorsaZo {
             }
 
             // An empty or null return from DoLock means failure.
-            string hash = DocuXML.DoLock(restHandle, out errorMessage);
-            if (!String.IsNullOrEmpty(hash)) {
+            string ownerHandle = DocuXML.DoLock(restHandle, out errorMessage);
+            if (!String.IsNullOrEmpty(ownerHandle)) {
                 if (!node.quiet) {
                     Write(restHandle);
                     Write(" locked by ");
-                    WriteLine(hash);
+                    WriteLine(ownerHandle);
                 }
             }
             else {
@@ -108,12 +108,12 @@ namespace DorsaZo {
             }
             {
                 // prepare some Variable updates for user programming
-                int hInt;
+                int handleIndex;
                 // DSObject receives the value returned by DoLock, as adjusted by CorrectHandle,
                 // not the handle that was locked.
-                this.CorrectHandle(ref hash, out hInt);
-                SetVariable("DSHandle", hInt);
-                SetVariable("DSObject", hash);
+                this.CorrectHandle(ref ownerHandle, out handleIndex);
+                SetVariable("DSHandle", handleIndex);
+                SetVariable("DSObject", ownerHandle);
             }
             SetRegistryClear(node.name);
             errorMessage = null;

@@ -126,14 +126,14 @@ namespace DorsaZo {
                 }
                 // A dialog result other than OK or Cancel keeps the values gathered so far and
                 // goes on to authenticate.
-                DialogResult result1 = loginPanel.ShowDialog();
-                if (result1 == DialogResult.OK) {
+                DialogResult dialogResult = loginPanel.ShowDialog();
+                if (dialogResult == DialogResult.OK) {
                     url = loginPanel.TextURL.Text;
                     usrname = loginPanel.TextUsername.Text;
                     password = loginPanel.TextPassword.Text;
                     domain = loginPanel.TextDomain.Text;
                 }
-                else if (result1 == DialogResult.Cancel) {
+                else if (dialogResult == DialogResult.Cancel) {
                     loginPanel.Dispose();
                     // Cancel stops the whole script by clearing isRunning, not just this command.
                     this.isRunning = false;
@@ -173,13 +173,13 @@ namespace DorsaZo {
             // Contexts is keyed by lower-cased host plus "/" plus username, e.g. "HOST/Alice"
             // becomes "host/alice". A repeat login for that pair replaces the older context.
             Uri current = new Uri(context.DocuShareURL);
-            string host = current.Host + "/" + usrname;
-            host = host.ToLower();
+            string contextKey = current.Host + "/" + usrname;
+            contextKey = contextKey.ToLower();
 
-            if (Contexts.ContainsKey(host)) {
-                Contexts.Remove(host);
+            if (Contexts.ContainsKey(contextKey)) {
+                Contexts.Remove(contextKey);
             }
-            Contexts.Add(host, context);
+            Contexts.Add(contextKey, context);
 
             // DocuXML must be set before the schema and details steps, because GetServerDetails
             // queries DocuXML rather than its context parameter. On failure DocuXML is cleared,
@@ -200,15 +200,15 @@ namespace DorsaZo {
             }
 
             // Declared outside the block because UserIndex needs it below.
-            int hInt;
+            int handleIndex;
             {
                 // prepare some Variable updates for user programming
-                this.CorrectHandle(ref token, out hInt);
-                SetVariable("DSHandle", hInt);
+                this.CorrectHandle(ref token, out handleIndex);
+                SetVariable("DSHandle", handleIndex);
                 SetVariable("DSObject", token);
             }
             this.DocuXML.UserHandle = token;
-            this.DocuXML.UserIndex = hInt;
+            this.DocuXML.UserIndex = handleIndex;
             this.DocuXML.UserName = usrname;
 
             ToolStripStatus.Text = "Connected";
