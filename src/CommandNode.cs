@@ -48,17 +48,17 @@ namespace DorsaZo
 		public enum ErrorCode { Success = 0, OperationFailed = -1 }
 
 		/// <summary>
-		/// actual is the command text as written, and a leading "@" marks the node suppressed.
+		/// commandText is the command as written, and a leading "@" marks the node suppressed.
 		/// type, lineNumber and name are set only here.
 		/// </summary>
-		public CommandNode( TokenType argType, Evaluator doit, string actual, int argLineNumber )
+		public CommandNode( TokenType argType, Evaluator evaluator, string commandText, int argLineNumber )
 		{
 			type = argType;
 			lineNumber = argLineNumber;
 			// args is always non-null. outputFile is not assigned here and stays null.
 			args = new List<object>();
-			eval = doit;
-			suppressed = actual.StartsWith("@");
+			eval = evaluator;
+			suppressed = commandText.StartsWith("@");
 			locked = false;
 			linked = false;
 			listed = false;
