@@ -922,7 +922,7 @@ namespace DorsaZo
             }
 
             // Variables are substituted before the handle is normalized.
-            string docHandle = Substitute((string)(node.args[0])).ToString();
+            string docHandle = Substitute(node.args[0]).ToString();
 
             // CorrectHandle normalizes docHandle in place. It returns null on success, or an error
             // text.
@@ -1046,8 +1046,8 @@ namespace DorsaZo
 
             // Keys are lower-case "name/account", as MAPSERVER and LOGIN write them. Only the name
             // is dropped; a session it pointed at stays logged in.
-            string name = Substitute((string)(node.args[0])).ToString();
-            string account = Substitute((string)(node.args[1])).ToString();
+            string name = Substitute(node.args[0]).ToString();
+            string account = Substitute(node.args[1]).ToString();
             if (!Contexts.Remove((name + "/" + account).ToLower()))
             {
                 errorMessage = $"{node.name}: no context found which matches {name}/{account}";
@@ -1251,9 +1251,9 @@ namespace DorsaZo
             // request of this session. The rest is LOGIN with the default domain.
             var context = new ObrefenHttpXML
             {
-                WebCredentials = new System.Net.NetworkCredential(Substitute((string)(node.args[0])).ToString(), Substitute((string)(node.args[1])).ToString())
+                WebCredentials = new System.Net.NetworkCredential(Substitute(node.args[0]).ToString(), Substitute(node.args[1]).ToString())
             };
-            return LoginContext(node, context, url, Substitute((string)(node.args[2])).ToString(), Substitute((string)(node.args[3])).ToString(), "DocuShare", out errorMessage);
+            return LoginContext(node, context, url, Substitute(node.args[2]).ToString(), Substitute(node.args[3]).ToString(), "DocuShare", out errorMessage);
         }
 
         // command: WriteLog
@@ -1486,7 +1486,7 @@ namespace DorsaZo
             }
 
             // We need the handle
-            string handle = Substitute((string)(node.args[0])).ToString();
+            string handle = Substitute(node.args[0]).ToString();
 
             errorMessage = CorrectHandle(ref handle, out int type);
             if (errorMessage != null)

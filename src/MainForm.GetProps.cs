@@ -38,7 +38,7 @@ namespace DorsaZo
 
 			#region Run
 			// object
-			string uri = Substitute((string)node.args[0]).ToString();
+			string uri = Substitute(node.args[0]).ToString();
 			string handleClass;
 			errorMessage = this.CorrectHandle(ref uri, out handleClass);
 			if (errorMessage != null)

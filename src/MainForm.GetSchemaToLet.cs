@@ -701,7 +701,7 @@ namespace DorsaZo
             }
 
             //  <History>      ::= history [<handle>]
-            string dsHandle = Substitute((string)node.args[0]).ToString();
+            string dsHandle = Substitute(node.args[0]).ToString();
             // Keeps the handle as typed for the heading, because CorrectHandle may rewrite
             // dsHandle.
             string dsReference = dsHandle;

@@ -82,7 +82,7 @@ namespace DorsaZo {
 
             // The parser guarantees exactly one argument. It is substituted before handle
             // correction.
-            string restHandle = Substitute((string)node.args[0]).ToString();
+            string restHandle = Substitute(node.args[0]).ToString();
             errorMessage = this.CorrectHandle(ref restHandle);
             // Any non-null message, even an empty one, is treated as failure here.
             if (errorMessage != null) {

@@ -78,11 +78,11 @@ namespace DorsaZo {
             // The key is rebuilt exactly as EvalLogin built it (host, "/", UserName, lower-cased)
             // so the matching entry is found.
             Uri current = new Uri(DocuXML.DocuShareURL);
-            string host = current.Host + "/" + DocuXML.UserName;
-            host = host.ToLower();
+            string contextKey = current.Host + "/" + DocuXML.UserName;
+            contextKey = contextKey.ToLower();
 
-            if (Contexts.ContainsKey(host)) {
-                Contexts.Remove(host);
+            if (Contexts.ContainsKey(contextKey)) {
+                Contexts.Remove(contextKey);
             }
 
             ToolStripStatus.Text = "Not connected";

@@ -362,7 +362,7 @@ public partial class MainForm : System.Windows.Forms.Form {
     diagnosticStream? .Write ( System.DateTime.Now.ToString ( "HH:mm:ss.fff " ) );
     diagnosticStream?.WriteLine ( "Processing setprops on " + ( string ) node.args [ 0 ] );
     diagnosticStream?.Flush ();
-    string handleText = Substitute ( ( string ) node.args [ 0 ] ).ToString () ! ;
+    string handleText = Substitute ( node.args [ 0 ] ).ToString () ! ;
     diagnosticStream?.Write ( System.DateTime.Now.ToString ( "HH:mm:ss.fff " ) );
     diagnosticStream?.WriteLine ( "Substituted handle: " + handleText );
     diagnosticStream?.Flush ();
@@ -841,7 +841,7 @@ public partial class MainForm : System.Windows.Forms.Form {
     string targetHandle;
     string? qualification;
     if ( node.args.Count > 0 ) {
-      targetHandle = Substitute ( ( string ) node.args [ 0 ] ).ToString () ! ;
+      targetHandle = Substitute ( node.args [ 0 ] ).ToString () ! ;
       errorMessage = this.CorrectHandle ( ref targetHandle, out qualification );
       if ( string.IsNullOrEmpty ( errorMessage ) == false ) {
         errorMessage = $"{node.name}: {errorMessage}";
