@@ -413,7 +413,7 @@ namespace DorsaZo
             //  <Goto> ::= goto <label> 
             CommandNode node =
                 new CommandNode(TokenType._Goto,
-                    new CommandNode.Evaluator(EvalGoto), lex.TokenContents, lex.LineNumber);
+                    EvalGoto, lex.TokenContents, lex.LineNumber);
 
             string s = lex.NextWordOnLine();
             while (!string.IsNullOrEmpty(s))
@@ -500,7 +500,7 @@ namespace DorsaZo
         {
             CommandNode node =
                 new CommandNode(TokenType.Label,
-                    new CommandNode.Evaluator(EvalLabel), lex.TokenContents, lex.LineNumber);
+                    EvalLabel, lex.TokenContents, lex.LineNumber);
 
             string label = lex.TokenContents.ToLower();
             if (label.StartsWith("@:"))
@@ -551,7 +551,7 @@ namespace DorsaZo
         {
             CommandNode node =
                 new CommandNode(TokenType._Help,
-                    new CommandNode.Evaluator(EvalHelp), lex.TokenContents, lex.LineNumber);
+                    EvalHelp, lex.TokenContents, lex.LineNumber);
 
             string s = lex.NextWordOnLine();
             while (!string.IsNullOrEmpty(s))
@@ -628,7 +628,7 @@ namespace DorsaZo
             //  <History>      ::= history [<handle>]
             CommandNode node =
                 new CommandNode(TokenType._History,
-                    new CommandNode.Evaluator(EvalHistory), lex.TokenContents, lex.LineNumber);
+                    EvalHistory, lex.TokenContents, lex.LineNumber);
 
             // Accepts up to two words, but EvalHistory reads only the first as the handle. At
             // least one is required.
@@ -844,7 +844,7 @@ namespace DorsaZo
         {
             //  <If>      ::= if ( <unary comparison> { and | or | not | xor <unary comparison> )
             CommandNode node = 
-                new CommandNode(TokenType._If, new CommandNode.Evaluator(EvalIf), lex.TokenContents, lex.LineNumber);
+                new CommandNode(TokenType._If, EvalIf, lex.TokenContents, lex.LineNumber);
             bool like = false;
             while (lex.NextOnLine() && (lex.Token != TokenType.Comment))
             {
@@ -1016,7 +1016,7 @@ namespace DorsaZo
         CommandNode ParseLCD(out string errorMessage)
         {
             //  <LCD>          ::= lcd <directory>
-            CommandNode node = new CommandNode(TokenType._LCD, new CommandNode.Evaluator(EvalLCD), lex.TokenContents, lex.LineNumber);
+            CommandNode node = new CommandNode(TokenType._LCD, EvalLCD, lex.TokenContents, lex.LineNumber);
 
             string s = lex.RestOfLine().Trim();
             if (!string.IsNullOrEmpty(s))
@@ -1128,7 +1128,7 @@ namespace DorsaZo
             //  <LDir>         ::= ldir [path]
             CommandNode node =
                 new CommandNode(TokenType._LDir,
-                    new CommandNode.Evaluator(EvalLDir), lex.TokenContents, lex.LineNumber);
+                    EvalLDir, lex.TokenContents, lex.LineNumber);
             string s = lex.NextWordOnLine();
             while (!string.IsNullOrEmpty(s))
             {
@@ -1302,7 +1302,7 @@ namespace DorsaZo
             //  <Let>          ::= let <reference> <operator> <value> 
             CommandNode node =
                 new CommandNode(TokenType._Let,
-                    new CommandNode.Evaluator(EvalLet), lex.TokenContents, lex.LineNumber);
+                    EvalLet, lex.TokenContents, lex.LineNumber);
 
             if (!lex.NextOnLine())
             {

@@ -19,7 +19,7 @@ namespace DorsaZo {
             //
             //	Create a command node to return with results
             //
-            CommandNode node = new CommandNode(TokenType._Move, new CommandNode.Evaluator(EvalMove), lex.TokenContents, lex.LineNumber);
+            CommandNode node = new CommandNode(TokenType._Move, EvalMove, lex.TokenContents, lex.LineNumber);
             // Words are read until the line ends. Options and arguments may be mixed in any order,
             // and a word starting with # discards the rest of the line.
             string word = lex.NextWordOnLine();
@@ -150,7 +150,7 @@ namespace DorsaZo {
             //
             //	Create a command node to return with results
             //
-            CommandNode node = new CommandNode(TokenType._NewVersion, new CommandNode.Evaluator(EvalNewVersion), lex.TokenContents, lex.LineNumber);
+            CommandNode node = new CommandNode(TokenType._NewVersion, EvalNewVersion, lex.TokenContents, lex.LineNumber);
             string word = lex.NextWordOnLine();
             while(!string.IsNullOrEmpty(word)) {
                 if(word.StartsWith("#")) {
@@ -413,7 +413,7 @@ namespace DorsaZo {
             //
             //	Create a command node to return with results
             //
-            CommandNode node = new CommandNode(TokenType._Open, new CommandNode.Evaluator(EvalOpen), lex.TokenContents, lex.LineNumber);
+            CommandNode node = new CommandNode(TokenType._Open, EvalOpen, lex.TokenContents, lex.LineNumber);
             string word = lex.NextWordOnLine();
             while(!string.IsNullOrEmpty(word)) {
                 if(word.StartsWith("#")) {
@@ -867,7 +867,7 @@ namespace DorsaZo {
             //
             //	Create a command node to return with results
             //
-            CommandNode node = new CommandNode(TokenType._Progress, new CommandNode.Evaluator(EvalProgress), lex.TokenContents, lex.LineNumber);
+            CommandNode node = new CommandNode(TokenType._Progress, EvalProgress, lex.TokenContents, lex.LineNumber);
             // This reads tokens rather than words, so a comment token ends the arguments. Only one
             // value is accepted.
             if(lex.NextOnLine() && lex.Token != TokenType.Comment) {
@@ -918,7 +918,7 @@ namespace DorsaZo {
             //
             //	Create a command node to return with results
             //
-            CommandNode node = new CommandNode(TokenType._Prompt, new CommandNode.Evaluator(EvalPrompt), lex.TokenContents, lex.LineNumber);
+            CommandNode node = new CommandNode(TokenType._Prompt, EvalPrompt, lex.TokenContents, lex.LineNumber);
             if(lex.NextOnLine() && lex.Token != TokenType.Comment) {
                 node.args.Add(
                     Dequote(lex.TokenContents)
@@ -965,7 +965,7 @@ namespace DorsaZo {
             //
             //	Create a command node to return with results
             //
-            CommandNode node = new CommandNode(TokenType._Put, new CommandNode.Evaluator(EvalPut), lex.TokenContents, lex.LineNumber);
+            CommandNode node = new CommandNode(TokenType._Put, EvalPut, lex.TokenContents, lex.LineNumber);
             string word = lex.NextWordOnLine();
             while(!string.IsNullOrEmpty(word)) {
                 if(word.StartsWith("#")) {

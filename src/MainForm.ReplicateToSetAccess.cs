@@ -334,7 +334,7 @@ private string GetVersionComments(ObrefenHttpXML session, string handle, out str
 /// </summary>
 private CommandNode ParseResumeOnError(out string errorMessage)
 	{
-	CommandNode node = new CommandNode(TokenType._ResumeOnError, new CommandNode.Evaluator(EvalResumeOnError), lex.TokenContents, lex.LineNumber);
+	CommandNode node = new CommandNode(TokenType._ResumeOnError, EvalResumeOnError, lex.TokenContents, lex.LineNumber);
 	if (lex.NextOnLine() && lex.Token != TokenType.Comment)
 		{
 		node.args.Add(Dequote(lex.TokenContents));
@@ -401,7 +401,7 @@ private int EvalResumeOnError(CommandNode node, out string errorMessage)
 /// </summary>
 private CommandNode ParseSearch(out string errorMessage)
 	{
-	CommandNode node = new CommandNode(TokenType._Search, new CommandNode.Evaluator(EvalSearch), lex.TokenContents, lex.LineNumber);
+	CommandNode node = new CommandNode(TokenType._Search, EvalSearch, lex.TokenContents, lex.LineNumber);
 	string option = lex.NextWordOnLine();
 	while (!String.IsNullOrEmpty(option))
 		{
@@ -782,7 +782,7 @@ private int EvalSearch(CommandNode node, out string errorMessage)
 /// </summary>
 private CommandNode ParseSetAccess(out string errorMessage)
 	{
-	CommandNode node = new CommandNode(TokenType._SetAccess, new CommandNode.Evaluator(EvalSetAccess), lex.TokenContents, lex.LineNumber);
+	CommandNode node = new CommandNode(TokenType._SetAccess, EvalSetAccess, lex.TokenContents, lex.LineNumber);
 	string option = lex.NextWordOnLine();
 	while (!String.IsNullOrEmpty(option))
 		{
