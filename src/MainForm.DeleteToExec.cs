@@ -50,13 +50,13 @@ namespace DorsaZo {
 
         if (errorMessage == null) {
 
-          string   errorCode;
+          string   ignoredError;
           // Depth "0" asks for the single object; depth "1" returns the collection together with
           // its immediate members.
           xmldoc = DocuXML.DoPropFind(objHandle,
                                      properties,
                                      "0",
-                                     out errorCode);
+                                     out ignoredError);
           // A handle the server does not resolve is retried as a title pattern in the current
           // collection. A null objHandle marks pattern mode below.
           if (xmldoc == null) {
@@ -731,11 +731,11 @@ namespace DorsaZo {
 
       if (errorMessage == null) {
 
-        string   errorCode;
+        string   ignoredError;
         xmldoc = DocuXML.DoPropFind(objHandle,
                                     properties,
                                     "0",
-                                    out errorCode);
+                                    out ignoredError);
         if (xmldoc == null) {
           objHandle = null;
           xmldoc = DocuXML.DoPropFind(DocuXML.CurrentCollection,
