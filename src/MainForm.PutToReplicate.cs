@@ -1260,17 +1260,17 @@ namespace DorsaZo
             // a real version has been added:
             string placeholderHandle = null;
             XPathNodeIterator nodes = navigator.Select(xPath);
-            // Without -versions, noSkip counts the matches and every one but the last is skipped,
+            // Without -versions, versionsSeen counts the matches and every one but the last is skipped,
             // so only the highest-numbered version is copied; the break at the end of the loop
             // body stops after it. With no matching versions the loop never runs, no document is
             // created, and the method returns 0 without adding result pairs.
-            int noSkip = 0; // By default, we want all versions
+            int versionsSeen = 0;
             foreach (XPathNavigator versionDesc in nodes)
             {
                 if (!node.allVersions)
                 {
-                    noSkip++;
-                    if (noSkip < nodes.Count)
+                    versionsSeen++;
+                    if (versionsSeen < nodes.Count)
                     {
                         // Ordered by Xpath: skip all but last version
                         continue;
