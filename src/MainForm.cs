@@ -281,35 +281,35 @@ namespace DorsaZo
             }
           }
 
-        HashSet<string> diskQuery = new HashSet<string>(StringComparer.OrdinalIgnoreCase){ "handle", "displayname", "parents" };
+        HashSet<string> propQuery = new HashSet<string>(StringComparer.OrdinalIgnoreCase){ "handle", "displayname", "parents" };
 
         errorMessage = CorrectHandle (ref handle);
-        XmlDocument diskResult;
+        XmlDocument propResult;
 
         if (errorMessage == null)
           {
           string ignoredError;
-          diskResult = DocuXML.DoPropFind (handle, diskQuery, /* currentOnly */ "0", out ignoredError);
+          propResult = DocuXML.DoPropFind (handle, propQuery, /* currentOnly */ "0", out ignoredError);
 
           // A valid-looking handle that the server does not return is treated like a title, so the
           // current collection is listed and searched instead.
-          if (diskResult == null)
+          if (propResult == null)
             { /* Assume handle is: 
                 A) A title and not a handle
                 B) A valid handle, but not in the CWD
               */
             handle = null;
             // Setting handle to null routes the code below into title matching.
-            diskResult = DocuXML.DoPropFind (DocuXML.CurrentCollection, diskQuery, /* currentOnly */ "1", out ignoredError);
+            propResult = DocuXML.DoPropFind (DocuXML.CurrentCollection, propQuery, /* currentOnly */ "1", out ignoredError);
             }
           }
         else
           {
           handle = null;
-          diskResult = DocuXML.DoPropFind (DocuXML.CurrentCollection, diskQuery, /* currentOnly */ "1", out errorMessage);
+          propResult = DocuXML.DoPropFind (DocuXML.CurrentCollection, propQuery, /* currentOnly */ "1", out errorMessage);
           }
 
-        List<DSObj> dsoList = DocuXML.ParsePropfind (diskResult, out errorMessage);
+        List<DSObj> dsoList = DocuXML.ParsePropfind (propResult, out errorMessage);
 
         if (handle == null)
           { // Not a handle => either a collection title in the CWD, or a random string to be ignored
@@ -481,8 +481,8 @@ namespace DorsaZo
 
         string title = Substitute (node.args[0]).ToString();
         string targetDir = Substitute (node.args[1]).ToString();
-        XmlDocument diskResult;
-        HashSet<string> diskQuery = new HashSet<string>(StringComparer.OrdinalIgnoreCase){ "handle", "displayname", "document", "getcontentlength" };
+        XmlDocument propResult;
+        HashSet<string> propQuery = new HashSet<string>(StringComparer.OrdinalIgnoreCase){ "handle", "displayname", "document", "getcontentlength" };
 
         string tempHandle = title;
         // The first argument is tried as a handle first. If it is not a handle, or the server does
@@ -494,12 +494,12 @@ namespace DorsaZo
           string ignoredError;
           // currentOnly "0" is used for a single object. Listing the current collection's contents
           // uses "1".
-          diskResult = DocuXML.DoPropFind (tempHandle, diskQuery, /* currentOnly */ "0", out ignoredError);
-          if (diskResult == null)
+          propResult = DocuXML.DoPropFind (tempHandle, propQuery, /* currentOnly */ "0", out ignoredError);
+          if (propResult == null)
             {
             tempHandle = null;
-            diskResult = DocuXML.DoPropFind (DocuXML.CurrentCollection, diskQuery, /* currentOnly */ "1", out errorMessage);
-            if (diskResult == null)
+            propResult = DocuXML.DoPropFind (DocuXML.CurrentCollection, propQuery, /* currentOnly */ "1", out errorMessage);
+            if (propResult == null)
               { errorMessage = node.name + ": While retrieving current collection contents: " + errorMessage;
               SetRegistryForError(node.name); return -1;
               }
@@ -508,8 +508,8 @@ namespace DorsaZo
         else
           { // Assume handle is may be a title, especially if it contains non-handle characters (spaces)!
           tempHandle = null;
-          diskResult = DocuXML.DoPropFind (DocuXML.CurrentCollection, diskQuery, /* currentOnly */ "1", out errorMessage);
-          if (diskResult == null)
+          propResult = DocuXML.DoPropFind (DocuXML.CurrentCollection, propQuery, /* currentOnly */ "1", out errorMessage);
+          if (propResult == null)
             { errorMessage = node.name + ": While retrieving current collection contents: " + errorMessage;
             SetRegistryForError(node.name); return -1;
             }
@@ -526,7 +526,7 @@ namespace DorsaZo
 
 
         List<DSObj> dsoList = new List<DSObj>();
-        List<DSObj> parsedDSO = DocuXML.ParsePropfind (diskResult, out errorMessage);
+        List<DSObj> parsedDSO = DocuXML.ParsePropfind (propResult, out errorMessage);
         if (parsedDSO != null)
           {
           // When the argument resolved to a handle, only the first object other than the current
