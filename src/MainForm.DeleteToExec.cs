@@ -902,21 +902,21 @@ namespace DorsaZo {
         // stripped. A quote of one kind is not counted while inside a quote of the other kind.
         int  pos = arg.LastIndexOf('#');
         if (pos > -1) {
-          int  singCount = 0,
-               dubCount = 0;
+          int  singleQuotes = 0,
+               doubleQuotes = 0;
           for (int i = 0; i < pos; i++) {
             char  ch = arg[i];
             if (ch == '\'') {
-              if (dubCount % 2 == 0) {
-                singCount++;
+              if (doubleQuotes % 2 == 0) {
+                singleQuotes++;
               }
             } else if (ch == '\"') {
-              if (singCount % 2 == 0) {
-                dubCount++;
+              if (singleQuotes % 2 == 0) {
+                doubleQuotes++;
               }
             }
           }
-          if (dubCount % 2 == 0 && singCount % 2 == 0) {
+          if (doubleQuotes % 2 == 0 && singleQuotes % 2 == 0) {
             arg = arg.Substring (0, pos).Trim();
           }
         }
