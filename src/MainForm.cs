@@ -704,12 +704,12 @@ namespace DorsaZo
           SetRegistryForError(node.name); return -1;
           }
 
-        int rnum;
+        int handleIndex;
         // The handle returned by the server is normalised here, and its number is published as
         // DSHandle.
-        CorrectHandle (ref result, out rnum);
+        CorrectHandle (ref result, out handleIndex);
 
-        SetVariable ("DSHandle", rnum);
+        SetVariable ("DSHandle", handleIndex);
         SetVariable ("DSObject", result);
         if (!node.quiet)
           { Write ("Result handle: ");  WriteLine (result);
@@ -794,10 +794,10 @@ namespace DorsaZo
           SetRegistryForError (node.name);  return -1;
           }
 
-        int rnum;
-        CorrectHandle (ref result, out rnum);
+        int handleIndex;
+        CorrectHandle (ref result, out handleIndex);
 
-        SetVariable ("DSHandle", rnum);
+        SetVariable ("DSHandle", handleIndex);
         SetVariable ("DSObject", result);
         if (!node.quiet)
           { // Write result 
