@@ -183,11 +183,11 @@ namespace DorsaZo {
             }
             {
                 // prepare some Variable updates for user programming
-                int handleNum;
+                int handleIndex;
                 // DSHandle and DSObject are set before the -q check, so scripts get them even when
                 // output is suppressed.
-                this.CorrectHandle(ref surrogateCollectionHandle, out handleNum);
-                SetVariable("DSHandle", handleNum);
+                this.CorrectHandle(ref surrogateCollectionHandle, out handleIndex);
+                SetVariable("DSHandle", handleIndex);
                 SetVariable("DSObject", surrogateCollectionHandle);
             }
 
