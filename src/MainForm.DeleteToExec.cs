@@ -122,7 +122,7 @@ namespace DorsaZo {
 	ArrayList handles = new ArrayList();
 
         // One dialog is reused for every item; only its texts change per item.
-        ConfirmationDialog  cdlg = new ConfirmationDialog();
+        using ConfirmationDialog  cdlg = new ConfirmationDialog();
         cdlg.ConfirmLabel = "Delete";
 
         foreach (DSObj dsobj in items) {
@@ -169,7 +169,6 @@ namespace DorsaZo {
           // values are left as they were.
           string tempHandle = DocuXML.DoDelete(dsobj.Handle, null, out errorMessage);
           if (string.IsNullOrEmpty(tempHandle)) {
-            cdlg.Dispose();
             SetRegistryForError(node.name);
             return -1;
           }
@@ -177,7 +176,6 @@ namespace DorsaZo {
           i++;
 	  handles.Add(tempHandle);
         }
-        cdlg.Dispose();
 
         DSResultCount = i;
         if (i > 0) {

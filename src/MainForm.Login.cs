@@ -111,7 +111,7 @@ namespace DorsaZo {
              || String.IsNullOrEmpty(usrname)
              || password == null
              || String.IsNullOrEmpty(domain)) {
-                LoginForm loginPanel = new LoginForm();
+                using LoginForm loginPanel = new LoginForm();
                 if (!String.IsNullOrEmpty(url)) {
                     loginPanel.TextURL.Text = url;
                 }
@@ -134,13 +134,11 @@ namespace DorsaZo {
                     domain = loginPanel.TextDomain.Text;
                 }
                 else if (dialogResult == DialogResult.Cancel) {
-                    loginPanel.Dispose();
                     // Cancel stops the whole script by clearing isRunning, not just this command.
                     this.isRunning = false;
                     errorMessage = "User abort";
                     return -1;
                 }
-                loginPanel.Dispose();
             }
 
             return LoginContext(node, new ObrefenHttpXML(), url, usrname, password, domain, out errorMessage);
