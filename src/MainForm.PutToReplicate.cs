@@ -1126,9 +1126,13 @@ namespace DorsaZo
                 }
             }
             // Index 1 is the destination of the first pair; a document without versions gives none.
-            string theHandle = DSResultCount > 1 ? DSResultHandle[1] : String.Empty;
+            string theHandle = String.Empty;
             int theHandleNum = -1;
-            if (DSResultCount > 1) CorrectHandle(ref theHandle, out theHandleNum);
+            if (DSResultCount > 1)
+            {
+                theHandle = DSResultHandle[1];
+                CorrectHandle(ref theHandle, out theHandleNum);
+            }
             SetVariable("DSHandle", theHandleNum);
             SetVariable("DSObject", theHandle);
             errorMessage = null;
