@@ -195,13 +195,14 @@ namespace DorsaZo
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(httpSite);
 
                 // Set webRequest.ContentLength and other necessary headers
-                SetSimpleWebRequest(httpWebRequest, Encoding.UTF8.GetByteCount(oneTimePackage.ToString()), "0",  "POST", "text/xml",
+                string requestText = oneTimePackage.ToString();
+                SetSimpleWebRequest(httpWebRequest, Encoding.UTF8.GetByteCount(requestText), "0",  "POST", "text/xml",
                     "*/*, text/xml");
 
                 requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), new UTF8Encoding(false));
-                requestWriter.Write(oneTimePackage.ToString());
+                requestWriter.Write(requestText);
                 requestWriter.Close();
-                string loggedPackage = oneTimePackage.ToString().Replace(
+                string loggedPackage = requestText.Replace(
                     @"<password><![CDATA[" + password + @"]]></password>",
                     @"<password><![CDATA[********]]></password>");
                 LogRequest("GetAuthToken()", httpWebRequest, loggedPackage);
@@ -1457,12 +1458,13 @@ namespace DorsaZo
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(httpSite);
 
                 // Set webRequest.ContentLength and other necessary headers
-                SetSimpleWebRequest(httpWebRequest, Encoding.UTF8.GetByteCount(propPackage.ToString()), "0", "POST", "text/xml",
+                string requestText = propPackage.ToString();
+                SetSimpleWebRequest(httpWebRequest, Encoding.UTF8.GetByteCount(requestText), "0", "POST", "text/xml",
                     "*/*, text/xml");
                 requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), new UTF8Encoding(false));
-                requestWriter.Write(propPackage.ToString());
+                requestWriter.Write(requestText);
                 requestWriter.Close();
-                string loggedPackage = Regex.Replace(propPackage.ToString(),
+                string loggedPackage = Regex.Replace(requestText,
                     @"(<password\b[^>]*><!\[CDATA\[).*?(\]\]></password>)", "$1********$2",
                     RegexOptions.Singleline);
                 LogRequest(command, httpWebRequest, loggedPackage);
@@ -1900,12 +1902,13 @@ namespace DorsaZo
                 httpWebRequest = (HttpWebRequest)WebRequest.Create(httpSite);
 
                 // Set webRequest.ContentLength and other necessary headers
-                SetSimpleWebRequest(httpWebRequest, Encoding.UTF8.GetByteCount(createPackage.ToString()), null, "POST", "text/xml",
+                string requestText = createPackage.ToString();
+                SetSimpleWebRequest(httpWebRequest, Encoding.UTF8.GetByteCount(requestText), null, "POST", "text/xml",
                     "*/*, text/xml");
                 requestWriter = new StreamWriter(httpWebRequest.GetRequestStream(), new UTF8Encoding(false));
-                requestWriter.Write(createPackage.ToString());
+                requestWriter.Write(requestText);
                 requestWriter.Close();
-                LogRequest("DoMkdir()", httpWebRequest, createPackage.ToString());
+                LogRequest("DoMkdir()", httpWebRequest, requestText);
 
                 // Attempt to get a response from the server
                 //
